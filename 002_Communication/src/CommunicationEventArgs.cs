@@ -1,0 +1,4 @@
+namespace Communication
+{
+    internal delegate void DataReceivedEventHandler(object sender, DataReceivedEventArgs e);
+}

@@ -1,0 +1,7 @@
+namespace Communication
+{
+    public interface IServerNotificationHandler
+    {
+        CommandPacket Route(CommandPacket command);
+    }
+}

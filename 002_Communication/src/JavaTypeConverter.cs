@@ -1,0 +1,45 @@
+using System;
+
+namespace Communication
+{
+    public static class JavaTypeConverter
+    {
+        public static uint ToUInt(object value)
+        {
+            if (value == null)
+                throw new ArgumentNullException("value");
+
+            uint javaValue = (uint)Convert.ToInt64(value);
+            return javaValue;
+        }
+
+        public static ushort ToUShort(object value)
+        {
+            if (value == null)
+                throw new ArgumentNullException("value");
+
+            ushort javaValue = (ushort)Convert.ToInt32(value);
+            return javaValue;
+        }
+
+        public static byte ToByte(object value)
+        {
+            if (value == null)
+                throw new ArgumentNullException("value");
+
+            return (byte)Convert.ToInt16(value);
+        }
+
+        public static byte[] ToBytes(byte[] value)
+        {
+            if (value == null)
+                throw new ArgumentNullException("value");
+
+            for (int i = 0; i < value.Length; i++)
+            {
+                value[i] = ToByte(value[i]);
+            }
+            return value;
+        }
+    }
+}

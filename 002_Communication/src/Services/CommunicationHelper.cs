@@ -1,0 +1,18 @@
+using System;
+
+namespace Communication.Services
+{
+    static class CommunicationHelper
+    {
+        internal static DataValue CreateExceptionDataValue(Exception exception)
+        {
+            if(exception == null)
+            {
+                throw new ArgumentNullException("exception");
+            }
+
+            var dataValue = new DataValue(typeof(String), typeof(Exception).Name, exception.Message);
+            return(dataValue);
+        }
+    }
+}

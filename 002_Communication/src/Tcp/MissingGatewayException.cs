@@ -1,0 +1,17 @@
+using System;
+
+namespace Communication.Tcp
+{
+	public class MissingGatewayException : Exception
+	{
+		public MissingGatewayException()
+		{
+
+		}
+
+		public MissingGatewayException(string message) : base(message)
+		{
+
+		}
+	}
+}

@@ -1,0 +1,43 @@
+using System;
+using System.IO;
+
+namespace Logger
+{
+    public class LogFileWriter : LogWriter
+    {
+        private String __FileName = null;
+
+        public LogFileWriter(string fileName)
+        {
+            __FileName = fileName;
+        }
+
+        public override void WriteLine(string format, params object[] args)
+        {
+            StreamWriter sw = File.AppendText(__FileName);
+            sw.WriteLine(format, args);
+            sw.Close();
+        }
+
+        public override void WriteLine(String str)
+        {
+            StreamWriter sw = File.AppendText(__FileName);
+            sw.WriteLine(str);
+            sw.Close();
+        }
+
+        public override void Write(string format, params object[] args)
+        {
+            StreamWriter sw = File.AppendText(__FileName);
+            sw.Write(format, args);
+            sw.Close();
+        }
+
+        public override void Write(String str)
+        {
+            StreamWriter sw = File.AppendText(__FileName);
+            sw.Write(str);
+            sw.Close();
+        }
+    }
+}

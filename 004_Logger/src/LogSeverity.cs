@@ -1,0 +1,9 @@
+namespace Logger
+{
+    public enum LogSeverity
+    {
+        Message,
+        Warning,
+        Error
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace GUILib.Controls.LogListView
+{
+    public interface ITypedLogLine
+    {
+        LogLineType Type { get; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace GUILib
+{
+    public enum CursorDirection
+    { 
+        Forward,
+        Backward,
+        None
+    }
+}

@@ -1,0 +1,4 @@
+namespace GUILib
+{
+    public delegate void SuiteNavEvent(SuiteNavEventArgs e);
+}

@@ -1,0 +1,9 @@
+namespace GUILib
+{
+    public enum NavigateOutReason
+    {
+        PageChange = 0,
+        DeviceChangeRequest,
+        ApplicationClosing
+    }
+}

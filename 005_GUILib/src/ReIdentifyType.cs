@@ -1,0 +1,8 @@
+namespace GUILib
+{
+    public enum ReIdentifyType
+    { 
+        Normal = 0,
+        AutoPowerOn_AutoApproveCaseChange
+    }
+}

@@ -1,0 +1,8 @@
+namespace GUILib
+{
+    public enum SyncType
+    { 
+        stBeforePaint = 0,
+        stAfterPaint
+    }
+}

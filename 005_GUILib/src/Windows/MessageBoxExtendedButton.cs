@@ -1,0 +1,12 @@
+namespace GUILib.Windows
+{
+    public enum MessageBoxExtendedButton
+    { 
+        Yes = 0x01,
+        No = 0x02,
+        Cancel = 0x03,
+        OK = 0x04,
+        YesToAll = 0x05,
+        NoToAll = 0x06
+    }
+}

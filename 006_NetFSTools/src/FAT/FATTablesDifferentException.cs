@@ -1,0 +1,12 @@
+using System;
+
+namespace NetFSTools.FAT
+{
+	public class FATTablesDifferentException : Exception
+	{
+		public FATTablesDifferentException(string message)
+			: base(message)
+		{
+		}
+	}
+}

@@ -1,0 +1,9 @@
+namespace NetFSTools.HFS
+{
+    public enum HFSType
+    {
+        HFS,
+        HFSPlus,
+        HFSX
+    }
+}

@@ -1,0 +1,28 @@
+using System;
+using NetFSTools.HFS.Utils;
+
+namespace NetFSTools.HFS
+{
+    public class HFSVolumeHeaderValidator : FSStructureValidator
+    {
+        public override EStructureClass Class { get { return EStructureClass.HFS; } }
+        public override EStructureComplexity Complexity { get { return EStructureComplexity.Hard; } }
+
+        public override  EStructureValidationStatus Validate(Common.Segment data, FSScannerContext context, ref uint tagValue)
+        {
+            if (data == null)
+            {
+                throw new ArgumentNullException("HFSVolumeHeaderValidator c-tor. Segment is null");
+            }
+
+            short signature = CustomMarshaler.ReadInt16(data.Data);
+            short version = CustomMarshaler.ReadInt16(data.Data, 2);
+
+            if (HFSVolumeHeader.IsHFSVolumeHeader(signature, version))
+            {
+                return EStructureValidationStatus.Valid;
+            }
+            return EStructureValidationStatus.Invalid;
+        }
+    }
+}

@@ -1,0 +1,64 @@
+using System.Collections.Generic;
+using Common;
+
+namespace NetFSTools
+{
+	public class NTFSIndexBlockAttr
+	{
+		NTFSNonResidentTransport __Transport;
+
+		public NTFSIndexBlockAttr(NTFSNonResidentTransport trransport)
+		{
+			__Transport = trransport;
+		}
+
+		public IEnumerable<NTFSIndexBlock> EnumIndexBlocks(IClusterSpace VolumeSpace, uint IndexBlockSize, uint SectorSize)
+		{
+			MappedClusterSpace S = new MappedClusterSpace(VolumeSpace, ExtentList);
+			ClusterLinearizer L = new ClusterLinearizer(S);
+			ulong pos = 0;
+			while (pos < L.Size) {
+				Segment Seg = new Segment(IndexBlockSize);
+				L.ReadData(pos, IndexBlockSize, Seg);
+				NTFSIndexBlock blk = new NTFSIndexBlock(Seg, SectorSize, false);
+				
+				yield return blk;
+
+				pos += IndexBlockSize;
+			}
+			yield break;
+		}
+
+		public IEnumerable<NTFSIndexEntry> EnumEntries(IClusterSpace VolumeSpace, uint IndexBlockSize, uint SectorSize)
+		{
+			foreach (NTFSIndexBlock blk in EnumIndexBlocks(VolumeSpace , IndexBlockSize, SectorSize)) {
+				foreach (NTFSIndexEntry ie in blk.EnumEntries()) {
+					yield return ie;
+				}
+			}
+		}
+
+		public string Name
+		{
+			get
+			{
+				return __Transport.Name;
+			}
+		}
+
+		public ExtentList ExtentList
+		{
+			get
+			{
+				return __Transport.Extents;
+			}
+		}
+		public NTFSNonResidentTransport Transport
+		{
+			get
+			{
+				return __Transport;
+			}
+		}
+	}
+}
