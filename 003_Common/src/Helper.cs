@@ -338,7 +338,7 @@ namespace Common
 				{
 					if (zipEntry.FileName == fileToRead)
 					{
-						using (CrcCalculatorStream reader = zipEntry.OpenReader())
+						using (var reader = zipEntry.OpenReader())
 						{
 							byte[] buf = new byte[reader.Length];
 							reader.Read(buf, 0, buf.Length);

@@ -55,7 +55,7 @@ namespace Logger
 
         public static string CurrentLogFileName
         {
-            get { return __LogsFolder + "\\" + __CurrentLogFileName; }
+            get { return Path.Combine( __LogsFolder, __CurrentLogFileName ); }
         }
         #endregion
 

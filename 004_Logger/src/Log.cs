@@ -19,6 +19,11 @@ namespace Logger
 
         #region Public methods
 
+        public static void Init(LogWriter writer)
+        {
+            __LogWriter = writer;
+        }
+
         public static void WriteLine(string subSystem, LogSeverity severity, string format, params object[] args)
         {
             if ( __LogWriter != null )

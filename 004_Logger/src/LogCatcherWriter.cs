@@ -1,6 +1,6 @@
 namespace Logger
 {
-   internal class LogCatcherWriter : LogWriter
+   public class LogCatcherWriter : LogWriter
     {
         public override void WriteLine(string subSystem, LogSeverity severity, string format, params object[] args)
         {

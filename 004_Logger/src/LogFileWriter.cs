@@ -12,28 +12,28 @@ namespace Logger
             __FileName = fileName;
         }
 
-        public override void WriteLine(string format, params object[] args)
+        public override void WriteLine(string subSystem, LogSeverity severity, string format, params object[] args)
         {
             StreamWriter sw = File.AppendText(__FileName);
             sw.WriteLine(format, args);
             sw.Close();
         }
 
-        public override void WriteLine(String str)
+        public override void WriteLine(string subSystem, LogSeverity severity, String str)
         {
             StreamWriter sw = File.AppendText(__FileName);
             sw.WriteLine(str);
             sw.Close();
         }
 
-        public override void Write(string format, params object[] args)
+        public void Write(string format, params object[] args)
         {
             StreamWriter sw = File.AppendText(__FileName);
             sw.Write(format, args);
             sw.Close();
         }
 
-        public override void Write(String str)
+        public void Write(String str)
         {
             StreamWriter sw = File.AppendText(__FileName);
             sw.Write(str);

@@ -1,0 +1,10 @@
+namespace Common
+{
+    public enum ManageableThreadJobState {
+        Ready,
+        Running,
+        Paused,
+        Finished,
+        Stopped
+    }
+}
