@@ -131,12 +131,12 @@ namespace Communication
 			}
 			catch (Exception e)
 			{
-				Log.WriteLine(source: "CommandPacketRouter",
-					logSeverity: LogSeverity.Error,
-					message: command.CommandName);
-				Log.WriteLine(source: "CommandPacketRouter",
-					logSeverity: LogSeverity.Error,
-					message: e.Message);
+				Log.WriteLine(subSystem: "CommandPacketRouter",
+					severity: LogSeverity.Error,
+					format: command.CommandName);
+				Log.WriteLine(subSystem: "CommandPacketRouter",
+					severity: LogSeverity.Error,
+					format: e.Message);
 
 				throw;
 			}
@@ -175,12 +175,12 @@ namespace Communication
 			}
 			catch (Exception e)
 			{
-				Log.WriteLine(source: "CommandPacketRouter",
-					logSeverity: LogSeverity.Error,
-					message: command.CommandName);
-				Log.WriteLine(source: "CommandPacketRouter",
-					logSeverity: LogSeverity.Error,
-					message: e.Message);
+				Log.WriteLine(subSystem: "CommandPacketRouter",
+					severity: LogSeverity.Error,
+					format: command.CommandName);
+				Log.WriteLine(subSystem: "CommandPacketRouter",
+					severity: LogSeverity.Error,
+					format: e.Message);
 
 				throw;
 			}

@@ -35,7 +35,7 @@ namespace Communication.Services
                 throw new ArgumentException(null, "ipAddress");
             }
 
-            var commandPacket = new CommandPacket(SCRIPT_UPDATE_DISKSENSE_IP, ipAddress);
+            var commandPacket = new CommandPacket(SCRIPT_UPDATE_DISKSENSE_IP, new object[] { ipAddress });
             var serializedCommandPacket = __Serializer.TransformToBytes(commandPacket);
 
             router.SendQuickCommandWithoutAnswer(serializedCommandPacket);         
@@ -76,7 +76,7 @@ namespace Communication.Services
 
             var zipFileByteData = File.ReadAllBytes(zipFileName);
 
-            var commandPacket = new CommandPacket(SCRIPT_UPDATE_FIRMWARE, zipFileByteData);
+            var commandPacket = new CommandPacket(SCRIPT_UPDATE_FIRMWARE, new object[] { zipFileByteData });
             var serializedCommandPacket = __Serializer.TransformToBytes(commandPacket);
 
             router.SendQuickCommandWithoutAnswer(serializedCommandPacket);
@@ -99,7 +99,7 @@ namespace Communication.Services
 
             var zipFileByteData = File.ReadAllBytes(zipFileName);
 
-            var commandPacket = new CommandPacket(SCRIPT_UPDATE_FIRMWARE_START, zipFileByteData);
+            var commandPacket = new CommandPacket(SCRIPT_UPDATE_FIRMWARE_START, new object[] { zipFileByteData });
             var serializedCommandPacket = __Serializer.TransformToBytes(commandPacket);
 
             var result = router.SendQuickCommand(serializedCommandPacket);

@@ -4,6 +4,7 @@ using System.Diagnostics.Contracts;
 using System.Threading;
 
 using Common;
+using EthernetUnitsDiscovery = Common.EthernetUnitsDiscovery;
 
 namespace Communication.Tcp
 {
@@ -22,7 +23,7 @@ namespace Communication.Tcp
 
         protected override void JobProc(Object Context)
         {           
-            while (CompleteonStatus != JobCompleteonStatus.Aborting)
+            while (CompleteonStatus != JobCompleteonStatus.Stopped)
             {
                 EthernetUnitsDiscovery.FoundEthernetUnit exceptionUnit = null;
 

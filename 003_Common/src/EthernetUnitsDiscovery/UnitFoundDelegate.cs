@@ -1,0 +1,5 @@
+namespace Common.EthernetUnitsDiscovery
+{
+	/// <summary> Устройство обнаружено </summary>
+	public delegate void UnitFoundDelegate(FoundEthernetUnit unit);
+}
