@@ -227,7 +227,7 @@ namespace Communication.Tcp
 
                 } while (sentBytes < data.Length);
             }
-            catch (IOException exception)
+            catch (SocketException exception)
             {
                 throw new ServerConnectionLostException(exception.Message);
             }
