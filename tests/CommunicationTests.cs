@@ -47,6 +47,7 @@ public class CommunicationTests : IDisposable
             {
                 router.Stop();
             }
+            Assert.False(router.IsConnected);
         });
     }
 
