@@ -76,8 +76,8 @@ namespace Stubs
             {
                 foreach (var socket in __Open)
                 {
-                    if (socket.Connected)
-                        socket.Shutdown(SocketShutdown.Both);
+                    try { socket.Shutdown(SocketShutdown.Both); }
+                    catch (Exception) { } // a listening socket, or one the client has closed
                     socket.Close();
                 }
                 __Open.Clear();
