@@ -20,7 +20,7 @@ public class CommunicationSerializerTests
         var shared = new[] { 7, 8 };
         var values = new object[]
         {
-            "text", 'c', -5, (byte)200, (sbyte)-3, (short)-300, (ushort)60000, 4000000000u, -9000000000L, ulong.MaxValue, true,
+            "text", "text", 'c', -5, (byte)200, (sbyte)-3, (short)-300, (ushort)60000, 4000000000u, -9000000000L, ulong.MaxValue, true,
             new DateTime(2024, 1, 2, 3, 4, 5, DateTimeKind.Utc), 12.345m, 1.5e300, Guid.NewGuid(), 2.5f, TimeSpan.FromMinutes(3),
             DayOfWeek.Friday, new Version(1, 2, 3, 4), null, new object[] { shared, shared }
         };

@@ -364,7 +364,7 @@ namespace Communication
 
             foreach (DataValue dataValue in dataPacket.DataValues)
             {
-                var dataValueResult = dataValue.Value == null ? null : TransformFromDataValue(dataValue);
+                var dataValueResult = dataValue.Value == null && dataValue.ReferenceId == 0 ? null : TransformFromDataValue(dataValue);
                 parameters.Add(dataValueResult);
             }
 
