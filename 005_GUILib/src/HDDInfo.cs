@@ -40,11 +40,11 @@ namespace GUILib
         {
             get
             {
-                if (_security == LockedStatus.High)
+                if (_security == LockedStatus.lsLockedHigh)
                     return "Locked, High";
-                else if (_security == LockedStatus.Maximum)
+                else if (_security == LockedStatus.lsLockedMaximum)
                     return "Locked, Maximum";
-                else if (_security == LockedStatus.Unlocked)
+                else if (_security == LockedStatus.lsNotLocked)
                     return "Not Locked";
                 else
                     return "Unknown";
