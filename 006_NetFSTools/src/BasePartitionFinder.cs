@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Linq;
 using Common;
-using Log = OSServices.Log;
 
 namespace NetFSTools
 {
@@ -28,7 +27,7 @@ namespace NetFSTools
       {
         LinearSpace.ReadData(AbsolutePosition,512,__TmpSectorBuffer);
         uint Err=0;
-        if(__NTFSBootSectorValidator.Validate(__TmpSectorBuffer,null,ref Err)!=FSStructureValidatorResult.InvalidSignature)
+        if(__NTFSBootSectorValidator.Validate(__TmpSectorBuffer,null,ref Err)!=EStructureValidationStatus.Invalid)
         {
           Result=new NTFSBootSector(__TmpSectorBuffer);
           return true;
@@ -41,15 +40,15 @@ namespace NetFSTools
       }
     }//private bool ReadNTFSBootSector
     
-    private bool ReadMBR(ILinearSpace LinearSpace,ulong AbsolutePosition,ref MasterBootRecord Result)
+    private bool ReadMBR(ILinearSpace LinearSpace,ulong AbsolutePosition,ref MBR Result)
     {
       try
       {
         LinearSpace.ReadData(AbsolutePosition,512,__TmpSectorBuffer);
         uint Err=0;
-        if(__MBRValidator.Validate(__TmpSectorBuffer,null,ref Err)!=FSStructureValidatorResult.InvalidSignature)
+        if(__MBRValidator.Validate(__TmpSectorBuffer,null,ref Err)!=EStructureValidationStatus.Invalid)
         {
-          Result=(MasterBootRecord)Marshal.PtrToStructure(__TmpSectorBuffer.Data,typeof(MasterBootRecord));
+          Result=new MBR(__TmpSectorBuffer);
           return true;
         }//if
         return false;
@@ -109,27 +108,27 @@ namespace NetFSTools
         {
           ulong absolute_position=structure.Sector;
           absolute_position*=sector_size;
-          MasterBootRecord mbr=new MasterBootRecord();
+          MBR mbr=null;
 
           if(ReadMBR(Context.Space,absolute_position,ref mbr))
           {
             for(int i=0;i<4;i++)
             {
-              byte pt=mbr.entries[i].partition_type;
-              ulong starting_sector=mbr.entries[i].starting_sector;
-              ulong sectors_count=mbr.entries[i].sectors_count;
+              byte pt=mbr.Entries[i].partition_type;
+              ulong starting_sector=mbr.Entries[i].starting_sector;
+              ulong sectors_count=mbr.Entries[i].sectors_count;
               if(sectors_count<16||starting_sector+sectors_count>max_sector) break;
               //Если это не расширенная часть, пробуем искать стартовый сектор со структурой правильной FS                            
               if(pt!=0x0F&&pt!=0x05&&pt!=0)
-                if(mbr.entries[0].boot_state==0x00||mbr.entries[0].boot_state==0x80)
+                if(mbr.Entries[i].boot_state==0x00||mbr.Entries[i].boot_state==0x80)
                 {
                   //Если структура в искомом секторе не встречалась, значит что-то надумали...
-                  if(!global_structures.ContainsKey(structure.Sector+mbr.entries[i].starting_sector))
+                  if(!global_structures.ContainsKey(structure.Sector+mbr.Entries[i].starting_sector))
                   {
                     PartitionInfo pi=new PartitionInfo();
                     pi.Status=EPartitionStatus.Poor;
-                    pi.StartingSector=structure.Sector+mbr.entries[i].starting_sector;
-                    pi.SectorCount=mbr.entries[i].sectors_count;
+                    pi.StartingSector=structure.Sector+mbr.Entries[i].starting_sector;
+                    pi.SectorCount=mbr.Entries[i].sectors_count;
                     pi.PartitionType=EPartitionType.UNKPartition;                    
                     if(pt==0x07) pi.PartitionType=EPartitionType.NTFSPartition;
                     else if(pt==0x01) pi.PartitionType=EPartitionType.FAT12Partition;

@@ -4,7 +4,7 @@ namespace NetFSTools
 {
 	public class FAT12BootSector : FATBootSector
 	{
-		public FAT12BootSector(NetFSTools.Common.Segment bootSector)
+		public FAT12BootSector(Common.Segment bootSector)
 			: base (NetFSTools.FAT.FATType.FAT12)
 		{
 			if (!IsValid(bootSector))
@@ -16,7 +16,7 @@ namespace NetFSTools
 			this.SetGeneralParameters(0);
 		}
 
-		public static bool IsValid(NetFSTools.Common.Segment bootSector)
+		public static bool IsValid(Common.Segment bootSector)
 		{
 			return false;
 		}

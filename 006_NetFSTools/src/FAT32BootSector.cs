@@ -7,7 +7,7 @@ namespace NetFSTools
 	{
 		FATStruc.SFAT32BootSector __FAT32BootSector;
 
-		public FAT32BootSector(NetFSTools.Common.Segment bootSector)
+		public FAT32BootSector(Common.Segment bootSector)
 			: base(NetFSTools.FAT.FATType.FAT32)
 		{
 			if (!IsValid(bootSector))
@@ -18,7 +18,7 @@ namespace NetFSTools
 				typeof(FATStruc.SFAT32BootSector));
 		}
 
-		public static bool IsValid(NetFSTools.Common.Segment bootSector)
+		public static bool IsValid(Common.Segment bootSector)
 		{
 			FAT32BootSectorValidator validator = new FAT32BootSectorValidator();
 			UInt32 tagValue = 0;

@@ -8,7 +8,7 @@ namespace NetFSTools
 		private FATType __FATType;
 
 		// Create the most suitable FAT file boot sector instance
-		public static FATBootSector CreateFATBootSector(NetFSTools.Common.Segment bootSector)
+		public static FATBootSector CreateFATBootSector(Common.Segment bootSector)
 		{
 			FATType fatType = FATType.FAT12;
 			if (!FATStruc.DetermineFatType(bootSector, ref fatType))

@@ -2,7 +2,6 @@ using System;
 
 using Common;
 using System.Runtime.InteropServices;
-using Common.Interfaces;
 using System.Runtime.Serialization;
 
 namespace NetFSTools

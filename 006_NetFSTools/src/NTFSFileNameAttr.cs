@@ -150,7 +150,7 @@ namespace NetFSTools
 		{
 			get
 			{
-				return Marshal.PtrToStringUni( (System.IntPtr)((int)__Segment.Data+(int)__Offset+66), (int)FileNameLength);
+				return Marshal.PtrToStringUni( (System.IntPtr)((long)__Segment.Data+(int)__Offset+66), (int)FileNameLength);
 			}
 		}
 		#region IFileNameInfo Members

@@ -85,7 +85,7 @@ namespace NetFSTools
 						this.__CachedExtents;
 
 				this.__CachedExtents = this.__DecodeExtents(
-					(System.IntPtr)((int)this.Segment.Data + (int)this.Offset + this.MappingPairsOffset)
+					(System.IntPtr)((long)this.Segment.Data + (int)this.Offset + this.MappingPairsOffset)
 					,this.Length - this.MappingPairsOffset
 					,this.LowestVCN);
 

@@ -76,12 +76,12 @@ public class OSFileSpace: IDisposable, Common.IClusterSpace, Common.ILinearSpace
   
   void __Initialize(string FileName, OSFileOpenMode OpenMode, bool UseCache, int CacheBits, uint CacheLines) {
     
-    if (OpenMode == OSFileOpenMode.Reading)
+    if (OpenMode == OSFileOpenMode.ReadOnly)
       __Handle = OpenDeviceWRO(FileName);
     else
       __Handle = OpenDeviceWRW(FileName);
 
-    if (__Handle.ToInt32() == -1)
+    if (__Handle.ToInt64() == -1)
       throw new OSFileSpaceException(Marshal.GetLastWin32Error(), "Cannot open device: " + FileName + ", Code=" + Marshal.GetLastWin32Error(), FileName);
 
     __OldHandle = __Handle;
@@ -154,7 +154,7 @@ public class OSFileSpace: IDisposable, Common.IClusterSpace, Common.ILinearSpace
 
   public void ReadClustersDirect(UInt64 StartCluster, UInt32 ClusterCount, Common.Segment Destination) {
 
-    Common.SpaceException.AssertParameters(this, StartCluster, ClusterCount, Destination);
+    Common.SpaceException.AssertParameters((Common.IClusterSpace)this, StartCluster, ClusterCount, Destination);
     bool Result = ReadDevice(__Handle, StartCluster, ClusterCount, __ClusterSize, Destination.Data);
 
     if (Result == false)
@@ -162,7 +162,7 @@ public class OSFileSpace: IDisposable, Common.IClusterSpace, Common.ILinearSpace
   }
 
   public void WriteClusters(UInt64 StartCluster, UInt32 ClusterCount, Common.Segment DataToWrite) {
-    Common.SpaceException.AssertParameters(this, StartCluster, ClusterCount, DataToWrite);
+    Common.SpaceException.AssertParameters((Common.IClusterSpace)this, StartCluster, ClusterCount, DataToWrite);
     bool Result  = WriteDevice(__Handle, StartCluster, ClusterCount, __ClusterSize, DataToWrite.Data);
 
     if (Result == false)

@@ -1,7 +1,6 @@
 using System;
 using Common;
 using Service = OSServices.Service;
-using Log = OSServices.Log;
 
 
 namespace NetFSTools

@@ -241,25 +241,5 @@ namespace NetFSTools.Ext
 
 
 
-    public class ExtBootSectorValidator : FSStructureValidator
-    {
-        public override EStructureClass Class
-        {
-            get { return EStructureClass.Ext; }
-        }
-
-        public override EStructureComplexity Complexity
-        {
-            get { return EStructureComplexity.Hard; }
-        }
-
-        public override EStructureValidationStatus Validate(Segment data, FSScannerContext context, ref uint tagValue)
-        {
-            if (data == null) throw new ArgumentNullException("ExtBootSectorValidator.Segment is null");
-            ExtSuperblock sb = new ExtSuperblock(data);
-            if (ExtBootSector.IsExtBootSector(sb.CommonFields)) return EStructureValidationStatus.Valid;
-            return EStructureValidationStatus.Invalid;
-        }
-    }
 
 }

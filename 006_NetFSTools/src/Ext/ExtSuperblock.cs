@@ -3,7 +3,6 @@ using System.Runtime.InteropServices;
 using System.IO;
 
 using Common;
-using Common.IO.Files;
 
 // This class is a wrapper around read-only Ext partition's superblock.
 namespace NetFSTools.Ext

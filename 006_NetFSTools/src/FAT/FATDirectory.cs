@@ -14,11 +14,11 @@ namespace NetFSTools.FAT
 		{
 			if (fileSystem == null)
 				throw new ArgumentNullException("FATDirectory.EnumDirContents");
-			NetFSTools.Common.IClusterSpace space = null;
+			Common.IClusterSpace space = null;
 			if (fileSystem.IsRootDirDescriptor(this.Descriptor) && ((FATFileSystem)(fileSystem)).SystemData.FATType != FATType.FAT32)
 			{
         FATChain chain = new FATChain(fileSystem as FATFileSystem, (uint)((FATFileSystem)(fileSystem)).SystemData.RootClusterNumber);
-        NetFSTools.Common.IClusterSpace tmp = new FATClusterSpace(fileSystem.Space, chain);
+        Common.IClusterSpace tmp = new FATClusterSpace(fileSystem.Space, chain);
         space = tmp;
 			}
 			else

@@ -1,10 +1,15 @@
 using System;
+using System.Runtime.Serialization;
 using NetFSTools.HFS.Utils;
 
 namespace NetFSTools.HFS
 {
+    [Serializable]
     public class HFSVolumeHeaderValidator : FSStructureValidator
     {
+        public HFSVolumeHeaderValidator() { }
+        public HFSVolumeHeaderValidator(SerializationInfo info, StreamingContext context) { }
+
         public override EStructureClass Class { get { return EStructureClass.HFS; } }
         public override EStructureComplexity Complexity { get { return EStructureComplexity.Hard; } }
 

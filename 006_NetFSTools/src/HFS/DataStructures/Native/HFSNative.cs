@@ -448,5 +448,39 @@ namespace NetFSTools.HFS.DataStructures.Native
         public uint fileID;
         public uint startBlock;
     }
+    /// <summary>
+    /// HFS+ / HFSX volume header (TN1150), at byte 1024 of the volume; big endian
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public struct HFSPlusVolumeHeaderFields
+    {
+        public ushort signature;
+        public ushort version;
+        public uint attributes;
+        public uint lastMountedVersion;
+        public uint journalInfoBlock;
+        public uint createDate;
+        public uint modifyDate;
+        public uint backupDate;
+        public uint checkedDate;
+        public uint fileCount;
+        public uint folderCount;
+        public uint blockSize;
+        public uint totalBlocks;
+        public uint freeBlocks;
+        public uint nextAllocation;
+        public uint rsrcClumpSize;
+        public uint dataClumpSize;
+        public uint nextCatalogID;
+        public uint writeCount;
+        public ulong encodingsBitmap;
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 8)]
+        public uint[] finderInfo;
+        public HFSPlusForkData allocationFile;
+        public HFSPlusForkData extentsFile;
+        public HFSPlusForkData catalogFile;
+        public HFSPlusForkData attributesFile;
+        public HFSPlusForkData startupFile;
+    }
     #endregion
 }

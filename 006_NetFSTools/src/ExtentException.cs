@@ -1,0 +1,9 @@
+using System;
+
+namespace NetFSTools
+{
+    public class ExtentException : Exception
+    {
+        public ExtentException(string Message) : base(Message) { }
+    }
+}

@@ -1,0 +1,7 @@
+namespace NetFSTools
+{
+    public interface IFileAttributes
+    {
+        FileAttributes Attributes { get; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace NetFSTools
+{
+    public enum OSFileOpenMode
+    {
+        ReadOnly,
+        ReadWrite
+    }
+}

@@ -1,0 +1,6 @@
+namespace NetFSTools
+{
+    public enum VerifyLevel
+    {
+    }
+}
