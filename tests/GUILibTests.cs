@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.Windows.Forms;
+using ATADevices;
 using GraphEngine;
 using GUILib;
 using GUILib.Controls;
@@ -11,8 +12,8 @@ public class GUILibTests
     // The mouse as the form hands it to the graph.
     class MouseScanGraph : ScanGraph
     {
-        public void Move(int x, int y) { OnMouseMove(new MouseEventArgs(MouseButtons.None, 0, x, y, 0)); }
-        public void Click(int x, int y) { OnMouseClick(new MouseEventArgs(MouseButtons.Left, 1, x, y, 0)); }
+        public void MouseMoveTo(int x, int y) { OnMouseMove(new MouseEventArgs(MouseButtons.None, 0, x, y, 0)); }
+        public void MouseClickAt(int x, int y) { OnMouseClick(new MouseEventArgs(MouseButtons.Left, 1, x, y, 0)); }
     }
 
     static Bitmap Draw(Control control)
@@ -100,7 +101,7 @@ public class GUILibTests
             int left, top, width, height;
             QuickGraph.GetGraphDrawingRect(engine, out left, out top, out width, out height);
             int column = left + 500 * width / 1000;
-            graph.Move(column, top + height / 2);
+            graph.MouseMoveTo(column, top + height / 2);
             using (Bitmap drawn = Draw(graph))
             {
                 Assert.Equal(Color.FromArgb(unchecked((int)0xFFE02020)), drawn.GetPixel(column, top + height - 1));
@@ -110,14 +111,14 @@ public class GUILibTests
                 Assert.Equal(Color.Black.ToArgb(), drawn.GetPixel(column - 20, top - 3).ToArgb());
             }
 
-            graph.Click(column, top + height / 2);
+            graph.MouseClickAt(column, top + height / 2);
             Assert.Equal(500, clicked.Lba);
             Assert.Equal(700, clicked.TimeoutMs);
             Assert.Equal(MouseButtons.Left, clicked.MouseButtons);
 
             clicked = null;
-            graph.Move(column + 1, top + height / 2);
-            graph.Click(column + 1, top + height / 2);
+            graph.MouseMoveTo(column + 1, top + height / 2);
+            graph.MouseClickAt(column + 1, top + height / 2);
             Assert.Null(clicked);
         }
         QuickGraph.FreeGraph(engine);
@@ -128,5 +129,15 @@ public class GUILibTests
     {
         Assert.True(SegmentPatternFill.ValidatePattern("DE ad 01"));
         Assert.False(SegmentPatternFill.ValidatePattern("0x1F"));
+    }
+
+    [Fact]
+    public void HDDInfoRowsDescribeTheDevicesOfAChannel()
+    {
+        var ide = new IDEChannel { BasePort = 0x1F0 };
+        var disk = new HDDInfo(new ATADisk { Channel = ide, Location = ATADeviceLocation.Master, Model = "WDC WD5000", Serial = "WD-42", Capacity = 976773168 });
+        Assert.Equal(new[] { "WDC WD5000", "WD-42", "976773168", "1F0", "Master" }, new[] { disk.Model, disk.Serial, disk.Size, disk.Ports, disk.Location });
+        var cdrom = new HDDInfo(new ATACDROM { Channel = new ATAChannel(), Location = ATADeviceLocation.Slave });
+        Assert.Equal(new[] { "CD-ROM device", "Unknown", "0", "DDDD", "Slave" }, new[] { cdrom.Model, cdrom.Serial, cdrom.Size, cdrom.Ports, cdrom.Location });
     }
 }
