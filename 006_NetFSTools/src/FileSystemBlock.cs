@@ -227,7 +227,7 @@ namespace NetFSTools
 		public string NodePath(FSItem Item, char DataStreamDelimitter)
 		{
 			if (Item == __RootDirectory)
-				return "\\";
+				return System.IO.Path.DirectorySeparatorChar.ToString();
 			else
 			{
 				string DataStreamStr = Item.StreamName;
@@ -238,16 +238,16 @@ namespace NetFSTools
 				if (Item.Parent == __RootDirectory)
 				{
 					if (DataStreamStr != "")
-						return "\\" + basicName + numberStr + DataStreamDelimitter + DataStreamStr;
+						return System.IO.Path.DirectorySeparatorChar + basicName + numberStr + DataStreamDelimitter + DataStreamStr;
 					else
-						return "\\" + basicName + numberStr;
+						return System.IO.Path.DirectorySeparatorChar + basicName + numberStr;
 				}
 				else
 				{
 					if (DataStreamStr != "")
-						return NodePath(Item.Parent, DataStreamDelimitter) + "\\" + basicName + numberStr + DataStreamDelimitter + DataStreamStr;
+						return NodePath(Item.Parent, DataStreamDelimitter) + System.IO.Path.DirectorySeparatorChar + basicName + numberStr + DataStreamDelimitter + DataStreamStr;
 					else
-						return NodePath(Item.Parent, DataStreamDelimitter) + "\\" + basicName + numberStr;
+						return NodePath(Item.Parent, DataStreamDelimitter) + System.IO.Path.DirectorySeparatorChar + basicName + numberStr;
 				}
 			}
 		}

@@ -137,13 +137,13 @@ namespace NetFSTools
 			String[] Bits = FileName.Split('/', '\\');
 
 			String CurrName = Bits[0];
-			if (!Directory.Exists(CurrName))
+			if (CurrName != "" && !Directory.Exists(CurrName))
 				Directory.CreateDirectory(CurrName);
 			for (int i = 1; i < Bits.Length; i ++)
 			{
-				if (!Directory.Exists(CurrName))
+				if (CurrName != "" && !Directory.Exists(CurrName))
 				 	Directory.CreateDirectory(CurrName);
-				CurrName = CurrName + '\\' + Bits[i];
+				CurrName = CurrName + Path.DirectorySeparatorChar + Bits[i];
 
 			}
 		}
