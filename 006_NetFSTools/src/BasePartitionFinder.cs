@@ -100,9 +100,9 @@ namespace NetFSTools
       {
         SetupPercent(100*index/total_count);
         if(IsStopping) break;
-        EnterPausableSection();
         index++;
         if(processed_structures.Contains(structure.Sector)) continue;
+        EnterPausableSection();
         //Если структура - MBR, парсим её в поисках разделов
         if(structure.GetValidator(Context) is MBRValidator)
         {

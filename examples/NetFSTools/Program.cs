@@ -1,0 +1,73 @@
+using System;
+using System.Collections.Generic;
+using NetFSTools;
+using NetFSTools.Ext;
+using NetFSTools.HFS;
+
+// NetFSTools example: prints the partition table of a disk image, scans the image for file-system
+// structures with the standard validators, then prints what the scan and the partition finder found.
+class Program
+{
+    static void PrintPartition(PartitionInfo p)
+    {
+        Console.WriteLine("  sector {0,8} +{1,8}  {2,-18} {3,-7} {4}", p.StartingSector, p.SectorCount, p.FriendlyPartitionType, p.FriendlyPartitionSize, p.FriendlyPartitionStatus);
+    }
+
+    static int Main(string[] args)
+    {
+        if (args.Length != 1)
+        {
+            Console.WriteLine("usage: mono NetFSToolsExample.exe IMAGE");
+            return 1;
+        }
+        using (OSFileSpace disk = new OSFileSpace(args[0], OSFileOpenMode.ReadOnly, 512))
+        {
+            Console.WriteLine("{0}: {1} sectors of {2} bytes", args[0], disk.ClusterCount, disk.ClusterSize);
+            Console.WriteLine("Partition table:");
+            try
+            {
+                foreach (PartitionInfo p in PartitionTable.EnumPartitions(disk))
+                    PrintPartition(p);
+            }
+            catch (PartitionTableError e)
+            {
+                Console.WriteLine("  " + e.Message);
+            }
+
+            FSScannerContext context = new FSScannerContext(disk, disk.ClusterSize);
+            FSScanner scanner = new FSScanner(context, 1000);
+            FSStructureValidator[] validators = {
+                new MBRValidator(), new FAT12BootSectorValidator(), new FAT16BootSectorValidator(), new FAT32BootSectorValidator(),
+                new NTFSBootSectorValidator(), new MFTRecordValidator(), new INDXRecordValidator(),
+                new ExtBootSectorValidator(), new HFSVolumeHeaderValidator(),
+                new EXEValidator(), new JpegValidator(), new GifValidator(), new RarValidator(),
+                new ZipValidator(), new BmpValidator(), new DocXlsValidator(), new LibValidator() };
+            foreach (FSStructureValidator v in validators)
+                scanner.RegisterStructureValidator(v);
+            scanner.Start();
+            scanner.WaitCompletion();
+
+            Console.WriteLine("Scan: {0} structures", scanner.StructuresFound);
+            foreach (KeyValuePair<EStructureClass, PooledStorage<FSStructure>> group in context.StructuresByClass)
+            {
+                Console.WriteLine("  {0}: {1}", group.Key, group.Value.Count);
+                int shown = 0;
+                foreach (FSStructure s in group.Value.EnumItems())
+                    if (shown++ < 8)
+                        Console.WriteLine("    sector {0,8}  {1}", s.Sector, s.GetValidator(context).GetType().Name);
+            }
+            foreach (KeyValuePair<int, PooledStorage<uint>> signatures in context.FileSignatureSectors)
+                Console.WriteLine("  file signatures of {0}: {1}", context.Validators[signatures.Key].GetType().Name, signatures.Value.Count);
+            foreach (KeyValuePair<int, PooledStorage<FSDirectorySignatureInfo>> signatures in context.DirectorySignatires)
+                Console.WriteLine("  directory signatures of {0}: {1}", context.Validators[signatures.Key].GetType().Name, signatures.Value.Count);
+
+            BasePartitionFinder finder = new BasePartitionFinder(context, 1000);
+            finder.Start();
+            finder.WaitCompletion();
+            Console.WriteLine("Partition finder ({0}):", finder.AlgorithmName);
+            foreach (PartitionInfo p in context.Partitions.EnumItems())
+                PrintPartition(p);
+        }
+        return 0;
+    }
+}
