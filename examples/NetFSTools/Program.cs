@@ -6,8 +6,43 @@ using NetFSTools.HFS;
 
 // NetFSTools example: prints the partition table of a disk image, scans the image for file-system
 // structures with the standard validators, then prints what the scan and the partition finder found.
+// For each NTFS partition found it builds the file tree from the scan, prints it and, given a folder,
+// recovers every file into FOLDER/<partition's first sector>.
 class Program
 {
+    static void PrintTree(FileSystemBlock block, FSDirectoryItem dir, string indent)
+    {
+        foreach (FSItem item in block.ChildrenFor(dir))
+        {
+            Console.WriteLine("{0}{1}{2}{3}", indent, item.NameStr, item is FSDirectoryItem ? "/" : "  " + item.SizeValue + " bytes", item.IsDeleted ? "  (deleted)" : "");
+            if (item is FSDirectoryItem)
+                PrintTree(block, (FSDirectoryItem)item, indent + "  ");
+        }
+    }
+
+    static void BuildTreeAndRecover(OSFileSpace disk, FSScannerContext context, PartitionInfo partition, string folder)
+    {
+        NTFSProvider provider = new NTFSProvider();
+        FileSystemBlock block = new FileSystemBlock(provider, partition, disk);
+        NTFSBlockBuilder builder = new NTFSBlockBuilder(1000);
+        builder.Start(block, context, provider, 0);
+        builder.WaitCompletion();
+        Console.WriteLine("NTFS tree of the partition at sector {0} (clusters of {1} bytes):", partition.StartingSector, block.ClusterSpace.ClusterSize);
+        PrintTree(block, block.RootDirectory, "  ");
+        if (folder == null)
+            return;
+
+        RecoverJob job = new RecoverJob(1000);
+        int ok = 0, failed = 0;
+        job.OnRecoverFileOk += (sender, blk, item, name) => ok++;
+        job.OnRecoverFileError += (sender, blk, item, name, e) => { failed++; Console.WriteLine("  not recovered: {0}: {1}", name, e.Message); };
+        RecoverJob.RecoverAllAutoConfiguration config = new RecoverJob.RecoverAllAutoConfiguration(block, job);
+        config.RecoverFolderName = System.IO.Path.Combine(folder, partition.StartingSector.ToString());
+        job.Start(block, config);
+        job.WaitCompletion();
+        Console.WriteLine("Recovered {0} files into {1}, {2} not recovered", ok, config.RecoverFolderName, failed);
+    }
+
     static void PrintPartition(PartitionInfo p)
     {
         Console.WriteLine("  sector {0,8} +{1,8}  {2,-18} {3,-7} {4}", p.StartingSector, p.SectorCount, p.FriendlyPartitionType, p.FriendlyPartitionSize, p.FriendlyPartitionStatus);
@@ -15,9 +50,9 @@ class Program
 
     static int Main(string[] args)
     {
-        if (args.Length != 1)
+        if (args.Length != 1 && args.Length != 2)
         {
-            Console.WriteLine("usage: mono NetFSToolsExample.exe IMAGE");
+            Console.WriteLine("usage: mono NetFSToolsExample.exe IMAGE [RECOVER_FOLDER]");
             return 1;
         }
         using (OSFileSpace disk = new OSFileSpace(args[0], OSFileOpenMode.ReadOnly, 512))
@@ -67,6 +102,9 @@ class Program
             Console.WriteLine("Partition finder ({0}):", finder.AlgorithmName);
             foreach (PartitionInfo p in context.Partitions.EnumItems())
                 PrintPartition(p);
+            foreach (PartitionInfo p in context.Partitions.EnumItems())
+                if (p.PartitionType == EPartitionType.NTFSPartition)
+                    BuildTreeAndRecover(disk, context, p, args.Length == 2 ? args[1] : null);
         }
         return 0;
     }
