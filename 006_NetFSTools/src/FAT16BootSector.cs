@@ -32,7 +32,7 @@ namespace NetFSTools
         {
             FAT16BootSectorValidator validator = new FAT16BootSectorValidator();
             UInt32 errLength = 0;
-            if (FATBootSectorValidator.FAT_BOOT_SECTOR_VALIDATION.FAILURE == validator.Validate(bootSector, null, ref errLength))
+            if (EStructureValidationStatus.Invalid == validator.Validate(bootSector, null, ref errLength))
                 return false;
             else
                 return true;

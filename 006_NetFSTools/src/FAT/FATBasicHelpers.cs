@@ -239,7 +239,7 @@ namespace NetFSTools.FAT
         public override bool Equals(object obj)
         {
             if (obj is FATDescriptor)
-                return (((FATDescriptor)obj).ClusterNumber == this.ClusterNumber && ((FATDescriptor)obj).DirectoryEntryOffset == this.DirectoryEntryOffset);
+                return (((FATDescriptor)obj).ClusterNumber == this.ClusterNumber && ((FATDescriptor)obj).DirectoryEntryOffset == this.DirectoryEntryOffset && ((FATDescriptor)obj).ParentDirectoryClusterNumber == this.ParentDirectoryClusterNumber);
             else
                 return false;
         }

@@ -28,7 +28,7 @@ namespace NetFSTools.FAT
 			}
 			UInt64 offset = 0;
 			FATFileNameInfo currentNameInfo;
-			while (true)
+			while (offset < space.ClusterCount * space.ClusterSize)
 			{
 				currentNameInfo = new FATFileNameInfo(this.FirstCluster, space, offset,
 					((FATDescriptor)Descriptor).FileNameInfo.IsDeleted);
@@ -36,6 +36,8 @@ namespace NetFSTools.FAT
 					yield break;
 				offset += currentNameInfo.UsedOffset;
 				if (currentNameInfo.FATAttributes == FATFileAttibutes.VolumeID)
+					continue;
+				if (currentNameInfo.FileName == "." || currentNameInfo.FileName == "..")
 					continue;
 				yield return currentNameInfo;
 			}
