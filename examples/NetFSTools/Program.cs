@@ -1,11 +1,14 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using NetFSTools;
+using NetFSTools.FAT;
 using NetFSTools.Ext;
 using NetFSTools.HFS;
 
-// NetFSTools example: prints the partition table of a disk image, scans the image for file-system
-// structures with the standard validators, then prints what the scan and the partition finder found.
+// NetFSTools example: prints the partition table of a disk image, lists the files of each FAT partition
+// (copying them into FOLDER when given), scans the image for file-system structures with the standard
+// validators, then prints what the scan and the partition finder found.
 class Program
 {
     static void PrintPartition(PartitionInfo p)
@@ -13,11 +16,44 @@ class Program
         Console.WriteLine("  sector {0,8} +{1,8}  {2,-18} {3,-7} {4}", p.StartingSector, p.SectorCount, p.FriendlyPartitionType, p.FriendlyPartitionSize, p.FriendlyPartitionStatus);
     }
 
+    // Lists the files of a FAT partition; with a folder, copies each one that is not deleted to FOLDER/pN/PATH
+    // (FSHelpers.CopyFile numbers the data streams: a file's content is PATH0).
+    static void ListFAT(OSFileSpace disk, PartitionInfo p, int index, string folder)
+    {
+        FATFileSystem fs;
+        try
+        {
+            fs = new FATFileSystem(new BoundedClusterSpace(disk, p.StartingSector, p.SectorCount));
+        }
+        catch (Exception e)
+        {
+            Console.WriteLine("    not opened: {0}: {1}", e.GetType().Name, e.Message);
+            return;
+        }
+        List<KeyValuePair<object, string>> dirs = new List<KeyValuePair<object, string>>();
+        FSHelpers.Walk(fs, fs.RootDirectory, delegate(IFileSystem f, IFSDirectory dir, IFileNameInfo info, object[] extra)
+        {
+            FATFileNameInfo fat = (FATFileNameInfo)info;
+            object parent = ((FATDirectory)dir).Descriptor;
+            string path = (f.IsRootDirDescriptor(parent) ? "" : dirs.Find(d => d.Key.Equals(parent)).Value) + "/" + info.FileName;
+            Console.WriteLine("    {0,-40} {1,10} {2:yyyy-MM-dd HH:mm:ss}{3}", path + (info.IsDirectory ? "/" : ""), info.IsDirectory ? "" : fat.FileSize.ToString(), fat.ModifyTime, fat.IsDeleted ? "  deleted" : "");
+            if (info.IsDirectory)
+                dirs.Add(new KeyValuePair<object, string>(info.Descriptor, path));
+            else if (folder != null && !fat.IsDeleted)
+            {
+                string dest = Path.Combine(folder, "p" + index) + path;
+                Directory.CreateDirectory(Path.GetDirectoryName(dest));
+                FSHelpers.CopyFile(f, f.FileForDescriptor(info.Descriptor), dest);
+            }
+            return true;
+        }, false);
+    }
+
     static int Main(string[] args)
     {
-        if (args.Length != 1)
+        if (args.Length < 1 || args.Length > 2)
         {
-            Console.WriteLine("usage: mono NetFSToolsExample.exe IMAGE");
+            Console.WriteLine("usage: mono NetFSToolsExample.exe IMAGE [FOLDER]");
             return 1;
         }
         using (OSFileSpace disk = new OSFileSpace(args[0], OSFileOpenMode.ReadOnly, 512))
@@ -26,8 +62,14 @@ class Program
             Console.WriteLine("Partition table:");
             try
             {
+                int index = 0;
                 foreach (PartitionInfo p in PartitionTable.EnumPartitions(disk))
+                {
                     PrintPartition(p);
+                    index++;
+                    if (p.PartitionType == EPartitionType.FAT12Partition || p.PartitionType == EPartitionType.FAT16Partition || p.PartitionType == EPartitionType.FAT32Partition)
+                        ListFAT(disk, p, index, args.Length > 1 ? args[1] : null);
+                }
             }
             catch (PartitionTableError e)
             {
