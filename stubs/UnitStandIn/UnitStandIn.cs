@@ -55,25 +55,25 @@ namespace Stubs
         public void Start()
         {
             __Running = new CancellationTokenSource();
+            var running = __Running.Token;
             foreach (ushort port in new[] { CommunicationConstants.DEFAULT_GPIO_PORT, CommunicationConstants.DEFAULT_SEND_RECEIVE_PORT,
                                             CommunicationConstants.DEFAULT_NOTIFY_PORT, CommunicationConstants.DEFAULT_INFORMATION_PORT })
             {
                 var listener = new TcpListener(Address, port);
                 listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
                 listener.Start();
-                Keep(listener.Server);
-                Run(() => Accept(listener));
+                Keep(listener.Server, running);
+                Run(() => Accept(listener, running));
             }
-            var running = __Running.Token;
             Run(() => Announce(running));
             Console.WriteLine("Unit stand-in on " + Address);
         }
 
         public void Stop()
         {
-            __Running.Cancel();
             lock (__Open)
             {
+                __Running.Cancel();
                 foreach (var socket in __Open)
                 {
                     try { socket.Shutdown(SocketShutdown.Both); }
@@ -84,10 +84,17 @@ namespace Stubs
             }
         }
 
-        void Keep(Socket socket)
+        // A socket accepted after Stop is closed at once, so no stopped unit serves a client.
+        bool Keep(Socket socket, CancellationToken running)
         {
             lock (__Open)
-                __Open.Add(socket);
+            {
+                if (running.IsCancellationRequested)
+                    socket.Close();
+                else
+                    __Open.Add(socket);
+                return !running.IsCancellationRequested;
+            }
         }
 
         static void Run(ThreadStart job)
@@ -97,9 +104,14 @@ namespace Stubs
 
         void Restart(IPAddress address)
         {
-            Stop();
-            Address = address;
-            Start();
+            lock (__Open)
+            {
+                if (__Running.IsCancellationRequested)
+                    return; // stopped for good meanwhile
+                Stop();
+                Address = address;
+                Start();
+            }
         }
 
         void Announce(CancellationToken running)
@@ -116,15 +128,15 @@ namespace Stubs
             }
         }
 
-        void Accept(TcpListener listener)
+        void Accept(TcpListener listener, CancellationToken running)
         {
             try
             {
                 while (true)
                 {
                     var socket = listener.AcceptSocket();
-                    Keep(socket);
-                    Run(() => Serve(socket));
+                    if (Keep(socket, running))
+                        Run(() => Serve(socket));
                 }
             }
             catch (SocketException) { }
