@@ -229,7 +229,7 @@ public class NetFSToolsTests : IClassFixture<NetFSToolsImages>
     [Fact]
     public void MountPointsListWhereADeviceIsMounted()
     {
-        string[] mount = File.ReadAllLines("/proc/self/mounts").Select(l => l.Split(' ')).First(m => m[0].StartsWith("/dev/") && !m[1].Contains("\\"));
+        string[] mount = File.ReadAllLines("/proc/self/mounts").Select(l => l.Split(' ')).OrderBy(m => !m[0].StartsWith("/dev/")).First(m => !m[1].Contains("\\"));
         MountPoints points = new MountPoints(mount[0]);
         List<string> dirs = new List<string>();
         for (uint i = 0; i < points.Count; i++)
