@@ -32,7 +32,10 @@ public class NTFSDiskImage : IDisposable
         NTFSTests.Sh(Dir, "truncate -s 16M fs.img && mkntfs -F -q -Q -c 4096 fs.img"
             + " && ntfscp fs.img half frag.bin && ntfscp fs.img spacer spacer && ntfsfallocate -l 40000 fs.img frag.bin >/dev/null"
             + " && ntfscp fs.img frag.bin frag.bin && ntfscp fs.img small.txt small.txt && ntfscp fs.img big.bin big.bin"
-            + " && ntfscp fs.img '$Extend_inner.txt' '$Extend/inner.txt' && ntfscp fs.img deleted.bin deleted.bin");
+            + " && ntfscp fs.img '$Extend_inner.txt' '$Extend/inner.txt' && ntfscp fs.img deleted.bin deleted.bin"
+            + " && ntfscp fs.img small.txt many.txt && for n in 1 2 3 4 5 6 7 8; do ntfscp -N s$n fs.img small.txt many.txt; done");
+        // many.txt: its name in an extension record, its unnamed data in the base record
+        Files["many.txt"] = Files["small.txt"];
         Assert.Contains("(fragments: 2)", NTFSTests.Sh(Dir, "ntfsinfo -v -F /frag.bin fs.img"));
         // deleted.bin: its MFT record marked not in use, its clusters left as they are
         int inode = int.Parse(NTFSTests.Sh(Dir, "ntfsinfo -F /deleted.bin fs.img").Split(' ')[2]);

@@ -236,6 +236,11 @@ namespace NetFSTools
             List<FSFileItem> DataBulks = context.DataBulks;
             NTFSFileEntry entry = ReadEntryFor(Item, FSBlock);
             NTFSTransport DataAttr = GetDataAttr(entry, Item, FSBlock);
+            if (DataAttr == null && !entry.IsBaseEntry && context.MFTTable != null)
+            {
+                entry = context.MFTTable.ReadMFTEntry(entry.BaseMFTRef);
+                DataAttr = GetDataAttr(entry, Item, FSBlock);
+            }
 
             ExtentList extl;
 
