@@ -84,6 +84,20 @@ public class CommunicationTests : IDisposable
         });
     }
 
+    // The unit hands the notification back; the handler's answer goes to the unit, which hands it back once too.
+    static void AssertNotificationRouted(CommandPacketRouter router, NotificationHandler handler)
+    {
+        router.Notify(new CommandPacket(Commands.COM_WRITE, new object[] { new byte[] { 1, 2 } }));
+
+        CommandPacket notification;
+        Assert.True(handler.Received.TryTake(out notification, 10000));
+        Assert.Equal(Commands.COM_WRITE, notification.CommandName);
+        Assert.True(handler.Received.TryTake(out notification, 10000));
+        Assert.Equal(Commands.COM_DATA_RECEIVED, notification.CommandName);
+        Assert.Equal(new object[] { new byte[] { 1, 2 } }, notification.Parameters);
+        Assert.False(handler.Received.TryTake(out notification, 500));
+    }
+
     [Fact]
     public void NotificationsReachTheHandlerAndItsAnswerGoesBackToTheUnit()
     {
@@ -91,14 +105,7 @@ public class CommunicationTests : IDisposable
         WithRouter(20, router =>
         {
             router.SetNotificationHandler(handler);
-            router.Notify(new CommandPacket(Commands.COM_WRITE, new object[] { new byte[] { 1, 2 } }));
-
-            CommandPacket notification;
-            Assert.True(handler.Received.TryTake(out notification, 10000));
-            Assert.Equal(Commands.COM_WRITE, notification.CommandName);
-            Assert.True(handler.Received.TryTake(out notification, 10000));
-            Assert.Equal(Commands.COM_DATA_RECEIVED, notification.CommandName);
-            Assert.Equal(new object[] { new byte[] { 1, 2 } }, notification.Parameters);
+            AssertNotificationRouted(router, handler);
         });
     }
 
@@ -118,6 +125,8 @@ public class CommunicationTests : IDisposable
         WithRouter(20, router =>
         {
             __Unit.Stop();
+            Assert.Throws<ServerConnectionLostException>(() => router.Send(new CommandPacket(Commands.IDENTIFY_DEVICE)));
+            Assert.Throws<ServerConnectionLostException>(() => router.Ping(1));
             Assert.Throws<ServerConnectionLostException>(() => router.Send(new CommandPacket(Commands.IDENTIFY_DEVICE)));
         });
     }
@@ -174,8 +183,10 @@ public class CommunicationTests : IDisposable
             archive.AddEntry("firmware.bin", new byte[] { 1, 2, 3 });
             archive.Save(zip);
         }
+        var handler = new NotificationHandler();
         WithRouter(30, router =>
         {
+            router.SetNotificationHandler(handler);
             ServerScriptCaller.UpdateFirmwareWithOldMethod(router, zip);
             Assert.Equal(42, router.Ping(42));
             Assert.Equal(File.ReadAllBytes(zip), __Unit.Firmware);
@@ -184,6 +195,7 @@ public class CommunicationTests : IDisposable
             ServerScriptCaller.UpdateFirmwareFinish(router);
             Assert.True(router.IsConnected);
             Assert.Equal(42, router.Ping(42));
+            AssertNotificationRouted(router, handler);
         });
         File.Delete(zip);
         Assert.True(ServerScriptCaller.IsServerWithOldUpdateFirmwareCommand("1.0.1"));
@@ -199,6 +211,25 @@ public class CommunicationTests : IDisposable
             Assert.Equal("127.0.0.2", router.CurrentIP);
             Assert.True(router.IsConnected);
             Assert.Equal(42, router.Ping(42));
+        });
+    }
+
+    public class Drive
+    {
+        public string Model { get; set; }
+    }
+
+    [Fact]
+    public void ClassOfTheCallersAssemblyIsDecodedUnderItsMappedName()
+    {
+        // the test host is the program here: its folder is the SDK's, so the caller's assembly is named relative to it
+        var startup = new Uri(System.Windows.Forms.Application.StartupPath + "/");
+        CommunicationClassMapping.AddAssembly(Uri.UnescapeDataString(startup.MakeRelativeUri(new Uri(typeof(Drive).Assembly.Location)).ToString()));
+        CommunicationClassMapping.AddClassMapping(typeof(Drive).FullName, "unit.Drive");
+        WithRouter(20, router =>
+        {
+            var answer = router.Send(new CommandPacket(Commands.IDENTIFY_DEVICE, new object[] { new Drive { Model = "disk" } }));
+            Assert.Equal("disk", ((Drive)answer.Parameters[0]).Model);
         });
     }
 }

@@ -35,9 +35,9 @@ public class FATTests : IDisposable
         }
     }
 
-    // d.img: an MBR disk with a FAT16 partition at sector 2048 and a FAT32 one at 67584, each holding "Sub Folder" (the
-    // root's first entry) with inner.txt, readme.txt, "A long file name.bin" (49 clusters on FAT16, fragmented there)
-    // and a deleted "Gone file.txt".
+    // d.img: an MBR disk with a FAT16 partition at sector 2048 and a FAT32 one at 67584, each holding a deleted old.txt
+    // (the root's first entry, 8.3 name only), "Sub Folder" with inner.txt, readme.txt, "A long file name.bin"
+    // (49 clusters on FAT16, fragmented there) and a deleted "Gone file.txt".
     OSFileSpace MakeImage()
     {
         File.WriteAllText(Path.Combine(__Dir, "readme.txt"), "hello\n");
@@ -50,8 +50,8 @@ public class FATTests : IDisposable
            "printf 'start=2048,size=65536,type=6\\nstart=67584,size=135168,type=c\\n' | sfdisk -q d.img\n" +
            "mkfs.fat -F 16 --offset 2048 d.img 32768 && mkfs.fat -F 32 -s 1 --offset 67584 d.img 67584\n" +
            "for o in 1048576 34603008; do i=\"-i d.img@@$o\"\n" +
-           "  mmd $i '::/Sub Folder' && mcopy $i inner.txt '::/Sub Folder/' && mcopy $i gone.txt '::/Gone file.txt' && mcopy $i readme.txt ::/\n" +
-           "  mdel $i '::/Gone file.txt' && mcopy $i big.bin '::/A long file name.bin'\n" +
+           "  mcopy $i gone.txt ::/old.txt && mmd $i '::/Sub Folder' && mcopy $i inner.txt '::/Sub Folder/' && mcopy $i gone.txt '::/Gone file.txt' && mcopy $i readme.txt ::/\n" +
+           "  mdel $i '::/Gone file.txt' ::/old.txt && mcopy $i big.bin '::/A long file name.bin'\n" +
            "done\n");
         return new OSFileSpace(Path.Combine(__Dir, "d.img"), OSFileOpenMode.ReadOnly);
     }
@@ -81,10 +81,11 @@ public class FATTests : IDisposable
             FATFileSystem fs = new FATFileSystem(Partition(disk, partition));
             var found = new Dictionary<string, FATFileNameInfo>();
             Assert.True(FSHelpers.Walk(fs, fs.RootDirectory, (f, dir, info, extra) => { found.Add(info.FileName, (FATFileNameInfo)info); return true; }, false));
-            Assert.Equal(new[] { "A long file name.bin", "Gone file.txt", "INNER.TXT", "README.TXT", "Sub Folder" }, found.Keys.OrderBy(k => k, StringComparer.Ordinal));
+            Assert.Equal(new[] { "?LD.TXT", "A long file name.bin", "Gone file.txt", "INNER.TXT", "README.TXT", "Sub Folder" }, found.Keys.OrderBy(k => k, StringComparer.Ordinal));
             Assert.Equal(100000ul, found["A long file name.bin"].FileSize);
             Assert.True(found["Sub Folder"].IsDirectory);
             Assert.Equal(NetFSTools.FileAttributes.Deleted, found["Gone file.txt"].Attributes & NetFSTools.FileAttributes.Deleted);
+            Assert.True(found["?LD.TXT"].IsDeleted);
             Assert.Equal((NetFSTools.FileAttributes)0, found["README.TXT"].Attributes & NetFSTools.FileAttributes.Deleted);
             Assert.InRange(found["INNER.TXT"].ModifyTime, DateTime.Now.AddMinutes(-10), DateTime.Now.AddMinutes(1));
             Assert.InRange(found["INNER.TXT"].CreateTime, DateTime.Now.AddMinutes(-10), DateTime.Now.AddMinutes(1));

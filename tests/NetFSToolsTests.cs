@@ -10,7 +10,7 @@ using NetFSTools.HFS;
 using Xunit;
 
 // Disk images made here with Debian's tools: an MBR disk (FAT16, HFS, and in the extended
-// partition NTFS and ext4, a BMP file on the FAT volume) and a GPT disk.
+// partition NTFS and ext4, BMP, GIF and DOC files on the FAT volume) and a GPT disk.
 public class NetFSToolsImages : IDisposable
 {
     public readonly string Dir = Path.Combine(Path.GetTempPath(), "netfs-" + Guid.NewGuid().ToString("N"));
@@ -22,6 +22,7 @@ public class NetFSToolsImages : IDisposable
         Directory.CreateDirectory(Dir);
         Sh("truncate -s 24M mbr.img && printf 'label: dos\\n2048,8192,6\\n10240,8192,af\\n18432,,5\\n20480,12288,7\\n34816,,83\\n' | sfdisk -q mbr.img"
             + " && mkfs.fat -F 16 -s 1 --offset 2048 mbr.img 4096 && printf 'BM bitmap' > a.bmp && mcopy -i mbr.img@@1M a.bmp ::A.BMP"
+            + " && printf 'GIF89a' > a.gif && printf '\\320\\317\\021\\340\\241\\261\\032\\341' > a.doc && mcopy -i mbr.img@@1M a.gif a.doc ::"
             + " && truncate -s 4M hfs.img && hformat -l Mac hfs.img && dd if=hfs.img of=mbr.img bs=512 seek=10240 conv=notrunc"
             + " && truncate -s 6M ntfs.img && mkntfs -F -q -Q -p 20480 -H 255 -S 63 ntfs.img && dd if=ntfs.img of=mbr.img bs=512 seek=20480 conv=notrunc"
             + " && mke2fs -q -t ext4 -E offset=" + 34816 * 512 + " mbr.img 4M"
@@ -132,7 +133,7 @@ public class NetFSToolsTests : IClassFixture<NetFSToolsImages>
         {
             Assert.Equal(new[] { "2048 8192 FAT32Partition", "10240 8192 NTFSPartition", "18432 8192 HFSPartition" },
                 PartitionTable.EnumPartitions(disk).Select(p => p.StartingSector + " " + p.SectorCount + " " + p.PartitionType));
-            Assert.Equal(Enumerable.Range(0, 64).Select(i => (ulong)i).Concat(new ulong[] { disk.ClusterCount - 1 }), PartitionTable.EnumPartitionTableOccupiedSectors(disk));
+            Assert.Equal(Enumerable.Range(0, 64).Select(i => (ulong)i).Concat(Enumerable.Range(0, 33).Select(i => disk.ClusterCount - 33 + (ulong)i)), PartitionTable.EnumPartitionTableOccupiedSectors(disk));
         }
         using (OSFileSpace blank = new OSFileSpace(Path.Combine(__Images.Dir, "hfs.img"), OSFileOpenMode.ReadOnly))
             Assert.Throws<PartitionTableError>(() => PartitionTable.EnumPartitions(blank).ToList());
@@ -149,7 +150,8 @@ public class NetFSToolsTests : IClassFixture<NetFSToolsImages>
             Assert.Contains("34818 ExtBootSectorValidator", Found(context, EStructureClass.Ext));
             Assert.Contains("10242 HFSVolumeHeaderValidator", Found(context, EStructureClass.HFS));
             Assert.Contains(Found(context, EStructureClass.NTFS), s => s.EndsWith("MFTRecordValidator") && uint.Parse(s.Split(' ')[0]) > 20480);
-            Assert.Contains(context.FileSignatureSectors, p => context.Validators[p.Key] is BmpValidator);
+            foreach (Type t in new[] { typeof(BmpValidator), typeof(GifValidator), typeof(DocXlsValidator) })
+                Assert.Contains(context.FileSignatureSectors, p => context.Validators[p.Key].GetType() == t);
 
             MemoryStream saved = new MemoryStream();
             context.Save(saved);
@@ -194,6 +196,18 @@ public class NetFSToolsTests : IClassFixture<NetFSToolsImages>
         __Images.Sh("truncate -s 8M backup.img && dd if=ntfs.img of=backup.img bs=512 seek=2049 skip=1 conv=notrunc");
         using (OSFileSpace disk = new OSFileSpace(image, OSFileOpenMode.ReadOnly))
             Assert.Equal(new[] { "2048 12287 NTFSPartition LooksGood" }, FindPartitions(Scan(disk)));
+    }
+
+    [Fact]
+    public void BitmapperFindsNoSetBitPastTheEndOfItsSpace()
+    {
+        Segment space = new Segment(70000);
+        System.Runtime.InteropServices.Marshal.WriteByte(space.Data, 10000, 1);
+        LinearSpaceBitmapper bits = new LinearSpaceBitmapper(space);
+        ulong pos = 0;
+        Assert.True(bits.FindBitFrom(0, true, ref pos));
+        Assert.Equal(80000ul, pos);
+        Assert.False(bits.FindBitFrom(524288, true, ref pos));
     }
 
     [Fact]

@@ -279,6 +279,9 @@ namespace Communication
 		{
 			try
 			{
+				// Stop() отписывает нотификации - подписываемся снова, один раз
+				TcpPacketManager.Instance.NotificationReceived -= RouteNotification;
+				TcpPacketManager.Instance.NotificationReceived += RouteNotification;
 				TcpPacketManager.Instance.ConnectToServer();
 				TcpPacketManager.Instance.Listen();
 			}

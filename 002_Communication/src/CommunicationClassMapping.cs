@@ -88,14 +88,14 @@ namespace Communication
         {
             Contract.Requires<System.ArgumentException>(!String.IsNullOrEmpty(filename));
 
-            __DataAssembly = Assembly.LoadFrom(Application.StartupPath + "\\" + filename);            
+            __DataAssembly = Assembly.LoadFrom(System.IO.Path.Combine(Application.StartupPath, filename));            
         }
 
         public static void AddAssembly(string filename)
         {
             Contract.Requires<System.ArgumentException>(!String.IsNullOrEmpty(filename));
             
-            Assembly tmpAssembly = Assembly.LoadFrom(Application.StartupPath + "\\" + filename);
+            Assembly tmpAssembly = Assembly.LoadFrom(System.IO.Path.Combine(Application.StartupPath, filename));
             if (tmpAssembly != null)
                 __OtherAssemblies.Add(tmpAssembly);
         }

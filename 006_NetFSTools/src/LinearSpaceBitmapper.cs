@@ -58,7 +58,7 @@ namespace NetFSTools
 				if (StartPos >= __LoBufferedBit && StartPos < __LoBufferedBit + __BufferedBits) {
 					// Found good position
 					UInt64 FoundPos = 0;
-					if (__BufferedSegment.FindBitFrom (StartPos - __LoBufferedBit, Value, ref FoundPos)) {
+					if (__BufferedSegment.FindBitFrom (StartPos - __LoBufferedBit, Value, ref FoundPos) && FoundPos < __BufferedBits) {
 						Pos = FoundPos + __LoBufferedBit;
 						return true;
 					}
@@ -82,7 +82,7 @@ namespace NetFSTools
 				if (StartPos >= __LoBufferedBit && StartPos < __LoBufferedBit + __BufferedBits) {
 					// Found good position
 					UInt64 FoundPos = 0;
-					if (__BufferedSegment.FindBitFrom (StartPos - __LoBufferedBit, Value, ref FoundPos)) {
+					if (__BufferedSegment.FindBitFrom (StartPos - __LoBufferedBit, Value, ref FoundPos) && FoundPos < __BufferedBits) {
 						Pos = FoundPos + __LoBufferedBit;
 						if (Pos <= MaxBits)
 							return true;

@@ -375,7 +375,7 @@ namespace NetFSTools
                     for (UInt64 i = 1; i < 34 && i < gpt_hdr.first_usable_lba; ++i)
                         yield return i;
 
-                    for (UInt64 i = gpt_hdr.backup_lba; i < gpt_hdr.backup_lba + 34 && i < DiskSpace.ClusterCount; ++i)
+                    for (UInt64 i = gpt_hdr.backup_lba - 32; i <= gpt_hdr.backup_lba && i < DiskSpace.ClusterCount; ++i)
                         yield return i;
 
                     yield break;

@@ -388,7 +388,7 @@ namespace NetFSTools
 		/// <returns>Established structure validation status</returns>
 		public override EStructureValidationStatus Validate(Segment Data, FSScannerContext Context, ref uint TagValue)
 		{
-			uint GIF89a = (uint)Marshal.ReadInt32(Data.Data, 6);
+			uint GIF89a = (uint)Marshal.ReadInt32(Data.Data, 0);
 			if (GIF89a == 0x38464947)
 				return EStructureValidationStatus.LooksLike;
 			return EStructureValidationStatus.Invalid;
@@ -568,7 +568,7 @@ namespace NetFSTools
 		/// <returns>Established structure validation status</returns>
 		public override EStructureValidationStatus Validate(Segment Data, FSScannerContext Context, ref uint TagValue)
 		{
-			uint ul = (uint)Marshal.ReadInt32(Data.Data, 6);
+			uint ul = (uint)Marshal.ReadInt32(Data.Data, 0);
 			if (ul == 0xE011CFD0)
 				return EStructureValidationStatus.LooksLike;
 			return EStructureValidationStatus.Invalid;

@@ -38,7 +38,7 @@ namespace Communication.Tcp
 #if !TEST
             if (!socket.Connected)
                 throw new ServerConnectionLostException("Socket with port "
-                                                        + ((IPEndPoint)socket.RemoteEndPoint).Port
+                                                        + (socket.RemoteEndPoint as IPEndPoint)?.Port
                                                         + " lost connection");
 #endif
         }

@@ -165,7 +165,7 @@ namespace Communication.Tcp
                     else if (readBytes == 0)
                     {
                         throw new ServerConnectionLostException("Socket with port "
-                                                        + ((IPEndPoint)socket.RemoteEndPoint).Port
+                                                        + (socket.RemoteEndPoint as IPEndPoint)?.Port
                                                         + " lost connection");
                     }
                 }
@@ -193,7 +193,7 @@ namespace Communication.Tcp
         {
             if (!socket.Connected)
                 throw new ServerConnectionLostException("Socket with port "
-                                                        + ((IPEndPoint)socket.RemoteEndPoint).Port
+                                                        + (socket.RemoteEndPoint as IPEndPoint)?.Port
                                                         + " lost connection");
 
             if (!IsConnected && socket != __InformationSocket)

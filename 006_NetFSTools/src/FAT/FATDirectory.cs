@@ -31,7 +31,7 @@ namespace NetFSTools.FAT
 			while (offset < space.ClusterCount * space.ClusterSize)
 			{
 				currentNameInfo = new FATFileNameInfo(this.FirstCluster, space, offset,
-					((FATDescriptor)Descriptor).FileNameInfo.IsDeleted);
+					((FATDescriptor)Descriptor).FileNameInfo.IsDeleted && !fileSystem.IsRootDirDescriptor(this.Descriptor));
 				if (currentNameInfo.FileName[0] == (Byte)0)
 					yield break;
 				offset += currentNameInfo.UsedOffset;

@@ -29,7 +29,7 @@ namespace NetFSTools.FAT
     [StructLayout(LayoutKind.Sequential, Pack = 1, CharSet = CharSet.Ansi)]
     public struct FATDirectoryEntry
     {
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 11)] public Char[] DIR_Name;
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 11)] private Byte[] __DIR_Name;
         public Byte DIR_Attr;
         public Byte DIR_NTRes;
         public Byte DIR_CrtTimeTenth;
@@ -41,5 +41,10 @@ namespace NetFSTools.FAT
         public UInt16 DIR_WrtDate;
         public UInt16 DIR_FstClusLO;
         public UInt32 DIR_FileSize;
+
+        /// <summary>
+        /// The 8.3 name, one char per byte (a char[] field would be decoded as UTF-8 under Mono).
+        /// </summary>
+        public Char[] DIR_Name { get { return Array.ConvertAll(__DIR_Name, b => (Char)b); } }
     }
 }
