@@ -327,13 +327,14 @@ namespace NetFSTools
 
 		public override bool Equals(object obj)
 		{
-			ExtentList EL = (ExtentList)obj;
+			ExtentList EL = obj as ExtentList;
 			if (
+				EL == null ||
 				EL.LowestVCN != LowestVCN ||
 				EL.HighestVCN != HighestVCN ||
 				EL.Count != Count ||
 				EL.FragmentCount != FragmentCount ||
-				EL.MappingLength != EL.MappingLength
+				EL.MappingLength != MappingLength
 				)
 			{
 				return false;

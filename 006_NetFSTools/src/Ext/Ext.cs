@@ -53,15 +53,16 @@ namespace NetFSTools.Ext
         private List<uint> GetIndirectBlockValues(uint blockNo)
         {
             List<uint> values = new List<uint>();
+            if (blockNo == 0)
+            {
+                return values;
+            }
             Segment b = new Segment(__FileSystem.Superblock.BlockSize);
             __FileSystem.DataSpace.ReadClusters(blockNo - __FileSystem.ReadBlockOffset, 1, b);
             for (int i = 0; i < __FileSystem.Superblock.BlockSize / 4; i++)
             {
+                // a zero pointer is a hole: it stays in the list so that the blocks after it keep their place
                 int indir = Marshal.ReadInt32(b.Data, i * 4);
-                if (indir == 0)
-                {
-                    break;
-                }
                 values.Add((uint)indir);
             }
 
@@ -76,7 +77,8 @@ namespace NetFSTools.Ext
             {
                 if (__Inode.GetInodeDataBlock(i) == 0)
                 {
-                    return;
+                    firstEmptyCluster++;
+                    continue;
                 }
 
                 __ExtentList.AddMapping(firstEmptyCluster++, __Inode.GetInodeDataBlock(i) - __FileSystem.ReadBlockOffset, 1);
@@ -86,7 +88,11 @@ namespace NetFSTools.Ext
             {
                 foreach (uint bl in GetIndirectBlockValues(__Inode.GetInodeDataBlock(13)))
                 {
-                    __ExtentList.AddMapping(firstEmptyCluster++, bl - __FileSystem.ReadBlockOffset, 1);
+                    if (bl != 0)
+                    {
+                        __ExtentList.AddMapping(firstEmptyCluster, bl - __FileSystem.ReadBlockOffset, 1);
+                    }
+                    firstEmptyCluster++;
                 }
             }
 
@@ -96,7 +102,11 @@ namespace NetFSTools.Ext
                 {
                     foreach (uint bl in GetIndirectBlockValues(bx))
                     {
-                        __ExtentList.AddMapping(firstEmptyCluster++, bl - __FileSystem.ReadBlockOffset, 1);
+                        if (bl != 0)
+                        {
+                            __ExtentList.AddMapping(firstEmptyCluster, bl - __FileSystem.ReadBlockOffset, 1);
+                        }
+                        firstEmptyCluster++;
                     }
 
                 }
@@ -110,7 +120,11 @@ namespace NetFSTools.Ext
                     {
                         foreach (uint bl in GetIndirectBlockValues(by))
                         {
-                            __ExtentList.AddMapping(firstEmptyCluster++, bl - __FileSystem.ReadBlockOffset, 1);
+                            if (bl != 0)
+                            {
+                                __ExtentList.AddMapping(firstEmptyCluster, bl - __FileSystem.ReadBlockOffset, 1);
+                            }
+                            firstEmptyCluster++;
                         }
                     }
                 }
@@ -131,7 +145,7 @@ namespace NetFSTools.Ext
                     Segment dataSegment = new Segment(data, offset);
                     Ext4Extent extent = (Ext4Extent)Marshal.PtrToStructure(dataSegment.Data, typeof(Ext4Extent));
 
-                    uint nBlockStart = ((uint)extent.ee_start_hi << 4) + extent.ee_start_lo;
+                    ulong nBlockStart = ((ulong)extent.ee_start_hi << 32) + extent.ee_start_lo;
 
 
                     if (nBlockStart != 0)
@@ -167,7 +181,7 @@ namespace NetFSTools.Ext
                     Segment dataSegment = new Segment(data, offset);
                     Ext4ExtentIdx extent = (Ext4ExtentIdx)Marshal.PtrToStructure(dataSegment.Data, typeof(Ext4ExtentIdx));
 
-                    uint nBlockStart = (((uint)extent.ei_leaf_hi) << 4) + extent.ei_leaf_lo;
+                    ulong nBlockStart = (((ulong)extent.ei_leaf_hi) << 32) + extent.ei_leaf_lo;
                     Segment newSegmentData = new Segment(__FileSystem.Superblock.BlockSize);
                     __FileSystem.DataSpace.ReadClusters(nBlockStart - __FileSystem.ReadBlockOffset, 1, newSegmentData);
 

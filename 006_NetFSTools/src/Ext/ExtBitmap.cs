@@ -27,7 +27,8 @@ namespace NetFSTools.Ext
 				{
 					__FileSystem.Cached = true;
 				}
-				int blocks_to_writen = 0;
+				// byte offset of startPos inside its block group's bitmap
+				int blocks_to_writen = (int)(startPos % (__FileSystem.Superblock.CommonFields.s_blocks_per_group / 8));
 				ulong index = 0;
 				
         for(ulong counter = startPos; counter < startPos + (ulong)size; counter++)
@@ -36,7 +37,7 @@ namespace NetFSTools.Ext
 					if(((long)block_group) != __CurrentBlockGroup)
 					{
 						ReadBlockBitmap(block_group);
-						blocks_to_writen = 0;
+						blocks_to_writen = (int)(counter % (__FileSystem.Superblock.CommonFields.s_blocks_per_group / 8));
 					}
 					byte ReadByte = Marshal.ReadByte(__BlockBitmap.Data, blocks_to_writen);
 					Marshal.WriteByte(destination.Data, (int)index, ReadByte);

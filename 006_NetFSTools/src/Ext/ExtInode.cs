@@ -200,7 +200,7 @@ namespace NetFSTools.Ext
                 if ((__Inode.FileSystem.Superblock.CommonFields.s_rev_level < 1) || (__Inode.IsLink))
                     return (__Inode.InodeFields.i_size);
                 else if (__Inode.IsRegularFile)
-                    return ((__Inode.InodeFields.i_dir_acl << 4) + __Inode.InodeFields.i_size);
+                    return (((ulong)__Inode.InodeFields.i_dir_acl << 32) + __Inode.InodeFields.i_size);
                 return (0);
             }
         }

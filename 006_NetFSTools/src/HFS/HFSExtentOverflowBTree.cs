@@ -135,20 +135,11 @@ namespace NetFSTools.HFS
                 //we've found a bigger key, the subtree before it has already been walked.
                 if (lastKeyBigger) yield break;
 
-                //if we haven't found a bigger key, next points to the last record present in this node
-                if (node.fLink == 0) //last node on this level
+                //if we haven't found a bigger key, next points to the last record present in this node:
+                //the file's records are in its subtree, and the leaves' forward links lead on from there
+                foreach (KeyValuePair<UInt32, ExtentObject> record in GetAdditionalDataStream<ExtentKey, ExtentObject>(next, fileID))
                 {
-                    foreach (KeyValuePair<UInt32, ExtentObject> record in GetAdditionalDataStream<ExtentKey, ExtentObject>(next, fileID))
-                    {
-                        yield return record;
-                    }
-                }
-                else
-                {
-                    foreach (KeyValuePair<UInt32, ExtentObject> record in GetAdditionalDataStream<ExtentKey, ExtentObject>(node.fLink, fileID))
-                    {
-                        yield return record;
-                    }
+                    yield return record;
                 }
 
                 yield break;
@@ -193,7 +184,7 @@ namespace NetFSTools.HFS
         {
             UInt32 currentFileID = Convert.ToUInt32(originalKey.GetType().GetField("fileID").GetValue(originalKey));
             var forkType = Convert.ToByte(originalKey.GetType().GetField("forkType").GetValue(originalKey));
-            if (forkType != 0) return -1;
+            if (forkType != 0 && currentFileID == fileID) return 1;
             if (currentFileID < fileID) return -1;
             else if (currentFileID == fileID) return 0;
             else return 1;
