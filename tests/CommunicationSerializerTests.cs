@@ -34,6 +34,20 @@ public class CommunicationSerializerTests
     }
 
     [Fact]
+    public void PublicFieldsAndNullFieldsAndElementsRoundTrip()
+    {
+        var values = new object[] { (5, "disk"), (default(Version), default(int[])), new[] { new[] { 1 }, null } };
+        Assert.Equal(values, RoundTrip(new CommandPacket(Commands.IDENTIFY_DEVICE, values)).Parameters);
+    }
+
+    [Fact]
+    public void CommandPacketsWithNullParametersCompare()
+    {
+        Assert.True(new CommandPacket(Commands.IDENTIFY_DEVICE, new object[] { null, 1 }).Equals(new CommandPacket(Commands.IDENTIFY_DEVICE, new object[] { null, 1 })));
+        Assert.False(new CommandPacket(Commands.IDENTIFY_DEVICE, new object[] { null }).Equals(new CommandPacket(Commands.IDENTIFY_DEVICE, new object[] { 1 })));
+    }
+
+    [Fact]
     public void MappedClassesGoUnderTheirRemoteNames()
     {
         CommunicationClassMapping.AddClassMapping("System.Version", "unit.Version");

@@ -3,11 +3,14 @@ using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using Common;
+using Common.EthernetUnitsDiscovery;
 using Communication;
 using Communication.Services;
+using Communication.Tcp;
 using Stubs;
 using Xunit;
 
@@ -154,6 +157,8 @@ public class CommunicationTests : IDisposable
             {
                 Thread.Sleep(1500);
                 Assert.Empty(router.AvailableUnits);
+                Assert.Throws<MissingGatewayException>(() => router.Send(new FoundEthernetUnit("127.0.0.1"), new CommandPacket(Commands.IDENTIFY_DEVICE)));
+                Assert.Throws<MissingGatewayException>(() => router.Send(new FoundEthernetUnit("127.0.0.1"), new CommandPacket(Commands.SCSI_PLAN_READING_IN_CACHE, new object[] { true })));
 
                 router.UpdateIPFilter("127.0.0.*");
                 var unit = router.AvailableUnits.FirstOrDefault();
@@ -172,6 +177,53 @@ public class CommunicationTests : IDisposable
                 router.Stop();
             }
         });
+    }
+
+    [Fact]
+    public void UnitFoundByDiscoveryAnswersAPing()
+    {
+        Within(30, () =>
+        {
+            var manager = new MultipleTcpPacketManager();
+            manager.Listen();
+            try
+            {
+                var unit = new FoundEthernetUnit("127.0.0.1");
+                while (!manager.UnitToGatewayMap.ContainsKey(unit) || !manager.UnitToGatewayMap[unit].IsConnected)
+                    Thread.Sleep(100);
+                Assert.Equal(42, manager.Ping(unit, 42));
+            }
+            finally
+            {
+                manager.Stop();
+            }
+        });
+    }
+
+    [Fact]
+    public void UnitClosingInTheMiddleOfAnAnswerRaisesServerConnectionLost()
+    {
+        var listeners = new[] { 3333, 4444, 5555 }.Select(port => new TcpListener(IPAddress.Parse("127.0.0.4"), port)).ToArray();
+        Array.ForEach(listeners, listener => listener.Start());
+        try
+        {
+            Within(20, () =>
+            {
+                var router = new CommandPacketRouter("127.0.0.4");
+                router.ConnectToServer();
+                using (var unit = listeners[1].AcceptSocket())
+                {
+                    unit.Send(new byte[] { 10, 0, 0, 0, 0, 1, 2 }); // an answer of 10 bytes, of which 2 come
+                    unit.Shutdown(SocketShutdown.Send);
+                    Assert.Throws<ServerConnectionLostException>(() => router.Ping(1));
+                }
+                router.Stop();
+            });
+        }
+        finally
+        {
+            Array.ForEach(listeners, listener => listener.Stop());
+        }
     }
 
     [Fact]

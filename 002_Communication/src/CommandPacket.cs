@@ -98,11 +98,14 @@ namespace Communication
             {
                 object obj1 = __Parameters[i];
                 object obj2 = p.__Parameters[i];
-                if (!obj1.Equals(obj2))
+                if (!object.Equals(obj1, obj2))
                     return false;
             }
 
             if (__IsException != p.__IsException)
+                return false;
+
+            if (__ControllerIndex != p.__ControllerIndex || __ChannelIndex != p.__ChannelIndex || __DeviceIndex != p.__DeviceIndex)
                 return false;
 
             return true;

@@ -51,6 +51,11 @@ namespace Communication
                 return result;
             }
 
+            if (dataValue.Value == null && dataValue.ReferenceId == 0)
+            {
+                return null;
+            }
+
             if (CommunicationClassMapping.IsObjectType(objectType))
             {
                 var type = objectType;
@@ -196,7 +201,7 @@ namespace Communication
         {
             object result;
 
-            FieldInfo[] objectFields = objectType.GetFields(BindingFlags.NonPublic | BindingFlags.Instance);
+            FieldInfo[] objectFields = objectType.GetFields(BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
             var dataValueList = new List<DataValue>(objectFields.Length);
 
             foreach (FieldInfo fieldInfo in objectFields)

@@ -87,6 +87,11 @@ namespace Communication
                 return (false);
             }
 
+            if (__ControllerIndex != objT.__ControllerIndex || __ChannelIndex != objT.__ChannelIndex || __DeviceIndex != objT.__DeviceIndex)
+            {
+                return (false);
+            }
+
             return(true);
         }
     }

@@ -12,13 +12,15 @@ namespace Communication.Tcp
     class ConnectionThread : ManagableThreadJob
     {
         Dictionary<EthernetUnitsDiscovery.FoundEthernetUnit, OneUnitTcpPacketGateway> __UnitToGatewayMap;
+        readonly object __MapLock;
 
-        internal ConnectionThread(Dictionary<EthernetUnitsDiscovery.FoundEthernetUnit, OneUnitTcpPacketGateway> unitToGatewayMap)
+        internal ConnectionThread(Dictionary<EthernetUnitsDiscovery.FoundEthernetUnit, OneUnitTcpPacketGateway> unitToGatewayMap, object mapLock)
         {
             Contract.Requires<ArgumentNullException>(unitToGatewayMap != null, "unitToGatewayMap");
             
 
             __UnitToGatewayMap = unitToGatewayMap;
+            __MapLock = mapLock;
         }
 
         protected override void JobProc(Object Context)
@@ -26,12 +28,17 @@ namespace Communication.Tcp
             while (CompleteonStatus != JobCompleteonStatus.Stopped)
             {
                 EthernetUnitsDiscovery.FoundEthernetUnit exceptionUnit = null;
+                Dictionary<EthernetUnitsDiscovery.FoundEthernetUnit, OneUnitTcpPacketGateway> unitToGatewayMap;
+                lock (__MapLock)
+                {
+                    unitToGatewayMap = new Dictionary<EthernetUnitsDiscovery.FoundEthernetUnit, OneUnitTcpPacketGateway>(__UnitToGatewayMap);
+                }
 
-                foreach (var unit in __UnitToGatewayMap.Keys)
+                foreach (var unit in unitToGatewayMap.Keys)
                 {
                     try
                     {
-                        var router = __UnitToGatewayMap[unit];
+                        var router = unitToGatewayMap[unit];
 
                         if (!(router.IsConnected))
                         {
@@ -53,7 +60,10 @@ namespace Communication.Tcp
                 }
                 if (exceptionUnit != null)
                 {
-                    __UnitToGatewayMap.Remove(exceptionUnit);
+                    lock (__MapLock)
+                    {
+                        __UnitToGatewayMap.Remove(exceptionUnit);
+                    }
                 }
                 Thread.Sleep(100);
             }

@@ -25,7 +25,7 @@ namespace Communication.Tcp
 
             __UnitToGatewayMap = new Dictionary<FoundEthernetUnit, OneUnitTcpPacketGateway>();
 
-            __ConnectionThread = new ConnectionThread(__UnitToGatewayMap);
+            __ConnectionThread = new ConnectionThread(__UnitToGatewayMap, __MapLock);
         }
 
         internal Dictionary<FoundEthernetUnit, OneUnitTcpPacketGateway> UnitToGatewayMap
@@ -35,7 +35,7 @@ namespace Communication.Tcp
                 Dictionary<FoundEthernetUnit, OneUnitTcpPacketGateway> result;
                 lock (__MapLock)
                 {
-                    result = __UnitToGatewayMap;
+                    result = new Dictionary<FoundEthernetUnit, OneUnitTcpPacketGateway>(__UnitToGatewayMap);
                 }
                 return result;
             }
@@ -72,7 +72,7 @@ namespace Communication.Tcp
             __ContractsRuntime.Requires<ArgumentNullException>(unit != null, "unit", "unit != null");
             __ContractsRuntime.Requires<ArgumentNullException>(dataPacket != null, "dataPacket", "dataPacket != null");
 
-            var   gateway = UnitToGatewayMap[unit];
+            UnitToGatewayMap.TryGetValue(unit, out var gateway);
             DataPacket answer = null;
 
             if (gateway == null)
@@ -98,7 +98,7 @@ namespace Communication.Tcp
             __ContractsRuntime.Requires<ArgumentNullException>(unit != null, "unit", "unit != null");
             __ContractsRuntime.Requires<ArgumentNullException>(byteData != null, "byteData", "byteData != null");
 
-            var   gateway = UnitToGatewayMap[unit];
+            UnitToGatewayMap.TryGetValue(unit, out var gateway);
             
             if (gateway == null)
             {
@@ -113,9 +113,9 @@ namespace Communication.Tcp
             return answer;
         }
 
-        internal static byte Ping(byte b)
+        internal byte Ping(FoundEthernetUnit unit, byte b)
         {
-            var answer = new byte[0];
+            var answer = SendQuickCommand(unit, new[] { b });
             return answer[0];
         }
 

@@ -251,6 +251,8 @@ namespace Communication.Tcp
                     int left = header.Length - readBytes;
                     int toRead = (left) > 8120 ? 8120 : left;
                     int currentRead = socket.Receive(dataBuffer, toRead, SocketFlags.Partial);
+                    if (currentRead == 0)
+                        throw new ServerConnectionLostException("Server connection was lost");
                     readBytes += currentRead;
 
                     byte[] buffer = new byte[currentRead];

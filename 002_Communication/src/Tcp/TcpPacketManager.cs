@@ -180,7 +180,13 @@ namespace Communication.Tcp
 
         public static byte Ping(byte b)
         {
-            var answer = __TcpPacketGateway.Send(new[] {b});
+            byte[] answer;
+
+            lock (__Instance.__SendReceiveLockObject)
+            {
+                answer = __TcpPacketGateway.Send(new[] {b});
+            }
+
             return answer[0];
         }
 
