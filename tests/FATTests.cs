@@ -93,6 +93,9 @@ public class FATTests : IDisposable
 
             Assert.Equal("INNER.TXT", fs.EnumDirContents(FSHelpers.DirectoryForPath("Sub Folder", fs)).Single().FileName);
             Assert.Null(FSHelpers.FSObjectForPath("Sub Folder/missing.txt", fs));
+            Assert.False(FSHelpers.IsFile("Sub Folder/missing.txt", fs));
+            Assert.Equal("INNER.TXT", fs.EnumDirContents(FSHelpers.DirectoryForPath("Sub Folder/", fs)).Single().FileName);
+            Assert.Same(fs.RootDirectory, FSHelpers.FSObjectForPath("/", fs));
         }
     }
 
@@ -101,13 +104,21 @@ public class FATTests : IDisposable
     {
         using (OSFileSpace disk = MakeImage())
         {
-            FATFileSystem fs = new FATFileSystem(Partition(disk, partition));
+            IClusterSpace space = Partition(disk, partition);
+            FATFileSystem fs = new FATFileSystem(space);
             foreach (string[] file in new[] { new[] { "readme.txt", "readme.txt" }, new[] { "A long file name.bin", "big.bin" }, new[] { "Sub Folder/inner.txt", "inner.txt" } })
             {
                 string copy = Path.Combine(__Dir, "copy");
                 FSHelpers.CopyFile(fs, FSHelpers.FileForPath(file[0], fs), copy);
                 Assert.Equal(File.ReadAllBytes(Path.Combine(__Dir, file[1])), File.ReadAllBytes(copy + "0"));
             }
+            ExtentList used = ((FATFile)FSHelpers.FileForPath("readme.txt", fs)).GetUsedSectors();
+            Segment sector = new Segment(512);
+            space.ReadClusters(used[0].Tag, 1, sector);
+            byte[] bytes = new byte[6];
+            sector.ReadData(0, 6, bytes);
+            Assert.Equal("hello\n", System.Text.Encoding.ASCII.GetString(bytes));
+            Assert.Equal(196, ((FATFile)FSHelpers.FileForPath("A long file name.bin", fs)).GetUsedSectors().Sum(e => (long)e.Length));
         }
     }
 

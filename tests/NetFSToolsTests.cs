@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Runtime.Serialization;
+using System.Runtime.Serialization.Formatters.Binary;
 using Common;
 using NetFSTools;
 using NetFSTools.Ext;
@@ -113,6 +115,22 @@ public class NetFSToolsTests : IClassFixture<NetFSToolsImages>
     }
 
     [Fact]
+    public void ClustersWrittenThroughTheCacheAreReadBackAsWritten()
+    {
+        string image = Path.Combine(__Images.Dir, "written.img");
+        File.WriteAllBytes(image, new byte[1 << 20]);
+        using (OSFileSpace disk = new OSFileSpace(image, OSFileOpenMode.ReadWrite, 9, 16))
+        {
+            Segment data = new Segment(1024), read = new Segment(1024);
+            System.Runtime.InteropServices.Marshal.Copy(Enumerable.Repeat((byte)7, 1024).ToArray(), 0, data.Data, 1024);
+            disk.ReadClusters(100, 2, read);
+            disk.WriteClusters(100, 2, data);
+            disk.ReadClusters(100, 2, read);
+            Assert.Equal(Bytes(data), Bytes(read));
+        }
+    }
+
+    [Fact]
     public void MissingImageFailsWithFileNotFound()
     {
         OSFileSpaceException e = Assert.Throws<OSFileSpaceException>(() => new OSFileSpace(Path.Combine(__Images.Dir, "none.img"), OSFileOpenMode.ReadOnly));
@@ -137,6 +155,11 @@ public class NetFSToolsTests : IClassFixture<NetFSToolsImages>
         }
         using (OSFileSpace blank = new OSFileSpace(Path.Combine(__Images.Dir, "hfs.img"), OSFileOpenMode.ReadOnly))
             Assert.Throws<PartitionTableError>(() => PartitionTable.EnumPartitions(blank).ToList());
+        // 4096-byte sectors: 32 table entries a sector
+        __Images.Sh("truncate -s 8M gpt4k.img && printf 'g\\nn\\n1\\n\\n+1M\\nt\\n1\\n" + string.Concat(Enumerable.Range(2, 5).Select(n => "n\\n" + n + "\\n\\n+1M\\n")) + "w\\n' | fdisk -b 4096 gpt4k.img");
+        using (OSFileSpace disk = new OSFileSpace(Path.Combine(__Images.Dir, "gpt4k.img"), OSFileOpenMode.ReadOnly, 4096))
+            Assert.Equal(new[] { "256 256 FAT32Partition", "512 256 UNKPartition", "768 256 UNKPartition", "1024 256 UNKPartition", "1280 256 UNKPartition", "1536 256 UNKPartition" },
+                PartitionTable.EnumPartitions(disk).Select(p => p.StartingSector + " " + p.SectorCount + " " + p.PartitionType));
     }
 
     [Fact]
@@ -160,6 +183,11 @@ public class NetFSToolsTests : IClassFixture<NetFSToolsImages>
             saved.Position = 0;
             using (OSFileSpace other = new OSFileSpace(__Images.Gpt, OSFileOpenMode.ReadOnly))
                 Assert.True(new FSScannerContext(saved, other).Validate() < 128);
+            // a file that holds something else is refused before any object of it is made
+            MemoryStream list = new MemoryStream();
+            new BinaryFormatter().Serialize(list, new List<string> { "not a scan" });
+            list.Position = 0;
+            Assert.Throws<SerializationException>(() => new FSScannerContext(list, disk));
         }
     }
 

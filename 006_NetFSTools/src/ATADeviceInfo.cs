@@ -50,9 +50,9 @@ namespace NetFSTools
 				}
 				__SectorSize = 512; // bytes for ATA LBA28/48
 				__LockedStatus = LockedStatus.lsNotLocked;
-				if ((Marshal.ReadInt16(Buf, 256) & 2) == 2)
+				if ((Marshal.ReadInt16(Buf, 256) & 4) == 4)
 					__LockedStatus = LockedStatus.lsLockedHigh;
-				if ((Marshal.ReadInt16(Buf, 256) & 0x100) == 0x100)
+				if ((Marshal.ReadInt16(Buf, 256) & 0x104) == 0x104)
 					__LockedStatus = LockedStatus.lsLockedMaximum;
 				char[] TrimChars = new char[] { (Char)32, Convert.ToChar(0), Convert.ToChar(0xff) };
 				for (int i = 0; i < 10; ++i)

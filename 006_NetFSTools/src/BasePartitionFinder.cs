@@ -117,7 +117,7 @@ namespace NetFSTools
               byte pt=mbr.Entries[i].partition_type;
               ulong starting_sector=mbr.Entries[i].starting_sector;
               ulong sectors_count=mbr.Entries[i].sectors_count;
-              if(sectors_count<16||starting_sector+sectors_count>max_sector) break;
+              if(sectors_count<16||starting_sector+sectors_count>max_sector) continue;
               //Если это не расширенная часть, пробуем искать стартовый сектор со структурой правильной FS                            
               if(pt!=0x0F&&pt!=0x05&&pt!=0)
                 if(mbr.Entries[i].boot_state==0x00||mbr.Entries[i].boot_state==0x80)
@@ -192,8 +192,8 @@ namespace NetFSTools
                 {
                   info.StartingSector-=(uint)nbs.NumberOfSectors;
                   info.Status=EPartitionStatus.LooksGood;
+                  MFTCorrected=true;
                 }
-                MFTCorrected=true;
               }
             }
             if(!MFTCorrected)

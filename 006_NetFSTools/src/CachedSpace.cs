@@ -187,6 +187,16 @@ namespace NetFSTools
             }
         }
 
+        /// <summary>
+        /// Drops the cache lines that hold any of the given clusters (after they were written to the target)
+        /// </summary>
+        public void Invalidate(ulong StartCluster, uint ClusterCount)
+        {
+            for (int i = 0; i < __MaxCacheLines; i++)
+                if (__Lines[i].ClusterLineId >= StartCluster >> __LineBits && __Lines[i].ClusterLineId <= (StartCluster + ClusterCount - 1) >> __LineBits)
+                    __Lines[i].AccessCounter = 0;
+        }
+
         public void WriteClusters(ulong StartCluster, uint ClusterCount, Segment DataToWrite)
         {
             throw new Exception("Not Implemented");

@@ -98,7 +98,7 @@ namespace NetFSTools
                 totalPartitionSectors = smallSectors;
             else
                 totalPartitionSectors = (UInt32)Marshal.ReadInt32(Sector.Data, 32); // dword
-            UInt32 dataSectors = totalPartitionSectors - (totalSectors + fatNumbers * fatSize) + rootDirectorySectors;
+            UInt32 dataSectors = totalPartitionSectors - (totalSectors + fatNumbers * fatSize + rootDirectorySectors);
             UInt32 clusters = dataSectors / sectorsPerCluster;
             return clusters;
         }

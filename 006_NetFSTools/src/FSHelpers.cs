@@ -52,13 +52,13 @@ namespace NetFSTools
           dir=FileSystem.DirectoryForDescriptor(nested_dir_info.Descriptor);
         }//if
       }//foreach
-      return null;
+      return dir;
     }//public static IFSFile FSObjectForPath
     
     public static bool IsFile(string Path,IFileSystem FileSystem)
     {
       IFSFile obj=FSObjectForPath(Path,FileSystem);
-      return obj is IFSDirectory?false:true;
+      return obj!=null&&!(obj is IFSDirectory);
     }//public static bool IsFile
     
     public static bool IsDirectory(string Path,IFileSystem FileSystem)

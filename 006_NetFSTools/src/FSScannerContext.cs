@@ -3,6 +3,7 @@ using System.Collections.Generic;
 
 using System.IO;
 
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 
 using Common;
@@ -45,6 +46,7 @@ namespace NetFSTools
         {
             __Space = Space;
             BinaryFormatter bf = new BinaryFormatter();
+            bf.Binder = new ScannerContextBinder();
             ScannerContextData d = (ScannerContextData)bf.Deserialize(LoadFrom);
             __SectorSize = d.SectorSize;
             __StructuresByClass = d.StructuresByClass;
@@ -356,6 +358,40 @@ namespace NetFSTools
             public List<FSStructureValidator> Validators;
             public uint SectorSize;
             public PooledStorage<PartitionInfo> Partitions;
+        }
+        //----------
+        //Lets a context file bring back only the types a saved context holds; any other type is refused
+        sealed class ScannerContextBinder : SerializationBinder
+        {
+            static readonly Type[] __Allowed = { typeof(ScannerContextData), typeof(FSStructure), typeof(FSDirectorySignatureInfo),
+                typeof(PartitionInfo), typeof(PooledStorage<>), typeof(Dictionary<,>), typeof(KeyValuePair<,>), typeof(List<>),
+                typeof(int), typeof(uint) };
+
+            public override Type BindToType(string AssemblyName, string TypeName)
+            {
+                Type T = Type.GetType(TypeName + ", " + AssemblyName);
+                if ((T == null) || (IsAllowed(T) == false))
+                    throw new SerializationException("A scanner context file cannot hold " + TypeName);
+                return T;
+            }
+
+            static bool IsAllowed(Type T)
+            {
+                if (T.IsArray)
+                    return IsAllowed(T.GetElementType());
+                if (T.IsGenericType)
+                {
+                    foreach (Type A in T.GetGenericArguments())
+                        if (IsAllowed(A) == false)
+                            return false;
+                    T = T.GetGenericTypeDefinition();
+                    //The dictionaries' comparers (EqualityComparer<T>.Default's classes)
+                    if ((T.Assembly == typeof(object).Assembly) && (T.Namespace == "System.Collections.Generic") && T.Name.EndsWith("EqualityComparer`1"))
+                        return true;
+                }
+                return (Array.IndexOf(__Allowed, T) >= 0) || ((T.Assembly == typeof(FSScannerContext).Assembly) &&
+                    (T.IsEnum || typeof(FSStructureValidator).IsAssignableFrom(T)));
+            }
         }
     }
 }

@@ -224,7 +224,7 @@ namespace NetFSTools
 
 		public MBR (Segment Data)
 		{
-			if (Data.Size != 512) {
+			if (Data.Size < 512) {
 				throw new InvalidOperationException ("Invalid master boot sector buffer size");
 			}
 			__MBR = (SMBR)Marshal.PtrToStructure (Data.Data, typeof (SMBR));

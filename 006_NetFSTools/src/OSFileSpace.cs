@@ -164,6 +164,9 @@ public class OSFileSpace: IDisposable, Common.IClusterSpace, Common.ILinearSpace
   public void WriteClusters(UInt64 StartCluster, UInt32 ClusterCount, Common.Segment DataToWrite) {
     Common.SpaceException.AssertParameters((Common.IClusterSpace)this, StartCluster, ClusterCount, DataToWrite);
     bool Result  = WriteDevice(__Handle, StartCluster, ClusterCount, __ClusterSize, DataToWrite.Data);
+    if (__Cache != null)
+      lock (__CacheLock)
+        __Cache.Invalidate(StartCluster, ClusterCount);
 
     if (Result == false)
       throw new Common.SpaceIOException(StartCluster, ClusterCount, Marshal.GetLastWin32Error());

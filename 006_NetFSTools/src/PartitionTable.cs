@@ -182,13 +182,13 @@ namespace NetFSTools
                 else if (part_rec.partition_type == 0xEE)
                 {
                     // Read Header Sector
-                    Common.Segment partitionHdrBuf = new Common.Segment(512);
+                    Common.Segment partitionHdrBuf = new Common.Segment(DiskSpace.ClusterSize);
                     DiskSpace.ReadClusters(1, 1, partitionHdrBuf);
 
                     // EFI Part Index
                     GPT.GPTHeader gpt_hdr = (GPT.GPTHeader)System.Runtime.InteropServices.Marshal.PtrToStructure(partitionHdrBuf.Data, typeof(GPT.GPTHeader));
-                    // Loop Thought All Partition Table Entries
-                    for (int i = 0; i < gpt_hdr.number_of_partition_entries; ++i)
+                    // Loop Thought All Sectors Of The Partition Table Entries
+                    for (int i = 0; (ulong)i * DiskSpace.ClusterSize < (ulong)gpt_hdr.number_of_partition_entries * gpt_hdr.size_of_partition_entry; ++i)
                     {
                         // Found Unused Entry, Break Off Now!
                         Boolean foundUnusedEntry = false;
@@ -197,14 +197,14 @@ namespace NetFSTools
                         PartitionInfo partitionInfo = new PartitionInfo();
                         // Partition Type
                         EPartitionType partitionType = EPartitionType.UNKPartition;
-                        Common.Segment PartBuf = new Common.Segment(512);
+                        Common.Segment PartBuf = new Common.Segment(DiskSpace.ClusterSize);
                         // Read EFI Partition Entry
                         DiskSpace.ReadClusters(gpt_hdr.partition_entries_starting_lba + (UInt64)i, 1, PartBuf);
 
                         Int64 EntryRecAddr = PartBuf.Data.ToInt64();
 
-                        // 4 GPT Per Cluster
-                        for (int GPTSecIdx = 0; GPTSecIdx < 4; ++GPTSecIdx)
+                        // GPT Entries Per Cluster
+                        for (int GPTSecIdx = 0; (GPTSecIdx + 1) * gpt_hdr.size_of_partition_entry <= DiskSpace.ClusterSize; ++GPTSecIdx)
                         {
                             GPT.GPTEntry gpt_rec = (GPT.GPTEntry)System.Runtime.InteropServices.Marshal.PtrToStructure(new IntPtr(EntryRecAddr), typeof(GPT.GPTEntry));
                             if (gpt_rec.type_guid == GPT.GPTTypes.UNUSED_ENTRY)
@@ -367,7 +367,7 @@ namespace NetFSTools
                 else if (part_rec.partition_type == 0xEE)
                 {
                     // Enum GPT Partition Table Entry Space Occupied Clusters
-                    Common.Segment GPTBuf = new Common.Segment(512);
+                    Common.Segment GPTBuf = new Common.Segment(DiskSpace.ClusterSize);
                     DiskSpace.ReadClusters(1, 1, GPTBuf);
 
                     GPT.GPTHeader gpt_hdr = (GPT.GPTHeader)Marshal.PtrToStructure(GPTBuf.Data, typeof(GPT.GPTHeader));

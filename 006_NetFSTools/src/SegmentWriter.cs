@@ -77,17 +77,18 @@ namespace NetFSTools
         if(error_code==2)
         {
           streamFile = WinHelpers.WinCreateFile(OutFile, GENERIC_READ | GENERIC_WRITE,FILE_SHARE_READ, CREATE_NEW, FILE_ATTRIBUTE_NORMAL, out error_code);
-          if(error_code==0)
+          CreateNew = true;
+        }//if
+      }//if
+      if(CreateNew && error_code==0)
+      {
+        if(createSparceFileIfPossible && CheckSparceSupported(OutFile))
+        {
+          Int16 lpInBuffer = 0;
+          int bytesReturned = 0;
+          if(WinHelpers.DeviceIoControl(streamFile, WinHelpers.FSCTL_SET_SPARSE, ref lpInBuffer, 0, IntPtr.Zero, 0, ref bytesReturned, IntPtr.Zero)!=0)
           {
-            if(createSparceFileIfPossible && CheckSparceSupported(OutFile))
-            {
-              Int16 lpInBuffer = 0;
-              int bytesReturned = 0;
-              if(WinHelpers.DeviceIoControl(streamFile, WinHelpers.FSCTL_SET_SPARSE, ref lpInBuffer, 0, IntPtr.Zero, 0, ref bytesReturned, IntPtr.Zero)!=0)
-              {
-                __IsFileSparse=true;
-              }//if
-            }//if
+            __IsFileSparse=true;
           }//if
         }//if
       }//if

@@ -75,7 +75,13 @@ class Program
                 dirs.Add(new KeyValuePair<object, string>(info.Descriptor, path));
             else if (folder != null && !fat.IsDeleted)
             {
-                string dest = Path.Combine(folder, "p" + index) + path;
+                string root = Path.GetFullPath(Path.Combine(folder, "p" + index));
+                string dest = Path.GetFullPath(root + path);
+                if (!dest.StartsWith(root + Path.DirectorySeparatorChar))
+                {
+                    Console.WriteLine("    not copied: {0} leads out of {1}", path, root);
+                    return true;
+                }
                 Directory.CreateDirectory(Path.GetDirectoryName(dest));
                 FSHelpers.CopyFile(f, f.FileForDescriptor(info.Descriptor), dest);
             }

@@ -9,14 +9,12 @@ namespace NetFSTools.FAT
         private UInt64 __FATStartsAt;
         private FATFileSystem __FileSystem;
         private UInt64 __FATEntrySize;
-        private UInt64 __EntriesPerSector;
         private UInt64 __Size;
         public FATBitmap(IFileSystem fileSystem)
         {
             __FileSystem = fileSystem as FATFileSystem;
             __FATStartsAt = __FileSystem.SystemData.ReservedSectorsCount;
-            __FATEntrySize = (UInt64)(__FileSystem.SystemData.FATType == FATType.FAT32 ? 4 : 2);
-            __EntriesPerSector = (UInt64)(__FileSystem.SystemData.FATType == FATType.FAT32 ? 128 : 256);
+            __FATEntrySize = __FileSystem.SystemData.FATEntrySize; // bits: 12, 16 or 32
             __Size = (UInt64)Math.Ceiling((double)__FileSystem.DataSpaceClusterCount / 8.0);
         }
         public void ReadData(UInt64 startPos, UInt32 size, Segment destination)
@@ -29,14 +27,16 @@ namespace NetFSTools.FAT
             {
                 Byte b = 0;
                 UInt64 bitStart = startBit * 8;
-                UInt64 CurrentFATSectorToRead = bitStart / __EntriesPerSector;
-                UInt64 ofs = (bitStart % __EntriesPerSector) * __FATEntrySize + 2 * __FATEntrySize;
-                Int32 J = (ofs + __FATEntrySize * 8) > 512 ? 2 : 1;
+                // the entries of clusters bitStart + 2 to bitStart + 9 take __FATEntrySize bytes from a whole byte ofs on
+                UInt64 CurrentFATSectorToRead = (bitStart + 2) * __FATEntrySize / 8 / 512;
+                UInt64 ofs = (bitStart + 2) * __FATEntrySize / 8 % 512;
+                Int32 J = (ofs + __FATEntrySize) > 512 ? 2 : 1;
                 Segment d = new Segment(512 * J);
                 __FileSystem.Space.ReadClusters(__FATStartsAt + CurrentFATSectorToRead, (uint)J, d);
-                for (int i = 0; i < 8; ++i, ofs += __FATEntrySize)
+                for (int i = 0; i < 8; ++i)
                 {
-                    switch (__FileSystem.SystemData.FATType == FATType.FAT32 ? Marshal.ReadInt32(d.Data, (int)ofs) : Marshal.ReadInt16(d.Data, (int)ofs))
+                    Int32 at = (Int32)(ofs + (UInt64)i * __FATEntrySize / 8), shift = (Int32)((UInt64)i * __FATEntrySize % 8);
+                    switch (__FATEntrySize == 32 ? Marshal.ReadInt32(d.Data, at) : ((UInt16)Marshal.ReadInt16(d.Data, at) >> shift) & (__FATEntrySize == 12 ? 0xFFF : 0xFFFF))
                     {
                         case 0x0000:
                         case 0x0FFFFFF7:

@@ -41,7 +41,7 @@ namespace NetFSTools.FAT
                 }
 
                 IClusterSpace space = __FileSystem.Space;
-                Segment sector = new Segment(space.ClusterSize);
+                Segment sector = new Segment(space.ClusterSize * 2); // a FAT12 entry may straddle two sectors
                 ulong loadedSector = ulong.MaxValue;
                 uint cluster = __First;
                 while (cluster >= 2 && cluster < data.MaxClusterNumber)
@@ -51,14 +51,14 @@ namespace NetFSTools.FAT
                     ulong fatSector = data.ReservedSectorsCount + offset / space.ClusterSize;
                     if (fatSector != loadedSector)
                     {
-                        space.ReadClusters(fatSector, 1, sector);
+                        space.ReadClusters(fatSector, 2, sector);
                         loadedSector = fatSector;
                     }
                     int position = (int)(offset % space.ClusterSize);
                     if (data.FATEntrySize == 32)
                         cluster = (uint)Marshal.ReadInt32(sector.Data, position) & 0x0FFFFFFF;
                     else
-                        cluster = (UInt16)Marshal.ReadInt16(sector.Data, position);
+                        cluster = ((uint)(UInt16)Marshal.ReadInt16(sector.Data, position) >> (int)(cluster * data.FATEntrySize % 8)) & (data.FATEntrySize == 12 ? 0xFFFu : 0xFFFFu);
                 }
             }
         }

@@ -83,6 +83,7 @@ namespace NetFSTools.FAT
 		 */
 		public ExtentList GetUsedSectors()
 		{
+		    Initialize();
 		    List<ulong> arLba = new List<ulong>();
             ExtentList extentList = new ExtentList();
 

@@ -66,9 +66,10 @@ namespace NetFSTools.FAT
             if (Marshal.ReadByte(segment.Data, (int)localOffset - 32) == 0x00)
                 return;
 
-            if (Marshal.ReadByte(segment.Data, (int)localOffset - 32) == 0xE5 || 
-                Marshal.ReadByte(segment.Data, (int)localOffset - 32) == 0x05)
+            if (Marshal.ReadByte(segment.Data, (int)localOffset - 32) == 0xE5)
                 __IsDeleted = true;
+            else if (Marshal.ReadByte(segment.Data, (int)localOffset - 32) == 0x05) // a live name whose first byte is 0xE5
+                __FileName = (Char)0xE5 + __FileName.Substring(1);
 
             if (string.IsNullOrEmpty(__LongFileName))
                 this.ParseLongName();
@@ -202,8 +203,7 @@ namespace NetFSTools.FAT
                     Day,
                     this.GetDataFromBits(__DirectoryEntry.DIR_WrtTime, 11, 5),
                     this.GetDataFromBits(__DirectoryEntry.DIR_WrtTime, 5, 6),
-                    this.GetDataFromBits(__DirectoryEntry.DIR_WrtTime, 0, 5) * 2,
-                    __DirectoryEntry.DIR_CrtTimeTenth
+                    this.GetDataFromBits(__DirectoryEntry.DIR_WrtTime, 0, 5) * 2
                     );
             }
             catch
