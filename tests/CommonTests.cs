@@ -17,6 +17,7 @@ public class CommonTests
         public event ProgressProc OnProgress = null;
         public int Limit = int.MaxValue;
         public void Start() { Start(null); }
+        public Thread Worker { get { return __TargetThread; } }
         protected override void JobProc(object Context)
         {
             for (int done = 1; done <= Limit && !IsStopping; done++)
@@ -63,11 +64,43 @@ public class CommonTests
         var job = new CountingJob { Limit = 3 };
         int progress = 0;
         job.OnProgress += (j, done) => progress = done;
+        using (var control = new System.Windows.Forms.Control())
+        {
+            job.SyncronizationControl = control;
+            job.SyncronizationControl = null; // cleared: the callbacks run on the job's thread
+        }
+        Assert.Null(job.SyncronizationControl);
         job.Start();
         Assert.True(job.WaitCompletion(5000, false));
         Assert.Equal(3, progress);
         Assert.Equal(ManagableThreadJob.JobCompleteonStatus.Normal, job.CompleteonStatus);
         Assert.Throws<InvalidOperationException>(() => job.Resume());
+    }
+
+    [Fact]
+    public void ThreadJobSyncControlCanBeSetWhileACallbackWaitsForTheUIThread()
+    {
+        var job = new CountingJob { Limit = 1 };
+        job.Worker.IsBackground = true;
+        int progress = 0;
+        job.OnProgress += (j, done) => progress = done;
+        var ui = new Thread(() =>
+        {
+            using (var control = new System.Windows.Forms.Control())
+            {
+                IntPtr handle = control.Handle; // the window is made on this thread
+                job.SyncronizationControl = control;
+                job.Start();
+                // the worker now waits in Control.Invoke for this thread, which sets the property before it pumps
+                while ((job.Worker.ThreadState & ThreadState.WaitSleepJoin) == 0) Thread.Sleep(1);
+                job.SyncronizationControl = control;
+                while (!job.WaitCompletion(1, false)) System.Windows.Forms.Application.DoEvents();
+            }
+        });
+        ui.IsBackground = true;
+        ui.Start();
+        Assert.True(ui.Join(10000));
+        Assert.Equal(1, progress);
     }
 
     [Fact]
@@ -127,6 +160,11 @@ public class CommonTests
         listener.Start();
         var ep = (IPEndPoint)listener.LocalEndpoint;
         Assert.True(Helper.CheckTCPPortAvaliable(ep, 2000));
+        using (var probe = listener.AcceptTcpClient())
+        {
+            probe.ReceiveTimeout = 2000;
+            Assert.Equal(0, probe.GetStream().Read(new byte[1], 0, 1)); // the check closed its connection
+        }
         listener.Stop();
         Assert.False(Helper.CheckTCPPortAvaliable(ep, 2000));
         Assert.Throws<ArgumentOutOfRangeException>(() => Helper.CheckTCPPortAvaliable(ep, 0));

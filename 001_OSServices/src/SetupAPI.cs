@@ -18,6 +18,7 @@ namespace OSServices
 
         // From winreg.h
         internal const uint REG_SZ = 0x1; /* Unicode nul terminated string */
+        internal const uint REG_MULTI_SZ = 0x7; /* Multiple Unicode strings */
 
         public const uint CR_SUCCESS = 0x0;
 
@@ -246,13 +247,13 @@ namespace OSServices
             public uint cbSize = (uint)(Marshal.SizeOf(typeof(SP_DEVICE_INTERFACE_DATA)));
             public Guid InterfaceClassGuid = Guid.Empty;
             public uint Flags = 0;
-            public uint Reserved = 0;
+            public IntPtr Reserved = IntPtr.Zero;
         }
 
         [StructLayout(LayoutKind.Sequential, Pack = 2)]
         internal class SP_DEVICE_INTERFACE_DETAIL_DATA
         {
-        	public uint cbSize = (uint)(Marshal.SizeOf(typeof(SP_DEVICE_INTERFACE_DETAIL_DATA)));
+        	public uint cbSize = (uint)(IntPtr.Size == 8 ? 8 : Marshal.SizeOf(typeof(SP_DEVICE_INTERFACE_DETAIL_DATA))); // 8-byte packing in a 64-bit process
         	public short DevicePath = 0;
         }
 
@@ -262,7 +263,7 @@ namespace OSServices
             public uint cbSize = (uint)Marshal.SizeOf(typeof(SP_DEVINFO_DATA));
             public Guid ClassGuid = Guid.Empty;
             public uint DevInst = 0;
-            public uint Reserved = 0;
+            public IntPtr Reserved = IntPtr.Zero;
         }
 
 
@@ -591,7 +592,7 @@ namespace OSServices
             uint RequiredSize = 0;
 
             SetupDiGetDeviceRegistryProperty(hDevInfo, devInfoData, prop, ref PropRegDataType, IntPtr.Zero, 0, ref RequiredSize);
-            if (Marshal.GetLastWin32Error() == ERROR_INSUFFICIENT_BUFFER && PropRegDataType == REG_SZ)
+            if (Marshal.GetLastWin32Error() == ERROR_INSUFFICIENT_BUFFER && (PropRegDataType == REG_SZ || PropRegDataType == REG_MULTI_SZ))
             {
                 IntPtr buf = Marshal.AllocHGlobal((int)RequiredSize);
 
@@ -696,7 +697,7 @@ namespace OSServices
                             {
                                 if (SetupDiGetDeviceInterfaceDetail(hDevInfo, devInterfaceData, buf, BufferSize, ref BufferSize, IntPtr.Zero))
                                 {
-                                    IntPtr pData = (IntPtr)((int)buf + Marshal.SizeOf(typeof(uint)));
+                                    IntPtr pData = buf + Marshal.SizeOf(typeof(uint));
                                     string File = Marshal.PtrToStringAuto(pData);
                                     
                                     yield return 

@@ -172,6 +172,7 @@ namespace Common
 						// destination actively refused the connection. 
 						result = false;
 					}
+					tcpClient.Close();
 				}
 				else
 				{
@@ -341,7 +342,9 @@ namespace Common
 						using (var reader = zipEntry.OpenReader())
 						{
 							byte[] buf = new byte[reader.Length];
-							reader.Read(buf, 0, buf.Length);
+							int done = 0, got;
+							while (done < buf.Length && (got = reader.Read(buf, done, buf.Length - done)) > 0)
+								done += got;
 							outStr = System.Text.Encoding.ASCII.GetString(buf);
 							break;
 						}

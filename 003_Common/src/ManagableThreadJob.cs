@@ -49,8 +49,11 @@ namespace Common
             set {
                 __SyncControlSemaphore.WaitOne();
                 __WPFSyncronizationDispatcher = null;
+                if (__SyncronizationControl != null)
+                    __SyncronizationControl.Disposed -= new EventHandler(__SyncronizationControl_Disposed);
                 __SyncronizationControl = value;
-                __SyncronizationControl.Disposed += new EventHandler(__SyncronizationControl_Disposed);
+                if (__SyncronizationControl != null)
+                    __SyncronizationControl.Disposed += new EventHandler(__SyncronizationControl_Disposed);
                 __SyncControlSemaphore.Release();
             }
         }
@@ -74,8 +77,10 @@ namespace Common
             }
         }
         private void __SyncronizationControl_Disposed(object sender, EventArgs e) {
+            __SyncControlSemaphore.WaitOne();
             __SyncronizationControl.Disposed -= new EventHandler(__SyncronizationControl_Disposed);
             __SyncronizationControl = null;
+            __SyncControlSemaphore.Release();
         }
         protected virtual void DoOnFinish(ManagableThreadJob Job) { }
         protected virtual void DoOnStart(ManagableThreadJob Job) { }
@@ -169,23 +174,27 @@ namespace Common
         protected Object SyncronizedCall(Delegate D, params object[] args) {
             if (D == null)
                 return null;
+            // the semaphore guards reading the targets only: the UI thread may set them while a call waits for it
             __SyncControlSemaphore.WaitOne();
+            System.Windows.Forms.Control syncronizationControl = __SyncronizationControl;
+            Dispatcher wpfSyncronizationDispatcher = __WPFSyncronizationDispatcher;
+            __SyncControlSemaphore.Release();
             try {
-                if (__SyncronizationControl != null) {
-                    if (!__SyncronizationControl.Disposing && !__SyncronizationControl.IsDisposed)
-                        return __SyncronizationControl.Invoke(D, args);
+                if (syncronizationControl != null) {
+                    if (!syncronizationControl.Disposing && !syncronizationControl.IsDisposed)
+                        return syncronizationControl.Invoke(D, args);
                     else
                         return D.DynamicInvoke(args);
                 }
-                else if (__WPFSyncronizationDispatcher != null) {
+                else if (wpfSyncronizationDispatcher != null) {
                     if (args.Length > 0) {
                         object[] newargs = new object[args.Length - 1];
                         object obArg = args[0];
                         Array.Copy(args, 1, newargs, 0, args.Length - 1);
-                        return __WPFSyncronizationDispatcher.Invoke(DispatcherPriority.Normal, D, obArg, newargs);
+                        return wpfSyncronizationDispatcher.Invoke(DispatcherPriority.Normal, D, obArg, newargs);
                     }
                     else
-                        return __WPFSyncronizationDispatcher.Invoke(DispatcherPriority.Normal, D);
+                        return wpfSyncronizationDispatcher.Invoke(DispatcherPriority.Normal, D);
                 }
                 else
                     return D.DynamicInvoke(args);
@@ -193,9 +202,6 @@ namespace Common
             catch (Exception E) {
                 ManagableThreadJob.DoOnUnhandledException(this,E);
                 return null;
-            }
-            finally {
-                __SyncControlSemaphore.Release();
             }
         }
         static public void DoOnUnhandledException(ManagableThreadJob mObj, Exception e) {

@@ -56,6 +56,8 @@ namespace Common
         }
         public void ReadData(UInt64 StartPos, UInt32 Size, byte[] Destination) {
             SpaceException.AssertParameters(this, StartPos, Size, this);
+            if (Destination == null || Destination.Length < Size)
+                throw new SpaceAccessViolationException(0, Size, Destination == null ? 0 : (UInt64)Destination.Length);
             Marshal.Copy(__Data + (int)StartPos, Destination, 0, (int)Size);
         }
         public void FillFrom(Segment Source, UInt32 SourceOffset, UInt32 DestinationOffset, UInt32 Length) {

@@ -14,9 +14,8 @@ namespace Logger
 
         public override void WriteLine(string subSystem, LogSeverity severity, string format, params object[] args)
         {
-            StreamWriter sw = File.AppendText(__FileName);
-            sw.WriteLine(format, args);
-            sw.Close();
+            using (StreamWriter sw = File.AppendText(__FileName))
+                sw.WriteLine(format, args);
         }
 
         public override void WriteLine(string subSystem, LogSeverity severity, String str)
@@ -28,9 +27,8 @@ namespace Logger
 
         public void Write(string format, params object[] args)
         {
-            StreamWriter sw = File.AppendText(__FileName);
-            sw.Write(format, args);
-            sw.Close();
+            using (StreamWriter sw = File.AppendText(__FileName))
+                sw.Write(format, args);
         }
 
         public void Write(String str)
