@@ -72,6 +72,14 @@ public class GUILibTests
                                 Assert.Equal(expected.GetPixel(x, y), drawn.GetPixel(x, y));
                     }
                 }
+            // Forward values up to the last slot of the graph's data.
+            graph.ClearValues();
+            graph.BlockSize = 1;
+            graph.MaxX = SpeedGraph.MAX_GRAPH_DATA;
+            for (long x = graph.MaxX - 1000; x < graph.MaxX; x++)
+                graph.AddValue(new DataPoint(x, 50000), CursorDirection.Forward);
+            using (Bitmap drawn = Draw(graph))
+                Assert.True(CountPixels(drawn, graph.ColorScheme.GraphPen.Color) > 0);
             graph.ClearValues();
             using (Bitmap drawn = Draw(graph))
                 Assert.Equal(0, CountPixels(drawn, graph.ColorScheme.GraphPen.Color));

@@ -20,8 +20,8 @@ namespace GUILib
                         string file = System.IO.Path.GetDirectoryName(dir) + "\\" + LANGUAGE_OVERRIDE_FILENAME;
                         if (System.IO.File.Exists(file))
                         {
-                            System.IO.TextReader trd = new System.IO.StreamReader(file);
-                            __LanguageOverride = trd.ReadLine().Trim();
+                            using (System.IO.TextReader trd = new System.IO.StreamReader(file))
+                                __LanguageOverride = trd.ReadLine().Trim();
                         }
                         else
                             __LanguageOverride = "";

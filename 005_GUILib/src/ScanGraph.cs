@@ -79,6 +79,7 @@ namespace GUILib
 
 		protected override void OnSizeChanged(EventArgs e)
 		{
+			base.OnSizeChanged(e);
 			if(this.Width == 0 || this.Height == 0)
 				return;
 			this.__BitmapWidth = this.Width;
@@ -150,7 +151,7 @@ namespace GUILib
 					if(lba == -1 || timeout == -90) // no data here
 						return;
 
-					GraphicsPath curve = new GraphicsPath(
+					using(GraphicsPath curve = new GraphicsPath(
 						new Point[] {
 							new Point(__MousePointerX - 3, __DrawingRegion.Y - 5),
 							new Point(__MousePointerX + 4, __DrawingRegion.Y - 5),
@@ -163,8 +164,8 @@ namespace GUILib
 							(byte)PathPointType.Line,
 							(byte)(PathPointType.Line | PathPointType.CloseSubpath)
 						}
-					);
-					pe.Graphics.FillPath(this.PointerBrush, curve);
+					))
+						pe.Graphics.FillPath(this.PointerBrush, curve);
 				}
 			}
 		}
@@ -208,6 +209,8 @@ namespace GUILib
 
 		protected override void OnMouseLeave(EventArgs e)
 		{
-			this.__ShowMousePointer = false;}
+			base.OnMouseLeave(e);
+			this.__ShowMousePointer = false;
+			this.Invalidate();}
 	}
 }

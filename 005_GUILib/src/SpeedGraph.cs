@@ -135,10 +135,10 @@ namespace GUILib
 
             ref DataPoint graphPoint = ref __GraphData[new_value.X / __BlockSize];
             graphPoint = new_value;
-            if (cursorDirection == CursorDirection.Forward)
+            if (cursorDirection == CursorDirection.Forward && (new_value.X / __BlockSize) + 1 < MAX_GRAPH_DATA)
             {
                 __GraphData[(new_value.X / __BlockSize) + 1].Value = UNKNOWN_VALUE;
-            } else if (cursorDirection == CursorDirection.Backward)
+            } else if (cursorDirection == CursorDirection.Backward && new_value.X / __BlockSize > 0)
             {
                 __GraphData[Math.Max((new_value.X / __BlockSize) - 1, 0)].Value = UNKNOWN_VALUE;
             }
@@ -153,7 +153,7 @@ namespace GUILib
                 k1--;
             }
 
-            for (long i = k1; i <= k2; i++)
+            for (long i = k1; i <= k2 && i < __DrawingRect.Width; i++)
             {
                 __GraphVertexLeft[i].X = i + __DrawingRect.X;
                 __GraphVertexRight[i].X = i + __DrawingRect.X;
@@ -309,7 +309,7 @@ namespace GUILib
                         }
                         else
                         {
-                            if (__GraphData[i].Value > datas[k])
+                            if (__GraphData[i].Value > datas[k] / counters[k])
                             {
                                 full = true;
                                 break;
@@ -574,6 +574,7 @@ namespace GUILib
 
         protected override void OnSizeChanged(System.EventArgs e)
         {
+            base.OnSizeChanged(e);
             if (!minimalView)
             {
                 __DrawingRect.X = (int)(FontChrWidth * LEFT_MARGIN);

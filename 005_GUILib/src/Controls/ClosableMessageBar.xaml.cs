@@ -26,7 +26,7 @@ namespace GUILib.Controls
             get
             {
                 if (this.LinkUrl.Inlines.FirstInline != null)
-                    return this.LinkUrl.Inlines.FirstInline.ToString();
+                    return ((System.Windows.Documents.Run)this.LinkUrl.Inlines.FirstInline).Text;
                 else
                     return "";
             }

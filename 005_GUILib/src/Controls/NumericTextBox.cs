@@ -76,7 +76,7 @@ namespace GUILib.Controls
                     return;
                 }
 
-                this.Text = result.ToString(this.Format);
+                this.Text = result.ToString(this.Format, this.Culture);
                 Foreground = Brushes.Black;
             }
             else

@@ -106,7 +106,7 @@ namespace GUILib.Controls
 				if(e.KeyboardDevice.Modifiers != ModifierKeys.None)
 					return;
 				string k = e.Key.ToString();
-				if(k.Length > 2)
+				if(k.Length > 2 || (k.Length == 2 && !k.StartsWith("D")))
 					return;
 				if(k.StartsWith("D") && k.Length == 2)
 					k = k.Substring(1);

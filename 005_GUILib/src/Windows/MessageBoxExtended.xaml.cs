@@ -160,8 +160,11 @@ namespace GUILib.Windows
 			image = systemIcon.ToBitmap();
 			imageMemoryStream = new MemoryStream();
 			image.Save(imageMemoryStream, System.Drawing.Imaging.ImageFormat.Png);
+			image.Dispose();
 			imageMemoryStream.Seek(0, SeekOrigin.Begin);
-			decoder = new PngBitmapDecoder(imageMemoryStream, BitmapCreateOptions.None, BitmapCacheOption.Default);
+			// OnLoad decodes the image now, so the stream can be released.
+			decoder = new PngBitmapDecoder(imageMemoryStream, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
+			imageMemoryStream.Dispose();
 			return decoder.Frames[0];
 		}
 		#endregion // ... CreateImage
@@ -239,6 +242,12 @@ namespace GUILib.Windows
 			if (buttons == null)
 			{
 				throw new ArgumentNullException("MessageBoxExtended::Show() - buttons is null");
+			}
+
+			// No buttons given: the same as the overloads that take none.
+			if (buttons.Length == 0)
+			{
+				buttons = new MessageBoxExtendedButton[] { MessageBoxExtendedButton.OK, MessageBoxExtendedButton.Cancel };
 			}
 
 			__Window = new MessageBoxExtended();

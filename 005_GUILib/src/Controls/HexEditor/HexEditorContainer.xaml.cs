@@ -110,6 +110,13 @@ namespace GUILib.Controls.HexEditor
 		bool __IsMouseAutoscroll;
 		private ContextMenu __ContextMenu;
 		bool __SelectingWithMouse;
+		private HashSet<int> __SelectedLines = new HashSet<int>();
+		private List<HexEditorElementDescriptor> __DataVisualMapping = new List<HexEditorElementDescriptor>();
+		private List<int> __ElementToByteTable = new List<int>();
+		private ObservableCollection<HexEditorLine> __Lines = new ObservableCollection<HexEditorLine>();
+		private LimitedStack<UndoRedoAction> __UndoStack = new LimitedStack<UndoRedoAction>(0x800);
+		private LimitedStack<UndoRedoAction> __RedoStack = new LimitedStack<UndoRedoAction>(0x800);
+		private Dictionary<int, byte> __ModifiedBytes = new Dictionary<int, byte>();
 		#endregion
 		#region Static fields.
 
@@ -120,13 +127,6 @@ namespace GUILib.Controls.HexEditor
 
 		public static Size CharSize;
 
-		private static HashSet<int> __SelectedLines;
-		private static List<HexEditorElementDescriptor> __DataVisualMapping;
-		private static List<int> __ElementToByteTable;
-		private static ObservableCollection<HexEditorLine> __Lines;
-		private static LimitedStack<UndoRedoAction> __UndoStack;
-		private static LimitedStack<UndoRedoAction> __RedoStack;
-		private static Dictionary<int, byte> __ModifiedBytes;
 		static HexEditorContainer()
 		{
 			// Try to get approximate character size for the current typeface.
@@ -140,13 +140,6 @@ namespace GUILib.Controls.HexEditor
 			);
 
 			CharSize = new Size(formattedText.Width, formattedText.Height);
-			__DataVisualMapping = new List<HexEditorElementDescriptor>();
-			__ElementToByteTable = new List<int>();
-			__SelectedLines = new HashSet<int>();
-			__Lines = new ObservableCollection<HexEditorLine>();
-			__UndoStack = new LimitedStack<UndoRedoAction>(0x800);
-			__RedoStack = new LimitedStack<UndoRedoAction>(0x800);
-			__ModifiedBytes = new Dictionary<int, byte>();
 		}
 		#endregion
 		#region Fields.
@@ -295,7 +288,7 @@ namespace GUILib.Controls.HexEditor
 			int sp = __SelectionStart;
 			int ep = __SelectionEnd;
 
-			if (__SelectionEnd < __SelectionStart)
+			if (__SelectionLineEnd < __SelectionLineStart || (__SelectionLineEnd == __SelectionLineStart && __SelectionEnd < __SelectionStart))
 			{
 				int t = sp;
 				sp = ep;
@@ -428,13 +421,13 @@ namespace GUILib.Controls.HexEditor
 			var newAction = new UndoRedoAction(action.StartOffset, action.NewValues, action.PreviousValues);
 			__UndoStack.Push(newAction);
 
-			int line = GetVisualLineNumber((action.StartOffset + action.Count) / BytesPerLine, BytesPerLine);
+			int line = GetVisualLineNumber((action.StartOffset + action.Count - 1) / BytesPerLine, BytesPerLine);
 			int element = (action.StartOffset + action.Count - 1) % BytesPerLine;
 
 			if (element == this.BytesPerLine - 1 && line < (__Lines.Count - 1))
 			{
 				element = 0;
-				line++;
+				line = GetVisualLineNumber((action.StartOffset + action.Count) / BytesPerLine, BytesPerLine);
 			}
 
 			MoveSelection(line, element);
@@ -477,7 +470,7 @@ namespace GUILib.Controls.HexEditor
 			var control = sender as HexEditorContainer;
 			bool newValue = (bool)e.NewValue;
 
-			BuildElementToByteTable(control.BytesPerLine, control.DrawDataRepresentation);
+			control.BuildElementToByteTable(control.BytesPerLine, control.DrawDataRepresentation);
 			control.OffsetCaptionLine.DrawDataRepresentation = control.DrawDataRepresentation;
 		}
 
@@ -486,17 +479,17 @@ namespace GUILib.Controls.HexEditor
 			var hexEditorControl = sender as HexEditorContainer;
 			var newData = e.NewValue as Segment;
 
-			__Lines.Clear();
-			__SelectedLines.Clear();
-			__UndoStack.Clear();
-			__RedoStack.Clear();
-			__ModifiedBytes.Clear();
+			hexEditorControl.__Lines.Clear();
+			hexEditorControl.__SelectedLines.Clear();
+			hexEditorControl.__UndoStack.Clear();
+			hexEditorControl.__RedoStack.Clear();
+			hexEditorControl.__ModifiedBytes.Clear();
 
 			int offsetLen = hexEditorControl.DataStartsFrom.ToString("X").Length;
 			HexEditorContainer.OffsetSectionSize = (byte)Math.Max(0x08, offsetLen);
 
-			BuildDataMapping(hexEditorControl.BytesPerLine);
-			BuildElementToByteTable(hexEditorControl.BytesPerLine, hexEditorControl.DrawDataRepresentation);
+			hexEditorControl.BuildDataMapping(hexEditorControl.BytesPerLine);
+			hexEditorControl.BuildElementToByteTable(hexEditorControl.BytesPerLine, hexEditorControl.DrawDataRepresentation);
 
 			hexEditorControl.OffsetCaptionLine.InvalidateVisual();
 
@@ -510,7 +503,7 @@ namespace GUILib.Controls.HexEditor
 				if (realOffset % 512 == 0)
 				{
 					HexEditorLine captionLine = CreateCaptionVisualLine(realOffset + hexEditorControl.DataStartsFrom, hexEditorControl.BytesPerLine, hexEditorControl);
-					__Lines.Add(captionLine);
+					hexEditorControl.__Lines.Add(captionLine);
 				}
 
 				uint offset;
@@ -526,7 +519,7 @@ namespace GUILib.Controls.HexEditor
 				Segment dataLine = new Segment(newData, (uint)realOffset, offset);
 				HexEditorLine hexLine = CreateDataVisualLine(realOffset + hexEditorControl.DataStartsFrom, dataLine, hexEditorControl);
 
-				__Lines.Add(hexLine);
+				hexEditorControl.__Lines.Add(hexLine);
 
 				realOffset += hexEditorControl.BytesPerLine;
 			}
@@ -546,8 +539,8 @@ namespace GUILib.Controls.HexEditor
 			if (hexEditorControl.Data == null)
 				return;
 
-			__Lines.Clear();
-			__SelectedLines.Clear();
+			hexEditorControl.__Lines.Clear();
+			hexEditorControl.__SelectedLines.Clear();
 
 			long realOffset = 0;
 			while (realOffset < (long)hexEditorControl.Data.Size)
@@ -555,7 +548,7 @@ namespace GUILib.Controls.HexEditor
 				if (realOffset % 512 == 0)
 				{
 					HexEditorLine captionLine = CreateCaptionVisualLine(realOffset + hexEditorControl.DataStartsFrom, newValue, hexEditorControl);
-					__Lines.Add(captionLine);
+					hexEditorControl.__Lines.Add(captionLine);
 				}
 
 				uint offset;
@@ -571,16 +564,16 @@ namespace GUILib.Controls.HexEditor
 				Segment dataLine = new Segment(hexEditorControl.Data, (uint)realOffset, offset);
 				HexEditorLine hexLine = CreateDataVisualLine(realOffset + hexEditorControl.DataStartsFrom, dataLine, hexEditorControl);
 
-				__Lines.Add(hexLine);
+				hexEditorControl.__Lines.Add(hexLine);
 
 				realOffset += newValue;
 			}
 
-			BuildDataMapping(newValue);
-			BuildElementToByteTable(newValue, hexEditorControl.DrawDataRepresentation);
+			hexEditorControl.BuildDataMapping(newValue);
+			hexEditorControl.BuildElementToByteTable(newValue, hexEditorControl.DrawDataRepresentation);
 
 			// Restore modified bytes.
-			RestoreModifiedBytes(hexEditorControl, newValue);
+			hexEditorControl.RestoreModifiedBytes(hexEditorControl, newValue);
 
 			hexEditorControl.SetupInitialSelection();
 		}
@@ -914,7 +907,7 @@ namespace GUILib.Controls.HexEditor
 		}
 		#endregion
 		#region Helpers.
-		private static void RestoreModifiedBytes(HexEditorContainer hexEditor, int bytesPerLine)
+		private void RestoreModifiedBytes(HexEditorContainer hexEditor, int bytesPerLine)
 		{
 			foreach (int realOffset in __ModifiedBytes.Keys)
 			{
@@ -925,7 +918,7 @@ namespace GUILib.Controls.HexEditor
 			}
 		}
 
-		private static void BuildElementToByteTable(int bytesPerLine, bool drawDataRepresentation)
+		private void BuildElementToByteTable(int bytesPerLine, bool drawDataRepresentation)
 		{
 			__ElementToByteTable.Clear();
 
@@ -966,7 +959,7 @@ namespace GUILib.Controls.HexEditor
 			}
 		}
 
-		private static void BuildDataMapping(int bytesPerLine)
+		private void BuildDataMapping(int bytesPerLine)
 		{
 			__DataVisualMapping.Clear();
 
@@ -1082,7 +1075,7 @@ namespace GUILib.Controls.HexEditor
 			return -1;
 		}
 
-		private static int GetVisualLineNumber(int realLineNumber, int bytesPerLine)
+		private int GetVisualLineNumber(int realLineNumber, int bytesPerLine)
 		{
 			int linesPerSector = 512 / bytesPerLine;
 			int numCaptionLines = 1;
@@ -1095,7 +1088,7 @@ namespace GUILib.Controls.HexEditor
 			return Math.Min(realLineNumber + numCaptionLines, __Lines.Count-1);
 		}
 
-		private static int GetRealLineNumber(int visualLineNumber)
+		private int GetRealLineNumber(int visualLineNumber)
 		{
 			int realLine = 0;
 			for (int i=0; i < visualLineNumber && i < __Lines.Count; i++)
@@ -1146,6 +1139,8 @@ namespace GUILib.Controls.HexEditor
 		{
 			if (line == -1 || element == -1 || __Lines[line].IsCaptionLine == true)
 				return;
+			// The last line may hold fewer bytes than BytesPerLine.
+			element = Math.Min(element, __Lines[line].HexString.Length / 2 - 1);
 
 			__SelectionLineStart = line;
 			__SelectionLineEnd = line;
@@ -1168,6 +1163,7 @@ namespace GUILib.Controls.HexEditor
 		{
 			if (toLine == -1 || toElement == -1 || __Lines[toLine].IsCaptionLine == true)
 				return;
+			toElement = Math.Min(toElement, __Lines[toLine].HexString.Length / 2 - 1);
 
 			__SelectionLineEnd = toLine;
 			__SelectionEnd = toElement;
@@ -1281,6 +1277,8 @@ namespace GUILib.Controls.HexEditor
 				__SelectionEnd = this.BytesPerLine - 1;
 				__SelectionLineEnd = __Lines.Count - 1;
 			}
+
+			__SelectionEnd = Math.Min(__SelectionEnd, __Lines[__SelectionLineEnd].HexString.Length / 2 - 1);
 
 			// In case the cursor was moved instead of selection being extended.
 			if (!extend)

@@ -222,6 +222,20 @@ namespace GUILib.Controls.HexEditor
             }
         }
 
+        protected override void OnPropertyChanged(DependencyPropertyChangedEventArgs e)
+        {
+            base.OnPropertyChanged(e);
+
+            // The formatted text keeps the brushes it was made with.
+            if (e.Property == ForegroundProperty || e.Property == ModifiedBrushProperty)
+            {
+                if (__FormattedText != null)
+                    CreateAllFormattedText();
+                __CaptionText = null;
+                InvalidateVisual();
+            }
+        }
+
         private void CreateTextObjects()
         {
             __OriginalText = "";
