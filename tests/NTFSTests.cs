@@ -98,9 +98,9 @@ public class NTFSTests : IClassFixture<NTFSDiskImage>, IDisposable
     }
 
     /// <summary> Scans the disk image, finds its NTFS partition and builds its tree, as a host program does </summary>
-    FileSystemBlock BuildTree()
+    FileSystemBlock BuildTree(string image = null)
     {
-        var disk = new OSFileSpace(Image.Disk, OSFileOpenMode.ReadOnly);
+        var disk = new OSFileSpace(image ?? Image.Disk, OSFileOpenMode.ReadOnly);
         var context = new FSScannerContext(disk, 512);
         var scanner = new FSScanner(context, 100);
         foreach (FSStructureValidator validator in new FSStructureValidator[] { new MBRValidator(), new NTFSBootSectorValidator(), new MFTRecordValidator(), new INDXRecordValidator() })
@@ -139,14 +139,41 @@ public class NTFSTests : IClassFixture<NTFSDiskImage>, IDisposable
             Assert.IsType<FSFileItem>(item);
             Assert.Equal((ulong)Image.Files[name].Length, item.SizeValue);
             Assert.Equal(name == "deleted.bin", item.IsDeleted);
+            Assert.Equal(NetFSTools.FileAttributes.Archive, item.Attributes & ~NetFSTools.FileAttributes.Deleted);
         }
         var extend = (FSDirectoryItem)Child(block, block.RootDirectory, "$Extend");
+        Assert.Equal(NetFSTools.FileAttributes.Hidden | NetFSTools.FileAttributes.System, extend.Attributes);
         Assert.Equal(5000ul, Child(block, extend, "inner.txt").SizeValue);
     }
 
-    RecoverJob Recover(FileSystemBlock block, Func<RecoverJob, RecoverJob.RecoverConfiguration> configuration, List<string> recovered, List<string> failed)
+    [Fact]
+    public void ADirectoryWhoseParentIsItselfGoesToTheLostFolder()
     {
-        var job = new RecoverJob(100);
+        // $Extend's entry in the root index names $Extend itself as its parent
+        string damaged = Path.Combine(Image.Dir, "cycle.img");
+        File.Copy(Image.Disk, damaged, true);
+        byte[] bytes = File.ReadAllBytes(damaged);
+        int patched = 0;
+        for (int p = 82; p + 14 <= bytes.Length; p++)
+            if (bytes[p - 2] == 7 && System.Text.Encoding.Unicode.GetString(bytes, p, 14) == "$Extend"
+                && (BitConverter.ToUInt64(bytes, p - 82) & 0xffffffffffffUL) == 11 && (BitConverter.ToUInt64(bytes, p - 66) & 0xffffffffffffUL) == 5)
+            {
+                Assert.True((p - 66) % 512 <= 512 - 10);
+                Array.Copy(bytes, p - 82, bytes, p - 66, 8);
+                patched++;
+            }
+        Assert.Equal(1, patched);
+        File.WriteAllBytes(damaged, bytes);
+
+        FileSystemBlock block = BuildTree(damaged);
+        Assert.DoesNotContain(block.ChildrenFor(block.RootDirectory), i => i.Name == "$Extend");
+        var extend = (FSDirectoryItem)Child(block, block.LostDirectory, "$Extend");
+        Assert.Equal(5000ul, Child(block, extend, "inner.txt").SizeValue);
+    }
+
+    RecoverJob Recover(FileSystemBlock block, Func<RecoverJob, RecoverJob.RecoverConfiguration> configuration, List<string> recovered, List<string> failed, int reportingPeriod = 100)
+    {
+        var job = new RecoverJob(reportingPeriod);
         job.OnRecoverFileOk += (sender, blk, item, name) => recovered.Add(name);
         job.OnRecoverFileError += (sender, blk, item, name, e) => failed.Add(name);
         RecoverJob.RecoverConfiguration config = configuration(job);
@@ -195,6 +222,26 @@ public class NTFSTests : IClassFixture<NTFSDiskImage>, IDisposable
         Assert.Equal(4, Directory.GetFileSystemEntries(Out, "*", SearchOption.AllDirectories).Length);
     }
 
+    [Fact]
+    public void AFileWhoseCopyIsStoppedIsReportedAsNotRecovered()
+    {
+        FileSystemBlock block = BuildTree();
+        block.UserSelectItem(Child(block, block.RootDirectory, "big.bin"), true);
+        var recovered = new List<string>();
+        var failed = new List<string>();
+        RecoverJob job = Recover(block, j =>
+        {
+            // stopped once the first 4096 of big.bin's 200000 bytes are written
+            j.OnProgress += (sender, action, index, percent) => { if (action == "big.bin" && percent > 0 && percent < 100) j.Stop(); };
+            return new RecoverJob.UserSelectedFilesConfiguration(block, j) { TransferBufferSize = 4096 };
+        }, recovered, failed, 0);
+
+        Assert.Equal(ManagableThreadJob.JobCompleteonStatus.Stopped, job.CompleteonStatus);
+        Assert.Empty(recovered);
+        Assert.Equal(new[] { Path.Combine(Out, "big.bin") }, failed);
+        Assert.False(File.Exists(Path.Combine(Out, "big.bin")));
+    }
+
     List<string> Check(string volume)
     {
         var errors = new List<string>();
@@ -239,6 +286,114 @@ public class NTFSTests : IClassFixture<NTFSDiskImage>, IDisposable
         stream.ReadData(0, (uint)bytes.Length, read);
         Marshal.Copy(read.Data, bytes, 0, bytes.Length);
         Assert.Equal(Image.Files["small.txt"], bytes);
+    }
+
+    /// <summary> The MFT record of a file of fs.img, as it is on disk </summary>
+    byte[] Record(string name)
+    {
+        int inode = int.Parse(Sh(Image.Dir, "ntfsinfo -F /" + name + " fs.img").Split(' ')[2]);
+        var record = new byte[1024];
+        using (var fs = new FileStream(Path.Combine(Image.Dir, "fs.img"), FileMode.Open, FileAccess.Read))
+        {
+            fs.Position = MFTOffset(fs) + inode * 1024;
+            fs.Read(record, 0, 1024);
+        }
+        return record;
+    }
+
+    /// <summary> Offset of the first attribute of the given type in an MFT record </summary>
+    static int AttributeOffset(byte[] record, uint type)
+    {
+        int offset = BitConverter.ToUInt16(record, 0x14);
+        while (BitConverter.ToUInt32(record, offset) != type)
+            offset += BitConverter.ToInt32(record, offset + 4);
+        return offset;
+    }
+
+    static Segment ToSegment(byte[] bytes)
+    {
+        var segment = new Segment(bytes.Length);
+        Marshal.Copy(bytes, 0, segment.Data, bytes.Length);
+        return segment;
+    }
+
+    [Fact]
+    public void AResidentAttributeThatGoesPastItsRecordIsRejected()
+    {
+        byte[] record = Record("small.txt");
+        new NTFSFileEntry(ToSegment(record), 512, false, 0);
+
+        // the resident data's length reaches past the 1024-byte record
+        byte[] longValue = (byte[])record.Clone();
+        BitConverter.GetBytes(0x10000).CopyTo(longValue, AttributeOffset(record, 0x80) + 16);
+        Assert.Throws<NTFSException>(() => new NTFSFileEntry(ToSegment(longValue), 512, false, 0));
+
+        // an attribute length near 2^32: offset + length wraps round to a small number
+        byte[] longAttribute = (byte[])record.Clone();
+        int fileName = AttributeOffset(record, 0x30);
+        BitConverter.GetBytes(0xFFFFFFF8u).CopyTo(longAttribute, fileName + 4);
+        Assert.Throws<NTFSException>(() => new NTFSResidentTransport(ToSegment(longAttribute), (uint)fileName));
+    }
+
+    [Fact]
+    public void AnMFTRecordThatEndsItsBufferIsRecognized()
+    {
+        var context = new FSScannerContext(new OSFileSpace(Path.Combine(Image.Dir, "fs.img"), OSFileOpenMode.ReadOnly), 512);
+        bool isDirectory = false, isDeleted = false;
+        string name = null;
+        ulong start = 0;
+        uint clusterSize = 0, skip = 0;
+        int validator = -1;
+        Assert.True(new MFTRecordValidator().GetFileBaseInformation(ToSegment(Record("big.bin")), 0, context,
+            ref isDirectory, ref isDeleted, ref name, ref start, ref clusterSize, ref skip, ref validator));
+        Assert.Equal("big.bin", name);
+        Assert.Equal(4096u, clusterSize);
+        Assert.Equal(1024u, skip);
+    }
+
+    [Fact]
+    public void AnAttributeListEntryLongerThan32KIsReadWithItsLength()
+    {
+        var list = new byte[0x8040];
+        BitConverter.GetBytes(0x80u).CopyTo(list, 0);                 // $DATA, 0x8020 bytes long
+        BitConverter.GetBytes((ushort)0x8020).CopyTo(list, 4);
+        list[7] = 26;
+        BitConverter.GetBytes(0x10u).CopyTo(list, 0x8020);            // then $STANDARD_INFORMATION
+        BitConverter.GetBytes((ushort)0x20).CopyTo(list, 0x8024);
+        list[0x8027] = 26;
+        var attrs = new NTFSAttrListAttr(ToSegment(list), 0, (uint)list.Length);
+        Assert.Equal(new[] { ATTR_TYPES.AT_DATA, ATTR_TYPES.AT_STANDARD_INFORMATION }, attrs.Select(e => e.Type).ToArray());
+    }
+
+    [Fact]
+    public void AnIndexRootEntryOfLengthZeroIsAnError()
+    {
+        var root = new byte[64];
+        BitConverter.GetBytes(0x30u).CopyTo(root, 0);                 // indexes $FILE_NAME
+        BitConverter.GetBytes(16u).CopyTo(root, 16);                  // entries from offset 32
+        BitConverter.GetBytes(48u).CopyTo(root, 20);
+        BitConverter.GetBytes(48u).CopyTo(root, 24);
+        BitConverter.GetBytes(64ul).CopyTo(root, 32);                 // an entry (not the last) of length 0
+        var attr = new NTFSIndexRootAttr(ToSegment(root), 0, 64, null);
+        Assert.Throws<NTFSException>(() => attr.EnumEntries().Take(50).Count());
+    }
+
+    [Fact]
+    public void ARunAfterAHoleOf128ClustersMapsToItsOwnClusters()
+    {
+        var attr = new byte[80];
+        BitConverter.GetBytes(0x80u).CopyTo(attr, 0);                 // non-resident $DATA, 80 bytes
+        BitConverter.GetBytes(80u).CopyTo(attr, 4);
+        attr[8] = 1;
+        attr[10] = 64;
+        BitConverter.GetBytes(159ul).CopyTo(attr, 24);
+        attr[32] = 64;
+        // 16 clusters at 0xA00, a hole of 128 clusters (its length in the single byte 0x80), 16 clusters 16 further on
+        new byte[] { 0x21, 0x10, 0x00, 0x0A, 0x01, 0x80, 0x11, 0x10, 0x10, 0x00 }.CopyTo(attr, 64);
+        ExtentList extents = new NTFSNonResidentTransport(ToSegment(attr), 0).Extents;
+        Assert.Equal(ExtentList.NONE_CLUSTER, extents[extents.MappingIndexFor(16)].Tag);
+        Assert.Equal(128ul, extents[extents.MappingIndexFor(16)].Length);
+        Assert.Equal(0xA10ul, extents[extents.MappingIndexFor(144)].Tag);
     }
 
     [Fact]

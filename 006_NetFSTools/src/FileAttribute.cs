@@ -23,7 +23,7 @@ namespace NetFSTools
             Int32 length = (Int32)ASegment.Size;
             Int64 segmentPtr = ASegment.Data.ToInt64();
             if (!is_valid_attr_type(((ATTR_TYPES)Type))) throw new NTFSException("Invalid attribute type: " + this.Type);
-            if ((AOffset + this.Length) > length) throw new NTFSException("Invalid attribute length: " + this.Length);
+            if (((Int64)AOffset + this.Length) > length) throw new NTFSException("Invalid attribute length: " + this.Length);
             if ((AOffset + this.NameOffset) + (this.NameLength * 2) > length) throw new NTFSException("Invalid attribute name offset/length: " + this.NameOffset + "/" + this.NameLength);
         }
 

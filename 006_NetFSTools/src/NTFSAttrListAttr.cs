@@ -23,7 +23,7 @@ namespace NetFSTools
 				{
 					throw new NTFSException(@"Invalid attribute in attribute list");
 				}
-				uint CurSize = (uint)Marshal.ReadInt16(ASegment.Data, (int)BufPos + 4);
+				uint CurSize = (ushort)Marshal.ReadInt16(ASegment.Data, (int)BufPos + 4);
 				if ( AType == ATTR_TYPES.AT_END )
 				{
 					break;

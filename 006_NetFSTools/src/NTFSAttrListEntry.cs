@@ -69,7 +69,7 @@ namespace NetFSTools
 			get
 			{
 				return Marshal.PtrToStringUni(
-					(System.IntPtr)((long)this.__Segment.Data + (int)__Offset + 26),(int)this.NameLength
+					(System.IntPtr)((long)this.__Segment.Data + (int)__Offset + this.NameOffset),(int)this.NameLength
 					);
 			}
 		}

@@ -221,9 +221,10 @@ namespace NetFSTools
             { __DirItemsByMFTRefs[fna.MFTRef] = Item; }
         }
 
-        private void __RecursiveAddWithParents(FileSystemBlock FSBlock, FSDirectoryItem Item)
+        private void __RecursiveAddWithParents(FileSystemBlock FSBlock, FSDirectoryItem Item, HashSet<FSDirectoryItem> Chain)
         {
             if (((ulong)Item.FSDependedTag & 0xffffffffffffUL) == 5) return;
+            Chain.Add(Item);
             FSDirectoryItem Parent = FSBlock.DirectoryItemByFSDependedTag(Item.FSDependedParentTag);
 
             if (Parent != null)
@@ -233,9 +234,9 @@ namespace NetFSTools
             { FSBlock.AddItem(Item, FSBlock.RootDirectory); return; }
 
             FSDirectoryItem OuterParent;
-            if (__DirItemsByMFTRefs.TryGetValue((ulong)Item.FSDependedParentTag, out OuterParent))
+            if (__DirItemsByMFTRefs.TryGetValue((ulong)Item.FSDependedParentTag, out OuterParent) && !Chain.Contains(OuterParent))
             {
-                __RecursiveAddWithParents(FSBlock, OuterParent);
+                __RecursiveAddWithParents(FSBlock, OuterParent, Chain);
                 FSBlock.AddItem(Item, OuterParent);
             }
             else
@@ -480,7 +481,7 @@ namespace NetFSTools
                         if (((ulong)DirItem.FSDependedParentTag & 0xffffffffffffUL) == 5)
                         { Params.FSBlock.AddItem(DirItem, Params.FSBlock.RootDirectory); }
                         else
-                        { __RecursiveAddWithParents(Params.FSBlock, DirItem); }
+                        { __RecursiveAddWithParents(Params.FSBlock, DirItem, new HashSet<FSDirectoryItem>()); }
                     }
                 }
                 finally

@@ -98,7 +98,7 @@ namespace NetFSTools
                 foreach (NTFSFileNameAttr attr in dir.EnumDirContents(volume.Space))
                 {
                     this.EnterPausableSection();
-                    if (IsStopping) break;
+                    if (IsStopping) { this.LeavePausableSection(); break; }
                     this.LeavePausableSection();
                 }
             }
@@ -303,8 +303,9 @@ namespace NetFSTools
                         }
                     }
             }
-            catch
+            catch (Exception e)
             {
+                this.Emit(ESpaceCheckerMessageType.fscmtError, "Error checking meta files. Details: " + e.Message);
             }
             SetupPercent(100);
         }

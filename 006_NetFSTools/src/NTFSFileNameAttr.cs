@@ -32,7 +32,7 @@ namespace NetFSTools
 				throw new Exception(@"FILE_NAME_ATTR invalid file name type");
 			}
 			
-			if ( __Offset + 66 + FileNameLength > ASegment.Size)
+			if ( __Offset + 66 + FileNameLength * 2 > ASegment.Size)
 			{
 				throw new Exception(@"FILE_NAME_ATTR invalid file name length");
 			}
@@ -74,11 +74,6 @@ namespace NetFSTools
 			get
 			{
 				uint Val = (uint)(Marshal.ReadInt32(__Segment.Data, (int)(__Offset+56)));
-				uint _0 = (Val & 0xff);
-				uint _1 = ((Val & 0xff00) >> 8);
-				uint _2 = ((Val & 0xff0000) >> 16);
-				uint _3 = ((Val & 0xff000000) >> 24);
-				Val = ((_0 << 24) | (_1 << 16) | (_2 << 8) | (_3));
 			
 				return (FILE_ATTR_FLAGS)Val;
 			}
@@ -242,7 +237,7 @@ namespace NetFSTools
 		{
 			get
 			{
-				return (FileAttrFlags & FILE_ATTR_FLAGS.FILE_ATTR_DIRECTORY) == FILE_ATTR_FLAGS.FILE_ATTR_DIRECTORY;
+				return (FileAttrFlags & FILE_ATTR_FLAGS.FILE_ATTR_I30_INDEX_PRESENT) == FILE_ATTR_FLAGS.FILE_ATTR_I30_INDEX_PRESENT;
 			}
 		}
 

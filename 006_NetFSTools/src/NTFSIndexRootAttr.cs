@@ -45,7 +45,7 @@ namespace NetFSTools
 				if ((E.Flags & INDEX_ENTRY_FLAGS.INDEX_ENTRY_END) == INDEX_ENTRY_FLAGS.INDEX_ENTRY_END) {
 					yield break;
 				} else {
-					if (pos + E.Length < __SizeLimit) {
+					if (E.Length != 0 && pos + E.Length < __SizeLimit) {
 						yield return E;
 						pos += E.Length;
 					} else {

@@ -142,7 +142,7 @@ namespace NetFSTools
 				DataIndex += (int)Len;
 
 				CTLS = 0;
-				if ( Marshal.ReadByte(DataPtr, DataIndex + (int)Off - 1) >= 0x80 )
+				if ( Off > 0 && Marshal.ReadByte(DataPtr, DataIndex + (int)Off - 1) >= 0x80 )
 					CTLS = -1;
 
 				if ( Off > 0 )

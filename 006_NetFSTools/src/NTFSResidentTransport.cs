@@ -13,6 +13,10 @@ namespace NetFSTools
 			{
 				throw new NTFSException(@"Internal parser error");
 			}
+			if ((long)AOffset + this.ValueOffset + this.ValueLength > ASegment.Size)
+			{
+				throw new NTFSException("Invalid attribute value offset/length: " + this.ValueOffset + "/" + this.ValueLength);
+			}
 		}
 
 		#region Overrides

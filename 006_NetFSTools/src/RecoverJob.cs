@@ -167,7 +167,7 @@ namespace NetFSTools
 				while (SizeToGo > 0)
 				{
 					if (IsStopping)
-						break;
+						throw new OperationCanceledException("Recovery stopped before the end of the file");
 
 					lock(RecoverBuffer)
 					{

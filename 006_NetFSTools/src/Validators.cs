@@ -170,7 +170,7 @@ namespace NetFSTools
 		{
 			IList<FSStructureValidator> Validators = Context.Validators;
 
-			if (StructureOffset + NetFSConstants.NTFS_DEFAULT_MFT_ENTRY_SIZE < StructureContainingBuffer.Size)
+			if (StructureOffset + NetFSConstants.NTFS_DEFAULT_MFT_ENTRY_SIZE <= StructureContainingBuffer.Size)
 			{
 				bool Result = true;
 			
