@@ -473,19 +473,17 @@ namespace OSServices
 
 
             // The lucky case first
-            if (CM_Get_DevNode_Status(out status, out problem, DevInst, 0) == 0)
+            if (CM_Get_DevNode_Status(out status, out problem, DevInst, 0) == CR_SUCCESS)
             {
 
                 if ((status & DN_HAS_PROBLEM) != DN_HAS_PROBLEM)
                 {
-                    // ALLOC_LOG_CONF
-                    if (CM_Get_First_Log_Conf(out log_conf, DevInst, 0x2) == 0)
+                    if (CM_Get_First_Log_Conf(out log_conf, DevInst, ALLOC_LOG_CONF) == CR_SUCCESS)
                         valid = true;
                 }
                 if (!valid)
                 {
-                    // FORCED_LOG_CONF
-                    if (CM_Get_First_Log_Conf(out log_conf, DevInst, 0x4) == 0)
+                    if (CM_Get_First_Log_Conf(out log_conf, DevInst, FORCED_LOG_CONF) == CR_SUCCESS)
                         valid = true;
                 }
 
@@ -494,8 +492,7 @@ namespace OSServices
                 {
                     if ((status & DN_HAS_PROBLEM) != DN_HAS_PROBLEM || problem != CM_PROB_HARDWARE_DISABLED)
                     {
-                        // BOOT_LOG_CONF
-                        if (CM_Get_First_Log_Conf(out log_conf, DevInst, 0x3) == 0)
+                        if (CM_Get_First_Log_Conf(out log_conf, DevInst, BOOT_LOG_CONF) == CR_SUCCESS)
                             valid = true;
                     }
                 }
@@ -508,7 +505,7 @@ namespace OSServices
                     uint rd = log_conf;
                     uint ResourceID;
 
-                    while (CM_Get_Next_Res_Des(out rd_next, rd, 0 /*ResType_All*/, out ResourceID, 0) == 0)
+                    while (CM_Get_Next_Res_Des(out rd_next, rd, ResType_All, out ResourceID, 0) == CR_SUCCESS)
                     {
 
                         if (rd != log_conf)
@@ -517,11 +514,11 @@ namespace OSServices
                         rd = rd_next;
 
                         uint Bytes;
-                        if (CM_Get_Res_Des_Data_Size(out Bytes, rd_next, 0) == 0)
+                        if (CM_Get_Res_Des_Data_Size(out Bytes, rd_next, 0) == CR_SUCCESS)
                         {
                             if (Bytes <= BufferLength)
                             {
-                                if (CM_Get_Res_Des_Data(rd_next, buffer, BufferLength, 0) == 0)
+                                if (CM_Get_Res_Des_Data(rd_next, buffer, BufferLength, 0) == CR_SUCCESS)
                                 {
                                     switch(ResourceID)
                                     {
@@ -626,7 +623,7 @@ namespace OSServices
 
             const int BufferLength = 1024;
             IntPtr buffer = Marshal.AllocHGlobal(BufferLength);
-            if (CM_Get_Device_ID(devInfoData.DevInst, buffer, DN_HAS_PROBLEM, 0) == 0)
+            if (CM_Get_Device_ID(devInfoData.DevInst, buffer, DN_HAS_PROBLEM, 0) == CR_SUCCESS)
             {
                 devInfo.DeviceId = Marshal.PtrToStringAnsi(buffer);
 
