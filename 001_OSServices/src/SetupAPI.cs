@@ -623,7 +623,7 @@ namespace OSServices
 
             const int BufferLength = 1024;
             IntPtr buffer = Marshal.AllocHGlobal(BufferLength);
-            if (CM_Get_Device_ID(devInfoData.DevInst, buffer, DN_HAS_PROBLEM, 0) == CR_SUCCESS)
+            if (CM_Get_Device_ID(devInfoData.DevInst, buffer, BufferLength, 0) == CR_SUCCESS)
             {
                 devInfo.DeviceId = Marshal.PtrToStringAnsi(buffer);
 
