@@ -662,7 +662,7 @@ namespace OSServices
             IntPtr hDevInfo = IntPtr.Zero;
             uint MemberIndex = 0;
             uint BufferSize = 0;
-            uint MemberIndex1 = 0;
+            uint DeviceIndex = 0;
 
             flags |= DIGCF_DEVICEINTERFACE;
 
@@ -675,7 +675,7 @@ namespace OSServices
             {
                 SP_DEVINFO_DATA devInfoData = new SP_DEVINFO_DATA();
 
-                while (SetupDiEnumDeviceInfo(hDevInfo, MemberIndex1, devInfoData))
+                while (SetupDiEnumDeviceInfo(hDevInfo, DeviceIndex, devInfoData))
                 {
                     SP_DEVICE_INTERFACE_DATA devInterfaceData = new SP_DEVICE_INTERFACE_DATA();
                     SP_DEVICE_INTERFACE_DETAIL_DATA devInterfaceDetailData = new SP_DEVICE_INTERFACE_DETAIL_DATA();
@@ -715,7 +715,7 @@ namespace OSServices
                         MemberIndex++;
                     }
 
-                    MemberIndex1++;
+                    DeviceIndex++;
                 }
             }
             finally
