@@ -42,8 +42,7 @@ namespace Common
 		/// <summary> Copies data from byte array tosegment </summary>
 		public static void CopyBytesToSegment(byte[] byteData, Segment data)
 		{
-			IntPtr ptr = data.Data;
-			Marshal.Copy(byteData, 0, ptr, byteData.Length);
+			Marshal.Copy(byteData, 0, data.Data, byteData.Length);
 		}
 
 		/// <summary> Copies data from segment to byte array </summary>
@@ -101,8 +100,7 @@ namespace Common
 
 		public static Regex GetIpAddressRegex()
 		{
-			Regex regex = new Regex(@"\b(?:\d{1,3}\.){3}\d{1,3}\b", RegexOptions.Compiled);
-			return regex;
+			return new Regex(@"\b(?:\d{1,3}\.){3}\d{1,3}\b", RegexOptions.Compiled);
 		}
 
 		private const string TORVIRIX_WEBSITE_URL = "vendor.example";
