@@ -204,10 +204,10 @@ namespace Common
                 return null;
             }
         }
-        static public void DoOnUnhandledException(ManagableThreadJob mObj, Exception e) {
+        static public void DoOnUnhandledException(ManagableThreadJob Job, Exception e) {
             Console.WriteLine(e);
             if (OnUnhandledException != null)
-                OnUnhandledException(mObj, e);
+                OnUnhandledException(Job, e);
             else
                 throw e;
         }
