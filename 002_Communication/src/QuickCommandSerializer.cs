@@ -346,7 +346,7 @@ namespace Communication
             Boolean isException;
             DeserializeBaseData(byteData, out commandName, out controllerIndex, out channelIndex, out deviceIndex, out isException);
 
-            if (commandName != "GR")
+            if (commandName != Commands.GPIO_BULK_READ)
             {
                 throw new CommunicationException("Expected answer on GPIO_BULK_READ but received " + commandName);
             }
@@ -375,7 +375,7 @@ namespace Communication
             Boolean isException;
             DeserializeBaseData(byteData, out commandName, out controllerIndex, out channelIndex, out deviceIndex, out isException);
 
-            if (commandName != "GW")
+            if (commandName != Commands.GPIO_BULK_WRITE)
             {
                 throw new CommunicationException("Expected answer on GPIO_BULK_WRITE but received " + commandName);
             }
@@ -403,7 +403,7 @@ namespace Communication
             Boolean isException;
             DeserializeBaseData(byteData, out commandName, out controllerIndex, out channelIndex, out deviceIndex, out isException);
 
-            if (commandName != "SFDTD")
+            if (commandName != Commands.SCSI_FLUSH_DISK_TO_DISK_COPY_MODE_STATE)
             {
                 throw new CommunicationException("Expected answer on SCSI_FLUSH_DISK_TO_DISK_COPY_MODE_STATE but received " + commandName);
             }

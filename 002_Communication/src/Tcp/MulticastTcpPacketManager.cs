@@ -133,7 +133,7 @@ namespace Communication.Tcp
             {
                 if (!__UnitToGatewayMap.ContainsKey(unit))
                 {
-                    var gateway = new OneUnitTcpPacketGateway(unit.IpAddress, 4444);
+                    var gateway = new OneUnitTcpPacketGateway(unit.IpAddress, CommunicationConstants.DEFAULT_SEND_RECEIVE_PORT);
                     __UnitToGatewayMap.Add(unit, gateway);
 
                     if (UnitFound != null)

@@ -65,26 +65,26 @@ namespace Communication.Tcp
                 throw new ArgumentException(null, "host");
 
             if(gpioPort == 0)
-                gpioPort = 3333;
+                gpioPort = CommunicationConstants.DEFAULT_GPIO_PORT;
             if (sendReceivePort == 0)
-                sendReceivePort = 4444;
+                sendReceivePort = CommunicationConstants.DEFAULT_SEND_RECEIVE_PORT;
             if (notifyPort == 0)
-                notifyPort = 5555;
+                notifyPort = CommunicationConstants.DEFAULT_NOTIFY_PORT;
 
             __GPIOHeader = new byte[TcpPacketHeader.Size];
             __SendReceiveHeader = new byte[TcpPacketHeader.Size];
             __NotifyHeader = new byte[TcpPacketHeader.Size];
             __InformationHeader = new byte[TcpPacketHeader.Size];
-            __GPIOData = new byte[8120];
-            __SendReceiveData = new byte[8120];
-            __NotifyData = new byte[8120];
-            __InformationData = new byte[8120];
+            __GPIOData = new byte[CommunicationConstants.DATA_TRANSFER_BUFFER_SIZE];
+            __SendReceiveData = new byte[CommunicationConstants.DATA_TRANSFER_BUFFER_SIZE];
+            __NotifyData = new byte[CommunicationConstants.DATA_TRANSFER_BUFFER_SIZE];
+            __InformationData = new byte[CommunicationConstants.DATA_TRANSFER_BUFFER_SIZE];
 
             __ServerHost = host;
             __GPIOPort = gpioPort;
             __SendRecievePort = sendReceivePort;
             __NotifyPort = notifyPort;
-            __InformationPort = 6666;
+            __InformationPort = CommunicationConstants.DEFAULT_INFORMATION_PORT;
         }
         #endregion
 
@@ -158,7 +158,7 @@ namespace Communication.Tcp
                 {
                     CheckSocketConnection(socket);
                     readBytes = socket.Receive(headerBuffer, headerLength, SocketFlags.None);
-                    if (readBytes < 5 && readBytes > 0)
+                    if (readBytes < headerLength && readBytes > 0)
                     {
                         socket.Send(new byte[] { 5 });
                     }
@@ -213,8 +213,8 @@ namespace Communication.Tcp
                 int sentBytes = 0;
                 do
                 {
-                    int toSent = (data.Length - sentBytes) > 8120
-                                    ? 8120
+                    int toSent = (data.Length - sentBytes) > CommunicationConstants.DATA_TRANSFER_BUFFER_SIZE
+                                    ? CommunicationConstants.DATA_TRANSFER_BUFFER_SIZE
                                     : data.Length - sentBytes;
                     
                     Array.Copy(data, sentBytes, dataBuffer, 0, toSent);
@@ -249,7 +249,7 @@ namespace Communication.Tcp
                 {
                     CheckSocketConnection(socket);
                     int left = header.Length - readBytes;
-                    int toRead = (left) > 8120 ? 8120 : left;
+                    int toRead = (left) > CommunicationConstants.DATA_TRANSFER_BUFFER_SIZE ? CommunicationConstants.DATA_TRANSFER_BUFFER_SIZE : left;
                     int currentRead = socket.Receive(dataBuffer, toRead, SocketFlags.Partial);
                     if (currentRead == 0)
                         throw new ServerConnectionLostException("Server connection was lost");
