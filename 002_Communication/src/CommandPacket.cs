@@ -96,9 +96,9 @@ namespace Communication
 
             for (int i = 0; i < __Parameters.Length; i++)
             {
-                object obj1 = __Parameters[i];
-                object obj2 = p.__Parameters[i];
-                if (!object.Equals(obj1, obj2))
+                object parameter = __Parameters[i];
+                object otherParameter = p.__Parameters[i];
+                if (!object.Equals(parameter, otherParameter))
                     return false;
             }
 

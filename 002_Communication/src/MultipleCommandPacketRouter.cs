@@ -33,10 +33,10 @@ namespace Communication
 
 		protected CommandPacket SendQuickCommand(FoundEthernetUnit unit, CommandPacket command)
 		{
-			var adapter = new QuickCommandSerializer();
-			var data = adapter.TransformToBytes(command);
+			var serializer = new QuickCommandSerializer();
+			var data = serializer.TransformToBytes(command);
 			var returnedData = __PacketManager.SendQuickCommand(unit, data);
-			var returnedPacket = adapter.ToCommonAnswer(returnedData);
+			var returnedPacket = serializer.ToCommonAnswer(returnedData);
 
 			if (returnedPacket.IsException)
 			{

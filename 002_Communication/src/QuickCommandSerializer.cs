@@ -427,14 +427,14 @@ namespace Communication
                 var driveReference = __Formatter.TakeByte(byteData);
                 devices.Add(driveReference);
 
-                var iRetStatusByte = __Formatter.TakeIntegerBytes(byteData);
-                iRetStatus.Add(iRetStatusByte);
+                var iRetStatusValue = __Formatter.TakeIntegerBytes(byteData);
+                iRetStatus.Add(iRetStatusValue);
 
-                var checksumByte = __Formatter.TakeLongBytes(byteData);
-                checksum.Add(checksumByte);
+                var checksumValue = __Formatter.TakeLongBytes(byteData);
+                checksum.Add(checksumValue);
 
-                var currentStateByte = __Formatter.TakeIntegerBytes(byteData);
-                currentState.Add(currentStateByte);
+                var currentStateValue = __Formatter.TakeIntegerBytes(byteData);
+                currentState.Add(currentStateValue);
             }
 
             var packet = new CommandPacket

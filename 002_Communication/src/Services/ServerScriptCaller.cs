@@ -43,11 +43,11 @@ namespace Communication.Services
 
             router.CurrentIP = ipAddress;
 
-            var t = 0;
-            while (!router.IsConnected && t < UPDATE_DISKSENSE_IP_TIMEOUT)
+            var elapsed = 0;
+            while (!router.IsConnected && elapsed < UPDATE_DISKSENSE_IP_TIMEOUT)
             {
                 Thread.Sleep(UPDATE_DISKSENSE_IP_DELAY);
-                t += UPDATE_DISKSENSE_IP_DELAY;
+                elapsed += UPDATE_DISKSENSE_IP_DELAY;
 
                 try
                 {
@@ -122,11 +122,11 @@ namespace Communication.Services
             router.SendQuickCommandWithoutAnswer(serializedCommandPacket);
             router.Stop();
 
-            var t = 0;
-            while (!router.IsConnected && t < UPDATE_FIRMWARE_TIMEOUT)
+            var elapsed = 0;
+            while (!router.IsConnected && elapsed < UPDATE_FIRMWARE_TIMEOUT)
             {
                 Thread.Sleep(UPDATE_FIRMWARE_DELAY);
-                t += UPDATE_FIRMWARE_DELAY;
+                elapsed += UPDATE_FIRMWARE_DELAY;
 
                 try
                 {

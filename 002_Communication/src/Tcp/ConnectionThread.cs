@@ -38,11 +38,11 @@ namespace Communication.Tcp
                 {
                     try
                     {
-                        var router = unitToGatewayMap[unit];
+                        var gateway = unitToGatewayMap[unit];
 
-                        if (!(router.IsConnected))
+                        if (!(gateway.IsConnected))
                         {
-                            router.ConnectToServer();
+                            gateway.ConnectToServer();
                         }
                     }
                     catch (TcpCommunicationException)

@@ -271,7 +271,7 @@ namespace Communication.Tcp
             return resultBytes.ToArray();
         }
 
-        void ListenInternalVoid()
+        void ListenForNotifications()
         {
             if (__CreateNotificationConnection)
                 ListenInternal(__NotifySocket, __NotifyHeader, __NotifyData, true);
@@ -536,7 +536,7 @@ namespace Communication.Tcp
             {
                 try
                 {                    
-                    __Gateway.ListenInternalVoid();
+                    __Gateway.ListenForNotifications();
                 }
                 catch (ThreadAbortException)
                 {
