@@ -58,8 +58,7 @@ namespace Communication
 
             if (CommunicationClassMapping.IsObjectType(objectType))
             {
-                var type = objectType;
-                result = Activator.CreateInstance(type);
+                result = Activator.CreateInstance(objectType);
 
                 var values = CastToDataValues(dataValue);
                 if (values != null)
@@ -67,14 +66,13 @@ namespace Communication
                     TryAddToReferenceObjectMap(dataValue, result);
                     foreach (DataValue childDataValue in values)
                     {
-                        CreateObjectProperty(result, type, childDataValue);
+                        CreateObjectProperty(result, objectType, childDataValue);
                     }
                 }
             }
             else if (typeof(Array).IsAssignableFrom(objectType))
             {
-                var type = objectType;
-                var elementType = type.GetElementType();
+                var elementType = objectType.GetElementType();
 
                 DataValue[] values = CastToDataValues(dataValue);
                 var array = Array.CreateInstance(elementType, values.Length);
@@ -199,8 +197,6 @@ namespace Communication
 
         private object TransformObjectToDataValueArray(object @object, Type objectType)
         {
-            object result;
-
             FieldInfo[] objectFields = objectType.GetFields(BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
             var dataValueList = new List<DataValue>(objectFields.Length);
 
@@ -213,14 +209,11 @@ namespace Communication
                 dataValueList.Add(dataVal);
             }
 
-            result = dataValueList.ToArray();
-            return result;
+            return dataValueList.ToArray();
         }
 
         private object TransformArrayToDataValueArray(object @object)
         {
-            object result;
-
             var array = (Array)@object;
             var dataValueList = new List<DataValue>(array.Length);
             Type elementType = array.GetType().GetElementType();
@@ -240,9 +233,7 @@ namespace Communication
                 dataValueList.Add(dVal);
             }
 
-            result = dataValueList.ToArray();
-
-            return result;
+            return dataValueList.ToArray();
         }
 
         private DataValue TransformToDataValue(object @object, Type objectType, string name)
@@ -283,8 +274,7 @@ namespace Communication
                 }                
             }
 
-            var result = new DataValue(objectType, name, value, referenceId);
-            return result;
+            return new DataValue(objectType, name, value, referenceId);
         }
 
         #endregion
@@ -316,8 +306,7 @@ namespace Communication
 
             public override int GetHashCode()
             {
-                int result = (__type == null ? 0 : __type.GetHashCode()) ^ (__field == null ? 0 : __field.GetHashCode());
-                return result;
+                return (__type == null ? 0 : __type.GetHashCode()) ^ (__field == null ? 0 : __field.GetHashCode());
             }
         }
 
@@ -349,8 +338,7 @@ namespace Communication
 
             public override int GetHashCode()
             {
-                int result = (__assembly == null ? 0 : __assembly.GetHashCode()) ^ (__typeName == null ? 0 : __typeName.GetHashCode());
-                return result;
+                return (__assembly == null ? 0 : __assembly.GetHashCode()) ^ (__typeName == null ? 0 : __typeName.GetHashCode());
             }
         }
 
@@ -402,8 +390,7 @@ namespace Communication
                 {
                     if (@object == null)
                     {
-                        var dataValue_ = new DataValue(typeof(object), string.Empty, null);
-                        dataValues.Add(dataValue_);
+                        dataValues.Add(new DataValue(typeof(object), string.Empty, null));
                     }
                     else
                     {

@@ -9,8 +9,7 @@ namespace Communication
             if (value == null)
                 throw new ArgumentNullException("value");
 
-            uint javaValue = (uint)Convert.ToInt64(value);
-            return javaValue;
+            return (uint)Convert.ToInt64(value);
         }
 
         public static ushort ToUShort(object value)
@@ -18,8 +17,7 @@ namespace Communication
             if (value == null)
                 throw new ArgumentNullException("value");
 
-            ushort javaValue = (ushort)Convert.ToInt32(value);
-            return javaValue;
+            return (ushort)Convert.ToInt32(value);
         }
 
         public static byte ToByte(object value)

@@ -11,8 +11,7 @@ namespace Communication.Services
                 throw new ArgumentNullException("exception");
             }
 
-            var dataValue = new DataValue(typeof(String), typeof(Exception).Name, exception.Message);
-            return(dataValue);
+            return new DataValue(typeof(String), typeof(Exception).Name, exception.Message);
         }
     }
 }

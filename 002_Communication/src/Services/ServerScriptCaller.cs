@@ -105,8 +105,7 @@ namespace Communication.Services
             var result = router.SendQuickCommand(serializedCommandPacket);
             var deserializedCommandPacket = __Serializer.ToCommonAnswer(result);
 
-            var answer = (Boolean)deserializedCommandPacket.Parameters[0];
-            return(answer);
+            return (Boolean)deserializedCommandPacket.Parameters[0];
         }
 
         public static void UpdateFirmwareFinish(CommandPacketRouter router)

@@ -73,7 +73,6 @@ namespace Communication.Tcp
             __ContractsRuntime.Requires<ArgumentNullException>(dataPacket != null, "dataPacket", "dataPacket != null");
 
             UnitToGatewayMap.TryGetValue(unit, out var gateway);
-            DataPacket answer = null;
 
             if (gateway == null)
             {
@@ -89,8 +88,7 @@ namespace Communication.Tcp
             var request = formatter.Serialize(dataPacket);
             var answerBytes = gateway.Send(request);
 
-            answer = formatter.Deserialize(answerBytes);
-            return answer;
+            return formatter.Deserialize(answerBytes);
         }
 
         internal byte[] SendQuickCommand(FoundEthernetUnit unit, byte[] byteData)
@@ -109,8 +107,7 @@ namespace Communication.Tcp
                throw new NotConnectedGatewayException();   
             }
 
-            var answer = gateway.Send(byteData);
-            return answer;
+            return gateway.Send(byteData);
         }
 
         internal byte Ping(FoundEthernetUnit unit, byte b)

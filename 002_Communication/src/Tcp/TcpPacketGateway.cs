@@ -92,11 +92,9 @@ namespace Communication.Tcp
         {
             get
             {               
-                bool isConnected = __SendReceiveSocket != null && __SendReceiveSocket.Connected &&
+                return __SendReceiveSocket != null && __SendReceiveSocket.Connected &&
                                    __GPIOSocket != null && __GPIOSocket.Connected &&
                                    (!__CreateNotificationConnection || (__NotifySocket != null && __NotifySocket.Connected));
-
-                return isConnected;
             }
         }
 
@@ -394,9 +392,7 @@ namespace Communication.Tcp
                 throw new ArgumentNullException("byteData");
 
             SendWithoutAnswer(byteData);
-            byte[] result = WaitForAnswer(__SendReceiveSocket);
-
-            return result;
+            return WaitForAnswer(__SendReceiveSocket);
         }
 
         internal virtual byte[] SendInformation(byte[] byteData)
@@ -422,8 +418,7 @@ namespace Communication.Tcp
             SendHeader(__GPIOSocket, __GPIOHeader, byteData);
             SendData(__GPIOSocket, __GPIOData, byteData);
 
-            byte[] result = WaitForAnswer(__GPIOSocket);            
-            return result;
+            return WaitForAnswer(__GPIOSocket);
         }
 
         internal virtual void SendWithoutAnswer(byte[] byteData)
@@ -468,8 +463,7 @@ namespace Communication.Tcp
                 throw new NotSupportedException(socket.ToString());
             }
 
-            byte[] result = ListenInternal(socket, headerBuffer, dataBuffer, false);
-            return result;
+            return ListenInternal(socket, headerBuffer, dataBuffer, false);
         }
 
         internal virtual void Stop()

@@ -90,9 +90,7 @@ namespace Communication.Tcp
                 answer = __TcpPacketGateway.Send(request);
             }
 
-            var dp = formatter.Deserialize(answer);
-
-            return dp;
+            return formatter.Deserialize(answer);
         }
 
         public DataPacket SendInformation(DataPacket dataPacket)
@@ -109,9 +107,7 @@ namespace Communication.Tcp
                 answer = __TcpPacketGateway.SendInformation(request);
             }
 
-            var dp = formatter.Deserialize(answer);
-
-            return dp;
+            return formatter.Deserialize(answer);
         }
 
         public DataPacket SendToGPIO(DataPacket dataPacket)
@@ -128,9 +124,7 @@ namespace Communication.Tcp
                 answer = __TcpPacketGateway.SendToGPIO(request);
             }
 
-            var dp = formatter.Deserialize(answer);
-
-            return dp;
+            return formatter.Deserialize(answer);
         }
 
         /// <summary> Send DataPacket to unit. </summary>
