@@ -117,24 +117,24 @@ namespace NetFSTools
                             IFileInformationProvider IFIP =
                                 (IFileInformationProvider)FSS.GetValidator(__ScannerContext);
                             bool IsDirectory = false;
-                            bool IsFragment = false;
+                            bool IsDeleted = false;
                             string FileName = null;
-                            ulong LengthOfFile = 0;
-                            uint Sector = 0;
-                            uint Granularity = __Granularity;
+                            ulong FileStartAddress = 0;
+                            uint ClusterSize = 0;
+                            uint SkipBytes = __Granularity;
                             int ValidatorIndex = -1;
                             if ((IFIP.GetFileBaseInformation(Buffer, bOff, __ScannerContext,
-                                ref IsDirectory, ref IsFragment, ref FileName, ref LengthOfFile,
-                                ref Sector, ref Granularity, ref ValidatorIndex) == true) &&
-                                (FileName != null) && (IsFragment == false) && 
-                                (Sector != 0) && (LengthOfFile != 0) && (ValidatorIndex >= 0))
+                                ref IsDirectory, ref IsDeleted, ref FileName, ref FileStartAddress,
+                                ref ClusterSize, ref SkipBytes, ref ValidatorIndex) == true) &&
+                                (FileName != null) && (IsDeleted == false) && 
+                                (ClusterSize != 0) && (FileStartAddress != 0) && (ValidatorIndex >= 0))
                             {
                                 if ((IsDirectory == false) && (__ScannerContext.Validators[ValidatorIndex]
                                     is BaseFileSignatureValidator))
-                                    __AddFileInformation(ValidatorIndex, (uint)(LengthOfFile / __ScannerContext.SectorSize));
+                                    __AddFileInformation(ValidatorIndex, (uint)(FileStartAddress / __ScannerContext.SectorSize));
                                 else if ((IsDirectory == true) && (__ScannerContext.Validators[ValidatorIndex]
                                     is DirectoryValidator))
-                                    __AddDirectoryInformation(ValidatorIndex, (uint)(LengthOfFile / __ScannerContext.SectorSize));
+                                    __AddDirectoryInformation(ValidatorIndex, (uint)(FileStartAddress / __ScannerContext.SectorSize));
                             }
                         }
                     }
@@ -228,11 +228,11 @@ namespace NetFSTools
             //aligns to any sector size efficiently.
 
             uint ChunkSize = 0x500000;
-            uint ChunkIndex = (ChunkSize % __ScannerContext.SectorSize);
+            uint ChunkRemainder = (ChunkSize % __ScannerContext.SectorSize);
 
             //Align chunk size to sector size
-            if (ChunkIndex != 0)
-                ChunkSize -= ChunkIndex;
+            if (ChunkRemainder != 0)
+                ChunkSize -= ChunkRemainder;
 
             __ScannedSpace = __ScannerContext.Space;
             __Granularity = __ScannerContext.SectorSize;
