@@ -137,19 +137,19 @@ namespace NetFSTools
                     {
                         __CacheHits++;
                         uint offsetInLine = (uint)(StartCluster & __LineMask);
-                        uint masterClusters = ClusterCount;
+                        uint clustersFromLine = ClusterCount;
 
-                        if (masterClusters + offsetInLine > __ClustersPerLine)
-                            masterClusters = __ClustersPerLine - offsetInLine;
+                        if (clustersFromLine + offsetInLine > __ClustersPerLine)
+                            clustersFromLine = __ClustersPerLine - offsetInLine;
 
                         uint lineOffset = offsetInLine * cs;
-                        uint bytes = masterClusters * cs;
+                        uint bytes = clustersFromLine * cs;
 
                         Destination.FillFrom(this.__Lines[cacheItemIx].LineData, lineOffset, destOffset, bytes);
 
                         destOffset += bytes;
-                        StartCluster += masterClusters;
-                        ClusterCount -= masterClusters;
+                        StartCluster += clustersFromLine;
+                        ClusterCount -= clustersFromLine;
 
                         __Lines[cacheItemIx].AccessCounter++;
                         __Lines[cacheItemIx].LastAccessTime = DateTime.Now;
@@ -171,8 +171,8 @@ namespace NetFSTools
 
                     try
                     {
-                        ulong lineSize = (__Target.ClusterCount < (lineId << __LineBits) + __ClustersPerLine) ? (__Target.ClusterCount - (lineId << __LineBits)) : __ClustersPerLine;
-                        __Target.ReadClusters(lineId << __LineBits, (uint)lineSize, __Lines[cacheItemIx].LineData);
+                        ulong lineClusters = (__Target.ClusterCount < (lineId << __LineBits) + __ClustersPerLine) ? (__Target.ClusterCount - (lineId << __LineBits)) : __ClustersPerLine;
+                        __Target.ReadClusters(lineId << __LineBits, (uint)lineClusters, __Lines[cacheItemIx].LineData);
                     }
                     catch
                     {
