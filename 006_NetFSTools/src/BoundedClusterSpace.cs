@@ -47,14 +47,14 @@ namespace NetFSTools
         //Standard IO Read
         public void ReadClusters(ulong StartCluster, uint ClusterCount, Segment Destination)
         {
-            SpaceException.AssertParameters((IClusterSpace)this, StartCluster, ClusterCount, Destination);
+            SpaceException.AssertParameters(this, StartCluster, ClusterCount, Destination);
             __Target.ReadClusters(StartCluster + __StartCluster, ClusterCount, Destination);
         }
         //---------
         //Standard IO Write
         public void WriteClusters(ulong StartCluster, uint ClusterCount, Segment DataToWrite)
         {
-            SpaceException.AssertParameters((IClusterSpace)this, StartCluster, ClusterCount, DataToWrite);
+            SpaceException.AssertParameters(this, StartCluster, ClusterCount, DataToWrite);
             __Target.WriteClusters(StartCluster + __StartCluster, ClusterCount, DataToWrite);
         }
     }

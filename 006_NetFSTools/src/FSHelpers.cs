@@ -160,7 +160,7 @@ namespace NetFSTools
         ulong size=space.Size;
         while(size>0)
         {
-          uint l=(uint)buf.Size;
+          uint l=buf.Size;
           if(l>size) l=(uint)size;
           space.ReadData(read_pos,l,buf);
           buf.ReadData(0,l,bytes);

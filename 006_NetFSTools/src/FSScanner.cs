@@ -67,7 +67,7 @@ namespace NetFSTools
         void __ProcessBlock(Segment Buffer, ulong pos)
         {
             uint bOff = 0;
-            uint End = (uint)Buffer.Size;
+            uint End = Buffer.Size;
             while (bOff < End)
             {
                 //Stop the scan, if the job has been stopped

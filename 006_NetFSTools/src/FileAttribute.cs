@@ -22,7 +22,7 @@ namespace NetFSTools
             __Offset = AOffset;
             Int32 length = (Int32)ASegment.Size;
             Int64 segmentPtr = ASegment.Data.ToInt64();
-            if (!is_valid_attr_type(((ATTR_TYPES)Type))) throw new NTFSException("Invalid attribute type: " + this.Type);
+            if (!is_valid_attr_type(Type)) throw new NTFSException("Invalid attribute type: " + this.Type);
             if (((Int64)AOffset + this.Length) > length) throw new NTFSException("Invalid attribute length: " + this.Length);
             if ((AOffset + this.NameOffset) + (this.NameLength * 2) > length) throw new NTFSException("Invalid attribute name offset/length: " + this.NameOffset + "/" + this.NameLength);
         }
@@ -32,7 +32,7 @@ namespace NetFSTools
         public UInt32 Length { get { return (UInt32)System.Runtime.InteropServices.Marshal.ReadInt32(__Segment.Data, (int)__Offset + 4); } }
         public Boolean Resident { get { return System.Runtime.InteropServices.Marshal.ReadByte(__Segment.Data, (int)__Offset + 8) == 0; } }
         public UInt16 NameOffset { get { return (UInt16)(System.Runtime.InteropServices.Marshal.ReadInt16(__Segment.Data, (int)__Offset + 10)); } }
-        public Byte NameLength { get { return (byte)System.Runtime.InteropServices.Marshal.ReadByte(__Segment.Data, (int)__Offset + 9); } }
+        public Byte NameLength { get { return System.Runtime.InteropServices.Marshal.ReadByte(__Segment.Data, (int)__Offset + 9); } }
 
         public String Name
         {

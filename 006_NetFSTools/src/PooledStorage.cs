@@ -94,7 +94,7 @@ namespace NetFSTools
             __PoolBlockSize = information.GetUInt32("blksz");
             __ItemsCount = information.GetInt32("count");
             __ActiveBlockItemCount = information.GetInt32("actsz");
-            __ActiveBlock = (CLS[])__PoolItems[__PoolItems.Count - 1];
+            __ActiveBlock = __PoolItems[__PoolItems.Count - 1];
 
         }
 

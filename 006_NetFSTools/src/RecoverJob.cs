@@ -174,7 +174,7 @@ namespace NetFSTools
 						EnterPausableSection();
 						try
 						{
-							BytesToCopy = (uint)RecoverBuffer.Size;
+							BytesToCopy = RecoverBuffer.Size;
 							if (BytesToCopy > SizeToGo)
 								BytesToCopy = (uint)SizeToGo;
 

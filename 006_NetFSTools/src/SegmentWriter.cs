@@ -128,7 +128,7 @@ namespace NetFSTools
       {
         if(__IsNulFile) return 0;
         long new_pos=0;
-        WinHelpers.WinSetFilePointerEx(streamFile, 0, out new_pos, (uint)1);
+        WinHelpers.WinSetFilePointerEx(streamFile, 0, out new_pos, 1);
         return new_pos;
       }
       set
@@ -138,7 +138,7 @@ namespace NetFSTools
         long file_length=0;
         WinHelpers.WinGetFileSizeEx(streamFile, out file_length);        
         if(file_length>=value||__IsFileSparse)
-          WinHelpers.WinSetFilePointerEx(streamFile, value, out new_pos, (uint)0);
+          WinHelpers.WinSetFilePointerEx(streamFile, value, out new_pos, 0);
         else
         {
           
@@ -150,7 +150,7 @@ namespace NetFSTools
               zeroSeg=new Segment(2*1024*1024);
               zeroSeg.FillZero();
             }//if
-            WinHelpers.WinSetFilePointerEx(streamFile, file_length, out new_pos, (uint)0);
+            WinHelpers.WinSetFilePointerEx(streamFile, file_length, out new_pos, 0);
             long segmentCount = (value - file_length) / (long)zeroSeg.Size;
             int progressInPercents = 0;
             int newProgressInPercents = 0;
@@ -163,7 +163,7 @@ namespace NetFSTools
                 DoNotifyFillZero(true, newProgressInPercents, value);
               }//if
               progressInPercents = newProgressInPercents;
-              this.Write(zeroSeg, (uint)zeroSeg.Size);
+              this.Write(zeroSeg, zeroSeg.Size);
             }//for
             this.Write(zeroSeg, (uint)((value - file_length) % (long)zeroSeg.Size));
           }
@@ -172,7 +172,7 @@ namespace NetFSTools
             DoNotifyFillZero(false, 0, value);
           }//try
         }//if
-        WinHelpers.WinSetFilePointerEx(streamFile, 0, out new_pos, (uint)1);
+        WinHelpers.WinSetFilePointerEx(streamFile, 0, out new_pos, 1);
       }//set
     }//public override long Position
     public override void Write(Segment s, uint dataLength)
