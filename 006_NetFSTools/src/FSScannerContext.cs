@@ -143,12 +143,11 @@ namespace NetFSTools
         //Enumerate the structures of the given class that were found by the given validator type
         public IEnumerable<FSStructure> EnumStructures(EStructureClass Class, Type ValidatorType)
         {
-            foreach (FSStructure FSSS in EnumStructures(Class))
+            foreach (FSStructure FSS in EnumStructures(Class))
             {
-                FSStructure FSS = FSSS;
                 Type T = FSS.GetValidator(this).GetType();
                 if (T == ValidatorType)
-                    yield return FSSS;
+                    yield return FSS;
             }
         }
         //-------------------------
@@ -288,7 +287,6 @@ namespace NetFSTools
         public byte Validate()
         {
             byte Result = 0;
-            uint MissCount = 0;
             uint ValidAttemptCount = 0;
             uint dVal = 0;
             Segment CmpData = new Segment(__SectorSize);

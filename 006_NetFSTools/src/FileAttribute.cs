@@ -21,7 +21,6 @@ namespace NetFSTools
             __Segment = ASegment;
             __Offset = AOffset;
             Int32 length = (Int32)ASegment.Size;
-            Int64 segmentPtr = ASegment.Data.ToInt64();
             if (!is_valid_attr_type(Type)) throw new NTFSException("Invalid attribute type: " + this.Type);
             if (((Int64)AOffset + this.Length) > length) throw new NTFSException("Invalid attribute length: " + this.Length);
             if ((AOffset + this.NameOffset) + (this.NameLength * 2) > length) throw new NTFSException("Invalid attribute name offset/length: " + this.NameOffset + "/" + this.NameLength);
@@ -38,7 +37,6 @@ namespace NetFSTools
         {
             get
             {
-                Int32 length = (Int32)__Segment.Size;
                 Int64 segmentPtr = __Segment.Data.ToInt64();
                 return System.Runtime.InteropServices.Marshal.PtrToStringUni((IntPtr)(segmentPtr + __Offset + NameOffset), NameLength);
             }

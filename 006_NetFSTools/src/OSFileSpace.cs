@@ -41,8 +41,7 @@ public class OSFileSpace: IDisposable, Common.IClusterSpace, Common.ILinearSpace
     
     bool Success = WinATAReadIdentifySector(DeviceName, IdSectorData.Data);
     if(Success) {
-      IdSector sector = (IdSector) Marshal.PtrToStructure(IdSectorData.Data, typeof(IdSector));      
-      return sector;
+      return (IdSector) Marshal.PtrToStructure(IdSectorData.Data, typeof(IdSector));
     }
     throw new OSFileSpaceException(Marshal.GetLastWin32Error(), "Cannot obtain Identify sector for device: " + DeviceName +  ". Error code: " + Marshal.GetLastWin32Error(), DeviceName);    
   }
