@@ -157,9 +157,9 @@ namespace NetFSTools
 
 			try
 			{
-				ILinearSpace r = FSBlk.Provider.GetFileSpace(Item, FSBlk, RecoverContext);
+				ILinearSpace FileSpace = FSBlk.Provider.GetFileSpace(Item, FSBlk, RecoverContext);
 
-				UInt64 TotalSize = r.Size;
+				UInt64 TotalSize = FileSpace.Size;
 				UInt64 SizeToGo = TotalSize;
 				UInt64 Offset = 0;
 
@@ -178,7 +178,7 @@ namespace NetFSTools
 							if (BytesToCopy > SizeToGo)
 								BytesToCopy = (uint)SizeToGo;
 
-							r.ReadData(Offset, BytesToCopy, RecoverBuffer);
+							FileSpace.ReadData(Offset, BytesToCopy, RecoverBuffer);
 							if (!__WriteFile(h, RecoverBuffer.Data, BytesToCopy))
 								throw new IOException("Write error: " + Marshal.GetLastWin32Error());
 

@@ -110,8 +110,8 @@ namespace NetFSTools
       {
         if(__IsNulFile) return 0;
         long file_size=0;
-        bool b=WinHelpers.WinGetFileSizeEx(streamFile, out file_size);
-        if(!b) throw new SegmentWriterException("GetFileSizeEx file size failed");
+        bool got_size=WinHelpers.WinGetFileSizeEx(streamFile, out file_size);
+        if(!got_size) throw new SegmentWriterException("GetFileSizeEx file size failed");
         return file_size;
       }
     }//public long Length
