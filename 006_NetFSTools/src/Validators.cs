@@ -478,8 +478,8 @@ namespace NetFSTools
 		/// <returns>Established structure validation status</returns>
 		public override EStructureValidationStatus Validate(Segment Data, FSScannerContext Context, ref uint TagValue)
 		{
-			UInt16 us = (UInt16)Marshal.ReadInt16(Data.Data);
-			if (us == 0x4B50)
+			UInt16 MagicZIP = (UInt16)Marshal.ReadInt16(Data.Data);
+			if (MagicZIP == 0x4B50)
 				return EStructureValidationStatus.LooksLike;
 			return EStructureValidationStatus.Invalid;
 		}
@@ -523,8 +523,8 @@ namespace NetFSTools
 		/// <returns>Established structure validation status</returns>
 		public override EStructureValidationStatus Validate(Segment Data, FSScannerContext Context, ref uint TagValue)
 		{
-			UInt16 us = (UInt16)Marshal.ReadInt16(Data.Data);
-			if (us == 0x4D42)
+			UInt16 MagicBMP = (UInt16)Marshal.ReadInt16(Data.Data);
+			if (MagicBMP == 0x4D42)
 				return EStructureValidationStatus.LooksLike;
 			return EStructureValidationStatus.Invalid;
 		}
@@ -568,8 +568,8 @@ namespace NetFSTools
 		/// <returns>Established structure validation status</returns>
 		public override EStructureValidationStatus Validate(Segment Data, FSScannerContext Context, ref uint TagValue)
 		{
-			uint ul = (uint)Marshal.ReadInt32(Data.Data, 0);
-			if (ul == 0xE011CFD0)
+			uint MagicDOC = (uint)Marshal.ReadInt32(Data.Data, 0);
+			if (MagicDOC == 0xE011CFD0)
 				return EStructureValidationStatus.LooksLike;
 			return EStructureValidationStatus.Invalid;
 		}
@@ -627,8 +627,8 @@ namespace NetFSTools
 		/// <returns>Established structure validation status</returns>
 		public override EStructureValidationStatus Validate(Segment Data, FSScannerContext Context, ref uint TagValue)
 		{
-			uint ul = (uint)Marshal.ReadInt32(Data.Data, 0);
-			if (ul == 0x72613C21)
+			uint MagicLIB = (uint)Marshal.ReadInt32(Data.Data, 0);
+			if (MagicLIB == 0x72613C21)
 				return EStructureValidationStatus.LooksLike;
 			return EStructureValidationStatus.Invalid;
 		}
