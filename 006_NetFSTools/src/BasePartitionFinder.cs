@@ -26,8 +26,8 @@ namespace NetFSTools
       try
       {
         LinearSpace.ReadData(AbsolutePosition,512,__TmpSectorBuffer);
-        uint Err=0;
-        if(__NTFSBootSectorValidator.Validate(__TmpSectorBuffer,null,ref Err)!=EStructureValidationStatus.Invalid)
+        uint TagValue=0;
+        if(__NTFSBootSectorValidator.Validate(__TmpSectorBuffer,null,ref TagValue)!=EStructureValidationStatus.Invalid)
         {
           Result=new NTFSBootSector(__TmpSectorBuffer);
           return true;
@@ -45,8 +45,8 @@ namespace NetFSTools
       try
       {
         LinearSpace.ReadData(AbsolutePosition,512,__TmpSectorBuffer);
-        uint Err=0;
-        if(__MBRValidator.Validate(__TmpSectorBuffer,null,ref Err)!=EStructureValidationStatus.Invalid)
+        uint TagValue=0;
+        if(__MBRValidator.Validate(__TmpSectorBuffer,null,ref TagValue)!=EStructureValidationStatus.Invalid)
         {
           Result=new MBR(__TmpSectorBuffer);
           return true;

@@ -31,8 +31,8 @@ namespace NetFSTools
         public static bool IsValid(Segment bootSector)
         {
             FAT16BootSectorValidator validator = new FAT16BootSectorValidator();
-            UInt32 errLength = 0;
-            if (EStructureValidationStatus.Invalid == validator.Validate(bootSector, null, ref errLength))
+            UInt32 tagValue = 0;
+            if (EStructureValidationStatus.Invalid == validator.Validate(bootSector, null, ref tagValue))
                 return false;
             else
                 return true;

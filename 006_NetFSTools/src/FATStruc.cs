@@ -71,8 +71,8 @@ namespace NetFSTools
         {
             if ((UInt16)Marshal.ReadInt16(Sector.Data, 510) != (UInt16)0xAA55)
                 return 0;
-            byte fatNumbers = (byte)Marshal.ReadByte(Sector.Data, 16); 
-            if (fatNumbers == 0)
+            byte fatCount = (byte)Marshal.ReadByte(Sector.Data, 16); 
+            if (fatCount == 0)
                 return 0;
             UInt32 bytesPerSector = (UInt16)Marshal.ReadInt16(Sector.Data, 11); // word
             if ((bytesPerSector & (bytesPerSector - 1)) != 0)
@@ -85,12 +85,12 @@ namespace NetFSTools
                 return 0;
             UInt32 totalRootEntries = (UInt16)Marshal.ReadInt16(Sector.Data, 17); // word
             UInt32 rootDirectorySectors = ((totalRootEntries * 32) + (bytesPerSector - 1)) / bytesPerSector;
-            UInt32 totalSectors = (UInt16)Marshal.ReadInt16(Sector.Data, 14); // word
+            UInt32 reservedSectors = (UInt16)Marshal.ReadInt16(Sector.Data, 14); // word
             UInt32 smallSectors = (UInt16)Marshal.ReadInt16(Sector.Data, 19); // word
-            UInt32 bigSectors = (UInt16)Marshal.ReadInt16(Sector.Data, 22); // word
+            UInt32 fatSize16 = (UInt16)Marshal.ReadInt16(Sector.Data, 22); // word
             UInt32 fatSize;
-            if (bigSectors != 0)
-                fatSize = bigSectors;
+            if (fatSize16 != 0)
+                fatSize = fatSize16;
             else
                 fatSize = (UInt32)Marshal.ReadInt32(Sector.Data, 36); // longword
             UInt32 totalPartitionSectors;
@@ -98,7 +98,7 @@ namespace NetFSTools
                 totalPartitionSectors = smallSectors;
             else
                 totalPartitionSectors = (UInt32)Marshal.ReadInt32(Sector.Data, 32); // dword
-            UInt32 dataSectors = totalPartitionSectors - (totalSectors + fatNumbers * fatSize + rootDirectorySectors);
+            UInt32 dataSectors = totalPartitionSectors - (reservedSectors + fatCount * fatSize + rootDirectorySectors);
             UInt32 clusters = dataSectors / sectorsPerCluster;
             return clusters;
         }

@@ -41,8 +41,8 @@ namespace NetFSTools
             uint SectorSize = (UInt16)Marshal.ReadInt16(Data.Data, (int)0x0B);
             uint SectorsPerCluster = Marshal.ReadByte(Data.Data, (int)0x0D);
 
-            uint PartitionSize = SectorSize * SectorsPerCluster;
-            if (PartitionSize > 65536 || SectorSize == 0 || SectorsPerCluster == 0) return EStructureValidationStatus.Invalid;
+            uint ClusterSize = SectorSize * SectorsPerCluster;
+            if (ClusterSize > 65536 || SectorSize == 0 || SectorsPerCluster == 0) return EStructureValidationStatus.Invalid;
 
             UInt32 RootDirEntryCount = (UInt16)Marshal.ReadInt16(Data.Data, (int)0x11);
             UInt32 RootDirSize = (RootDirEntryCount * 32 + SectorSize - 1) / SectorSize;

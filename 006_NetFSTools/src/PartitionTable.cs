@@ -275,17 +275,17 @@ namespace NetFSTools
                     if (PartitionType == EPartitionType.Ext2Partition || PartitionType == EPartitionType.HFSPartition)
                     {
                         // Read Extended Boot Sector (EXT2) & HFS Volume Header
-                        Common.Segment ExtBucBuff = new Common.Segment(DiskSpace.ClusterSize);
-                        DiskSpace.ReadClusters(partitionInfo.StartingSector + 2, 1, ExtBucBuff);
+                        Common.Segment VolumeHeaderBuff = new Common.Segment(DiskSpace.ClusterSize);
+                        DiskSpace.ReadClusters(partitionInfo.StartingSector + 2, 1, VolumeHeaderBuff);
 
                         try
                         {
                             if (PartitionType == EPartitionType.HFSPartition)
                             {
                                 // Parse HFS Partition & Detect If HFSX Or HFS Or HFS+
-                                if (HFSVolumeHeader.IsHFSVolumeHeader(ExtBucBuff))
+                                if (HFSVolumeHeader.IsHFSVolumeHeader(VolumeHeaderBuff))
                                 {
-                                    PartitionType = HFSVolumeHeader.GetPartitionType(ExtBucBuff);
+                                    PartitionType = HFSVolumeHeader.GetPartitionType(VolumeHeaderBuff);
 
                                     partitionInfo.RealStartingSector += 2;
                                 }
@@ -293,15 +293,15 @@ namespace NetFSTools
                             else if (PartitionType == EPartitionType.Ext2Partition)
                             {
                                 // Parse EXT(2/3/4) Partition. 
-                                if (HFSVolumeHeader.IsHFSVolumeHeader(ExtBucBuff))
+                                if (HFSVolumeHeader.IsHFSVolumeHeader(VolumeHeaderBuff))
                                 {
-                                    PartitionType = HFSVolumeHeader.GetPartitionType(ExtBucBuff);
+                                    PartitionType = HFSVolumeHeader.GetPartitionType(VolumeHeaderBuff);
 
                                     partitionInfo.RealStartingSector += 2;
                                 }
-                                else if (NetFSTools.Ext.ExtBootSector.IsExtBootSector(ExtBucBuff))
+                                else if (NetFSTools.Ext.ExtBootSector.IsExtBootSector(VolumeHeaderBuff))
                                 {
-                                    PartitionType = NetFSTools.Ext.ExtBootSector.GetPartitionType(ExtBucBuff);
+                                    PartitionType = NetFSTools.Ext.ExtBootSector.GetPartitionType(VolumeHeaderBuff);
 
                                     partitionInfo.RealStartingSector += 2;
                                 }

@@ -21,22 +21,22 @@ namespace NetFSTools.FAT
         {
             if (!__FileSystem.Cached)
                 __FileSystem.Cached = true;
-            UInt64 startBit = startPos, destOfs = 0;
+            UInt64 bytePos = startPos, destOfs = 0;
        
-            while (startBit < startPos + size)
+            while (bytePos < startPos + size)
             {
-                Byte b = 0;
-                UInt64 bitStart = startBit * 8;
+                Byte bitmapByte = 0;
+                UInt64 bitStart = bytePos * 8;
                 // the entries of clusters bitStart + 2 to bitStart + 9 take __FATEntrySize bytes from a whole byte ofs on
                 UInt64 CurrentFATSectorToRead = (bitStart + 2) * __FATEntrySize / 8 / 512;
                 UInt64 ofs = (bitStart + 2) * __FATEntrySize / 8 % 512;
-                Int32 J = (ofs + __FATEntrySize) > 512 ? 2 : 1;
-                Segment d = new Segment(512 * J);
-                __FileSystem.Space.ReadClusters(__FATStartsAt + CurrentFATSectorToRead, (uint)J, d);
+                Int32 sectorsToRead = (ofs + __FATEntrySize) > 512 ? 2 : 1;
+                Segment fatSectors = new Segment(512 * sectorsToRead);
+                __FileSystem.Space.ReadClusters(__FATStartsAt + CurrentFATSectorToRead, (uint)sectorsToRead, fatSectors);
                 for (int i = 0; i < 8; ++i)
                 {
                     Int32 at = (Int32)(ofs + (UInt64)i * __FATEntrySize / 8), shift = (Int32)((UInt64)i * __FATEntrySize % 8);
-                    switch (__FATEntrySize == 32 ? Marshal.ReadInt32(d.Data, at) : ((UInt16)Marshal.ReadInt16(d.Data, at) >> shift) & (__FATEntrySize == 12 ? 0xFFF : 0xFFFF))
+                    switch (__FATEntrySize == 32 ? Marshal.ReadInt32(fatSectors.Data, at) : ((UInt16)Marshal.ReadInt16(fatSectors.Data, at) >> shift) & (__FATEntrySize == 12 ? 0xFFF : 0xFFFF))
                     {
                         case 0x0000:
                         case 0x0FFFFFF7:
@@ -45,13 +45,13 @@ namespace NetFSTools.FAT
                             }
                         default:
                             {
-                                b = (byte)(b | (1 << i));
+                                bitmapByte = (byte)(bitmapByte | (1 << i));
                                 break;
                             }
                     }
                 }
-                Marshal.WriteByte(destination.Data, (int)destOfs, b);
-                startBit++;
+                Marshal.WriteByte(destination.Data, (int)destOfs, bitmapByte);
+                bytePos++;
                 destOfs++;
             }
         }

@@ -23,16 +23,16 @@ namespace NetFSTools.FAT
     {
       // загружаем boot-сектор
       if(space==null) throw new ArgumentNullException("FATSytemData.IClusterSpace");
-      Segment s=new Segment(512);
-      space.ReadClusters(startSector, 1, s);
+      Segment bootSector=new Segment(512);
+      space.ReadClusters(startSector, 1, bootSector);
             
-      __FatCommon = (FATStruc.SCommonBootSector)Marshal.PtrToStructure(s.Data,typeof(FATStruc.SCommonBootSector));
+      __FatCommon = (FATStruc.SCommonBootSector)Marshal.PtrToStructure(bootSector.Data,typeof(FATStruc.SCommonBootSector));
       // определяем тип FAT      
-      FATStruc.DetermineFatType(s,ref __FATType);      
+      FATStruc.DetermineFatType(bootSector,ref __FATType);      
       // читаем
       if(__FATType==FATType.FAT32)
       {
-        FATStruc.SFAT32BootSector FAT32bs = (FATStruc.SFAT32BootSector)Marshal.PtrToStructure(s.Data, typeof(FATStruc.SFAT32BootSector));
+        FATStruc.SFAT32BootSector FAT32bs = (FATStruc.SFAT32BootSector)Marshal.PtrToStructure(bootSector.Data, typeof(FATStruc.SFAT32BootSector));
         
         __RootClusterNumber = FAT32bs.ebpb.root_cluster;
         __SectorsPerFAT = FAT32bs.ebpb.fat_size_in_sectors;
@@ -43,7 +43,7 @@ namespace NetFSTools.FAT
       }
       else
       {
-        FATStruc.SFAT16BootSector FAT16bs = (FATStruc.SFAT16BootSector)Marshal.PtrToStructure(s.Data, typeof(FATStruc.SFAT16BootSector));
+        FATStruc.SFAT16BootSector FAT16bs = (FATStruc.SFAT16BootSector)Marshal.PtrToStructure(bootSector.Data, typeof(FATStruc.SFAT16BootSector));
         
         __SectorsPerFAT = (UInt64)FAT16bs.bpb.sectors_per_fat;
         __RootClusterNumber = FAT16bs.bpb.reserved_sectors + FAT16bs.bpb.fats * (Int64)__SectorsPerFAT;
