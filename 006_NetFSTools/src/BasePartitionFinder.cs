@@ -63,7 +63,7 @@ namespace NetFSTools
     {
       try
       {
-        LinearSpace.ReadData(BootSector.MFTlcn*BootSector.ClusterSize+PartitionStartSector*SectorSize,(uint)__TmpMFTBuffer.Size,__TmpMFTBuffer);
+        LinearSpace.ReadData(BootSector.MFTlcn*BootSector.ClusterSize+PartitionStartSector*SectorSize,__TmpMFTBuffer.Size,__TmpMFTBuffer);
         NTFSFileEntry file_entry=new NTFSFileEntry(__TmpMFTBuffer,SectorSize,false,NetFSConstants.NTFS_MFT_REF_UNKNOWN);
         foreach(NTFSFileNameAttr fn in file_entry.EnumFileNames()) if(fn.FileName=="$MFT") return true;
         return false;

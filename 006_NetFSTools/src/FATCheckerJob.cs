@@ -13,7 +13,7 @@ namespace NetFSTools
         {
             this.SetupActionAndIncrement("Checking FAT boot sector...");
             this.Emit(ESpaceCheckerMessageType.fscmtNotify, "Checking FAT boot sector...");
-            this.SetupPercent((UInt32)0);
+            this.SetupPercent(0);
 
             FATType FatType = FATType.FAT12;
             Segment Buf = new Segment(Space.ClusterSize);

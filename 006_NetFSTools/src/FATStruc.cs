@@ -69,9 +69,9 @@ namespace NetFSTools
 
         private static uint __GetFatClusters(Segment Sector)
         {
-            if ((UInt16)Marshal.ReadInt16(Sector.Data, 510) != (UInt16)0xAA55)
+            if ((UInt16)Marshal.ReadInt16(Sector.Data, 510) != 0xAA55)
                 return 0;
-            byte fatCount = (byte)Marshal.ReadByte(Sector.Data, 16); 
+            byte fatCount = Marshal.ReadByte(Sector.Data, 16); 
             if (fatCount == 0)
                 return 0;
             UInt32 bytesPerSector = (UInt16)Marshal.ReadInt16(Sector.Data, 11); // word
@@ -81,7 +81,7 @@ namespace NetFSTools
             if ((sectorsPerCluster & (sectorsPerCluster - 1)) != 0)
                 return 0;
             UInt32 bytesPerCluster = bytesPerSector * (UInt32)sectorsPerCluster;
-            if ((uint)bytesPerCluster > 65536u || bytesPerSector == 0 || sectorsPerCluster == 0)
+            if (bytesPerCluster > 65536u || bytesPerSector == 0 || sectorsPerCluster == 0)
                 return 0;
             UInt32 totalRootEntries = (UInt16)Marshal.ReadInt16(Sector.Data, 17); // word
             UInt32 rootDirectorySectors = ((totalRootEntries * 32) + (bytesPerSector - 1)) / bytesPerSector;

@@ -34,24 +34,24 @@ namespace NetFSTools
 
         public override EStructureValidationStatus Validate(Segment Data, FSScannerContext Context, ref uint TagValue)
         {
-            if ((UInt16)Marshal.ReadInt16(Data.Data, (int)0x1FE) != 0xAA55) return EStructureValidationStatus.Invalid;
-            Byte FATCount = Marshal.ReadByte(Data.Data, (int)0x10);
+            if ((UInt16)Marshal.ReadInt16(Data.Data, 0x1FE) != 0xAA55) return EStructureValidationStatus.Invalid;
+            Byte FATCount = Marshal.ReadByte(Data.Data, 0x10);
             if (FATCount == 0) return EStructureValidationStatus.Invalid;     // FAT count always >= 1.
 
-            uint SectorSize = (UInt16)Marshal.ReadInt16(Data.Data, (int)0x0B);
-            uint SectorsPerCluster = Marshal.ReadByte(Data.Data, (int)0x0D);
+            uint SectorSize = (UInt16)Marshal.ReadInt16(Data.Data, 0x0B);
+            uint SectorsPerCluster = Marshal.ReadByte(Data.Data, 0x0D);
 
             uint ClusterSize = SectorSize * SectorsPerCluster;
             if (ClusterSize > 65536 || SectorSize == 0 || SectorsPerCluster == 0) return EStructureValidationStatus.Invalid;
 
-            UInt32 RootDirEntryCount = (UInt16)Marshal.ReadInt16(Data.Data, (int)0x11);
+            UInt32 RootDirEntryCount = (UInt16)Marshal.ReadInt16(Data.Data, 0x11);
             UInt32 RootDirSize = (RootDirEntryCount * 32 + SectorSize - 1) / SectorSize;
 
-            UInt32 ReservedSectors = (UInt16)Marshal.ReadInt16(Data.Data, (int)0xE);
-            UInt32 PartitionSectorsOld = (UInt16)Marshal.ReadInt16(Data.Data, (int)0x13);
-            UInt32 SectorsPerFATOld = (UInt16)Marshal.ReadInt16(Data.Data, (int)0x16);
+            UInt32 ReservedSectors = (UInt16)Marshal.ReadInt16(Data.Data, 0xE);
+            UInt32 PartitionSectorsOld = (UInt16)Marshal.ReadInt16(Data.Data, 0x13);
+            UInt32 SectorsPerFATOld = (UInt16)Marshal.ReadInt16(Data.Data, 0x16);
             UInt32 PartitionSectors;
-            if (PartitionSectorsOld != 0) PartitionSectors = PartitionSectorsOld; else PartitionSectors = (UInt32)Marshal.ReadInt32(Data.Data, (int)0x20);
+            if (PartitionSectorsOld != 0) PartitionSectors = PartitionSectorsOld; else PartitionSectors = (UInt32)Marshal.ReadInt32(Data.Data, 0x20);
 
             UInt32 SectorsPerFAT;
             if (SectorsPerFATOld != 0) SectorsPerFAT = SectorsPerFATOld; else SectorsPerFAT = (UInt32)Marshal.ReadInt32(Data.Data, 0x24);
@@ -64,8 +64,7 @@ namespace NetFSTools
 
         protected bool CheckBootSignature(Segment segment)
         {
-            bool Result = Marshal.ReadByte(segment.Data, 0x42) == 0x29 || Marshal.ReadByte(segment.Data, 0x26) == 0x29;
-            return Result;
+            return Marshal.ReadByte(segment.Data, 0x42) == 0x29 || Marshal.ReadByte(segment.Data, 0x26) == 0x29;
         }
     }
 

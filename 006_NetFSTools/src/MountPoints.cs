@@ -31,8 +31,7 @@ namespace NetFSTools
 
         public string MountPoint(uint index)
         {
-            string Result = MountPoint(mountPointsObj, index);
-            return Result;
+            return MountPoint(mountPointsObj, index);
         }
 
         private IntPtr mountPointsObj;

@@ -41,8 +41,8 @@ namespace NetFSTools.FAT
 			totalClusters += (UInt64)(fileSize % __FS.SystemData.BytesPerCluster == 0 ? 0 : 1);
 			if (firstCluster + totalClusters > space.ClusterCount) // may be overlapped on root dir
 			{
-				UInt64 overlap = ((UInt64)firstCluster) + totalClusters - (UInt64)space.ClusterCount;
-				totalClusters = (UInt64)space.ClusterCount - ((UInt64)firstCluster);
+				UInt64 overlap = firstCluster + totalClusters - space.ClusterCount;
+				totalClusters = space.ClusterCount - firstCluster;
 				extList.AddMapping(0, FATFileSystem.GetRealClusterNumber(firstCluster), totalClusters);
 				extList.AddMapping(extList.HighestVCN + 1, 0xFFFFFFFFFFFFFFFE, overlap);
 			}

@@ -18,8 +18,7 @@ namespace NetFSTools.FAT
 			if (fileSystem.IsRootDirDescriptor(this.Descriptor) && ((FATFileSystem)(fileSystem)).SystemData.FATType != FATType.FAT32)
 			{
         FATChain chain = new FATChain(fileSystem as FATFileSystem, (uint)((FATFileSystem)(fileSystem)).SystemData.RootClusterNumber);
-        Common.IClusterSpace tmp = new FATClusterSpace(fileSystem.Space, chain);
-        space = tmp;
+        space = new FATClusterSpace(fileSystem.Space, chain);
 			}
 			else
 			{
@@ -32,7 +31,7 @@ namespace NetFSTools.FAT
 			{
 				currentNameInfo = new FATFileNameInfo(this.FirstCluster, space, offset,
 					((FATDescriptor)Descriptor).FileNameInfo.IsDeleted && !fileSystem.IsRootDirDescriptor(this.Descriptor));
-				if (currentNameInfo.FileName[0] == (Byte)0)
+				if (currentNameInfo.FileName[0] == 0)
 					yield break;
 				offset += currentNameInfo.UsedOffset;
 				if (currentNameInfo.FATAttributes == FATFileAttibutes.VolumeID)

@@ -58,11 +58,7 @@ namespace NetFSTools.FAT
         {
 			Initialize();
 
-			Common.ILinearSpace space;
-
-			space = new ClusterLinearizer(__ObjectSpace, ((FATFileNameInfo)__FileNameInfo).FileSize);
-
-            yield return space;
+			yield return new ClusterLinearizer(__ObjectSpace, ((FATFileNameInfo)__FileNameInfo).FileSize);
 		}
 
         public System.Collections.Generic.IEnumerable<NetFSTools.IFileNameInfo> EnumFileNames()

@@ -291,7 +291,7 @@ namespace NetFSTools.FAT
 
         private Int32 GetDataFromBits(UInt16 data, int offset, int count)
         {
-            return (Int32)(data >> offset) & (1 << count) - 1;
+            return (data >> offset) & (1 << count) - 1;
         }
 
         #endregion private methods

@@ -45,7 +45,7 @@ namespace NetFSTools.FAT
       {
         FATStruc.SFAT16BootSector FAT16bs = (FATStruc.SFAT16BootSector)Marshal.PtrToStructure(bootSector.Data, typeof(FATStruc.SFAT16BootSector));
         
-        __SectorsPerFAT = (UInt64)FAT16bs.bpb.sectors_per_fat;
+        __SectorsPerFAT = FAT16bs.bpb.sectors_per_fat;
         __RootClusterNumber = FAT16bs.bpb.reserved_sectors + FAT16bs.bpb.fats * (Int64)__SectorsPerFAT;
         __TotalSectorsCount = FAT16bs.bpb.sectors==0 ? FAT16bs.bpb.large_sectors : FAT16bs.bpb.sectors;
         
