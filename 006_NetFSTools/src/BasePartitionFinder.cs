@@ -119,7 +119,7 @@ namespace NetFSTools
               ulong sectors_count=mbr.Entries[i].sectors_count;
               if(sectors_count<16||starting_sector+sectors_count>max_sector) continue;
               //Если это не расширенная часть, пробуем искать стартовый сектор со структурой правильной FS                            
-              if(pt!=0x0F&&pt!=0x05&&pt!=0)
+              if(pt!=MBR.PARTITION_XINT13_EXTENDED&&pt!=MBR.PARTITION_EXTENDED&&pt!=MBR.PARTITION_ENTRY_UNUSED)
                 if(mbr.Entries[i].boot_state==0x00||mbr.Entries[i].boot_state==0x80)
                 {
                   //Если структура в искомом секторе не встречалась, значит что-то надумали...

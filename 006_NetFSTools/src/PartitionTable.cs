@@ -123,7 +123,7 @@ namespace NetFSTools
                 MBR.SPartitionEntry part_rec = mbr.Entries[PartitionIndex];
 
                 // Check for Extended Partition Entry
-                if (part_rec.partition_type == 0x05)
+                if (part_rec.partition_type == MBR.PARTITION_EXTENDED)
                 {
                     if (AddressScheme == PartitionAddressScheme.pasStandard)
                     {
@@ -162,7 +162,7 @@ namespace NetFSTools
                         }
                     }
                 }
-                else if (part_rec.partition_type == 0x0F)
+                else if (part_rec.partition_type == MBR.PARTITION_XINT13_EXTENDED)
                 {
                     PartitionInfo partitionInfo = new PartitionInfo();
                     // Fill Partition Extended Info
@@ -340,7 +340,7 @@ namespace NetFSTools
             {
                 MBR.SPartitionEntry part_rec = mbr.Entries[EntryIdx];
 
-                if (part_rec.partition_type == 0x05)
+                if (part_rec.partition_type == MBR.PARTITION_EXTENDED)
                 {
                     if (AddressScheme == PartitionAddressScheme.pasStandard)
                     {
@@ -357,7 +357,7 @@ namespace NetFSTools
                             yield return sect;
                     }
                 }
-                else if (part_rec.partition_type == 0x0F)
+                else if (part_rec.partition_type == MBR.PARTITION_XINT13_EXTENDED)
                 {
                     yield return AbsoluteMbrSector + part_rec.starting_sector;
 

@@ -44,7 +44,7 @@ namespace NetFSTools.FAT
 				UInt64 overlap = firstCluster + totalClusters - space.ClusterCount;
 				totalClusters = space.ClusterCount - firstCluster;
 				extList.AddMapping(0, FATFileSystem.GetRealClusterNumber(firstCluster), totalClusters);
-				extList.AddMapping(extList.HighestVCN + 1, 0xFFFFFFFFFFFFFFFE, overlap);
+				extList.AddMapping(extList.HighestVCN + 1, ExtentList.NONE_CLUSTER, overlap);
 			}
 			else 
 			{

@@ -53,7 +53,7 @@ namespace NetFSTools.FAT
                 return;
             }
 
-            if (Marshal.ReadByte(segment.Data, (int)localOffset + 11) == 0x0F)
+            if ((FATFileAttibutes)Marshal.ReadByte(segment.Data, (int)localOffset + 11) == FATFileAttibutes.LongName)
                 localOffset = ReadLongName(localOffset, segment);
 
             IntPtr ptr = (IntPtr)((long)segment.Data + (long)localOffset);
@@ -253,7 +253,7 @@ namespace NetFSTools.FAT
         {
             ulong _offset = currentOffset;
 
-            while (Marshal.ReadByte(segment.Data, (int)_offset + 11) == 0x0F)
+            while ((FATFileAttibutes)Marshal.ReadByte(segment.Data, (int)_offset + 11) == FATFileAttibutes.LongName)
             {
                 string tempName = "";
                 for (int i = 1; i < 11; i += 2)
