@@ -26,8 +26,8 @@ namespace NetFSTools
       try
       {
         LinearSpace.ReadData(AbsolutePosition,512,__TmpSectorBuffer);
-        uint Err=0;
-        if(__NTFSBootSectorValidator.Validate(__TmpSectorBuffer,null,ref Err)!=EStructureValidationStatus.Invalid)
+        uint TagValue=0;
+        if(__NTFSBootSectorValidator.Validate(__TmpSectorBuffer,null,ref TagValue)!=EStructureValidationStatus.Invalid)
         {
           Result=new NTFSBootSector(__TmpSectorBuffer);
           return true;
@@ -45,8 +45,8 @@ namespace NetFSTools
       try
       {
         LinearSpace.ReadData(AbsolutePosition,512,__TmpSectorBuffer);
-        uint Err=0;
-        if(__MBRValidator.Validate(__TmpSectorBuffer,null,ref Err)!=EStructureValidationStatus.Invalid)
+        uint TagValue=0;
+        if(__MBRValidator.Validate(__TmpSectorBuffer,null,ref TagValue)!=EStructureValidationStatus.Invalid)
         {
           Result=new MBR(__TmpSectorBuffer);
           return true;
@@ -63,7 +63,7 @@ namespace NetFSTools
     {
       try
       {
-        LinearSpace.ReadData(BootSector.MFTlcn*BootSector.ClusterSize+PartitionStartSector*SectorSize,(uint)__TmpMFTBuffer.Size,__TmpMFTBuffer);
+        LinearSpace.ReadData(BootSector.MFTlcn*BootSector.ClusterSize+PartitionStartSector*SectorSize,__TmpMFTBuffer.Size,__TmpMFTBuffer);
         NTFSFileEntry file_entry=new NTFSFileEntry(__TmpMFTBuffer,SectorSize,false,NetFSConstants.NTFS_MFT_REF_UNKNOWN);
         foreach(NTFSFileNameAttr fn in file_entry.EnumFileNames()) if(fn.FileName=="$MFT") return true;
         return false;
@@ -119,7 +119,7 @@ namespace NetFSTools
               ulong sectors_count=mbr.Entries[i].sectors_count;
               if(sectors_count<16||starting_sector+sectors_count>max_sector) continue;
               //Если это не расширенная часть, пробуем искать стартовый сектор со структурой правильной FS                            
-              if(pt!=0x0F&&pt!=0x05&&pt!=0)
+              if(pt!=MBR.PARTITION_XINT13_EXTENDED&&pt!=MBR.PARTITION_EXTENDED&&pt!=MBR.PARTITION_ENTRY_UNUSED)
                 if(mbr.Entries[i].boot_state==0x00||mbr.Entries[i].boot_state==0x80)
                 {
                   //Если структура в искомом секторе не встречалась, значит что-то надумали...

@@ -123,7 +123,7 @@ namespace NetFSTools
                 MBR.SPartitionEntry part_rec = mbr.Entries[PartitionIndex];
 
                 // Check for Extended Partition Entry
-                if (part_rec.partition_type == 0x05)
+                if (part_rec.partition_type == MBR.PARTITION_EXTENDED)
                 {
                     if (AddressScheme == PartitionAddressScheme.pasStandard)
                     {
@@ -162,7 +162,7 @@ namespace NetFSTools
                         }
                     }
                 }
-                else if (part_rec.partition_type == 0x0F)
+                else if (part_rec.partition_type == MBR.PARTITION_XINT13_EXTENDED)
                 {
                     PartitionInfo partitionInfo = new PartitionInfo();
                     // Fill Partition Extended Info
@@ -275,17 +275,17 @@ namespace NetFSTools
                     if (PartitionType == EPartitionType.Ext2Partition || PartitionType == EPartitionType.HFSPartition)
                     {
                         // Read Extended Boot Sector (EXT2) & HFS Volume Header
-                        Common.Segment ExtBucBuff = new Common.Segment(DiskSpace.ClusterSize);
-                        DiskSpace.ReadClusters(partitionInfo.StartingSector + 2, 1, ExtBucBuff);
+                        Common.Segment VolumeHeaderBuff = new Common.Segment(DiskSpace.ClusterSize);
+                        DiskSpace.ReadClusters(partitionInfo.StartingSector + 2, 1, VolumeHeaderBuff);
 
                         try
                         {
                             if (PartitionType == EPartitionType.HFSPartition)
                             {
                                 // Parse HFS Partition & Detect If HFSX Or HFS Or HFS+
-                                if (HFSVolumeHeader.IsHFSVolumeHeader(ExtBucBuff))
+                                if (HFSVolumeHeader.IsHFSVolumeHeader(VolumeHeaderBuff))
                                 {
-                                    PartitionType = HFSVolumeHeader.GetPartitionType(ExtBucBuff);
+                                    PartitionType = HFSVolumeHeader.GetPartitionType(VolumeHeaderBuff);
 
                                     partitionInfo.RealStartingSector += 2;
                                 }
@@ -293,15 +293,15 @@ namespace NetFSTools
                             else if (PartitionType == EPartitionType.Ext2Partition)
                             {
                                 // Parse EXT(2/3/4) Partition. 
-                                if (HFSVolumeHeader.IsHFSVolumeHeader(ExtBucBuff))
+                                if (HFSVolumeHeader.IsHFSVolumeHeader(VolumeHeaderBuff))
                                 {
-                                    PartitionType = HFSVolumeHeader.GetPartitionType(ExtBucBuff);
+                                    PartitionType = HFSVolumeHeader.GetPartitionType(VolumeHeaderBuff);
 
                                     partitionInfo.RealStartingSector += 2;
                                 }
-                                else if (NetFSTools.Ext.ExtBootSector.IsExtBootSector(ExtBucBuff))
+                                else if (NetFSTools.Ext.ExtBootSector.IsExtBootSector(VolumeHeaderBuff))
                                 {
-                                    PartitionType = NetFSTools.Ext.ExtBootSector.GetPartitionType(ExtBucBuff);
+                                    PartitionType = NetFSTools.Ext.ExtBootSector.GetPartitionType(VolumeHeaderBuff);
 
                                     partitionInfo.RealStartingSector += 2;
                                 }
@@ -340,7 +340,7 @@ namespace NetFSTools
             {
                 MBR.SPartitionEntry part_rec = mbr.Entries[EntryIdx];
 
-                if (part_rec.partition_type == 0x05)
+                if (part_rec.partition_type == MBR.PARTITION_EXTENDED)
                 {
                     if (AddressScheme == PartitionAddressScheme.pasStandard)
                     {
@@ -357,7 +357,7 @@ namespace NetFSTools
                             yield return sect;
                     }
                 }
-                else if (part_rec.partition_type == 0x0F)
+                else if (part_rec.partition_type == MBR.PARTITION_XINT13_EXTENDED)
                 {
                     yield return AbsoluteMbrSector + part_rec.starting_sector;
 
