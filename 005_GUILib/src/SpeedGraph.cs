@@ -126,8 +126,8 @@ namespace GUILib
         public void AddValue(DataPoint new_value, CursorDirection cursorDirection)
         {
             __LastCursorDirection = cursorDirection;
-            long k1 = new_value.X * __DrawingRect.Width / __MaxX;
-            long k2 = (new_value.X + __BlockSize) * __DrawingRect.Width / __MaxX;
+            long firstColumn = new_value.X * __DrawingRect.Width / __MaxX;
+            long lastColumn = (new_value.X + __BlockSize) * __DrawingRect.Width / __MaxX;
             if (new_value.X / __BlockSize >= MAX_GRAPH_DATA)
             {
                 return;
@@ -148,53 +148,53 @@ namespace GUILib
                 return;
             }
 
-            if (k1 != k2 && k1 > 0 && cursorDirection == CursorDirection.Forward)
+            if (firstColumn != lastColumn && firstColumn > 0 && cursorDirection == CursorDirection.Forward)
             {
-                k1--;
+                firstColumn--;
             }
 
-            for (long i = k1; i <= k2 && i < __DrawingRect.Width; i++)
+            for (long i = firstColumn; i <= lastColumn && i < __DrawingRect.Width; i++)
             {
                 __GraphVertexLeft[i].X = i + __DrawingRect.X;
                 __GraphVertexRight[i].X = i + __DrawingRect.X;
                 
-                long k;
-                long m;
-                GetRoundData((long)(i * __CurrentHScale), (long)((i + 1) * __CurrentHScale), out k, out m);
-                bool flag = false;
-                if (k == m)
+                long ny1;
+                long ny2;
+                GetRoundData((long)(i * __CurrentHScale), (long)((i + 1) * __CurrentHScale), out ny1, out ny2);
+                bool full = false;
+                if (ny1 == ny2)
                 {
-                    flag = true;
+                    full = true;
                 }
 
-                if (k < 0)
+                if (ny1 < 0)
                 {
-                    __GraphVertexLeft[i].Y = k;
-                    __GraphVertexRight[i].Y = k;
+                    __GraphVertexLeft[i].Y = ny1;
+                    __GraphVertexRight[i].Y = ny1;
                 }
                 else
                 {
-                    __GraphVertexLeft[i].Y = ((__DrawingRect.Y + __DrawingRect.Height) - (k * __CurrentVScale)) - 1;
+                    __GraphVertexLeft[i].Y = ((__DrawingRect.Y + __DrawingRect.Height) - (ny1 * __CurrentVScale)) - 1;
 
                     if ((i > 0) && (Math.Abs((int)__GraphVertexLeft[i].Y - (int)__GraphVertexRight[i - 1].Y) == 1) &&
                         (Math.Abs(__GraphVertexLeft[i].Y - __LastNotCorrectedValue) < 1) &&
                         (__LastNotCorrectedX >= i - 3))
                     {
                         __GraphVertexLeft[i].Y = __GraphVertexRight[i - 1].Y;
-                        if (flag)
+                        if (full)
                         {
                             __GraphVertexRight[i].Y = __GraphVertexLeft[i].Y;
                         }
                         else
                         {
-                            __GraphVertexRight[i].Y = ((__DrawingRect.Y + __DrawingRect.Height) - (m * __CurrentVScale)) - 1;
+                            __GraphVertexRight[i].Y = ((__DrawingRect.Y + __DrawingRect.Height) - (ny2 * __CurrentVScale)) - 1;
                             __LastNotCorrectedX = i;
                             __LastNotCorrectedValue = __GraphVertexRight[i].Y;
                         }
                     }
                     else
                     {
-                        __GraphVertexRight[i].Y = ((__DrawingRect.Y + __DrawingRect.Height) - (m * __CurrentVScale)) - 1;
+                        __GraphVertexRight[i].Y = ((__DrawingRect.Y + __DrawingRect.Height) - (ny2 * __CurrentVScale)) - 1;
                         __LastNotCorrectedX = i;
                         __LastNotCorrectedValue = __GraphVertexRight[i].Y;
                     }
@@ -213,25 +213,25 @@ namespace GUILib
                 currentPointerX = (int)(i + __DrawingRect.X);
             }
 
-            int count = (int)(k2 - k1);
+            int count = (int)(lastColumn - firstColumn);
             switch (cursorDirection)
             {
                 case CursorDirection.Forward:
-                    Invalidate(new Rectangle((int)k1 - 1 + __DrawingRect.X, __DrawingRect.Y, 2 + count, __DrawingRect.Height));
+                    Invalidate(new Rectangle((int)firstColumn - 1 + __DrawingRect.X, __DrawingRect.Y, 2 + count, __DrawingRect.Height));
                     break;
 
                 case CursorDirection.Backward:
-                    if (k1 != k2)
+                    if (firstColumn != lastColumn)
                     {
                         ReScaleGraph();
                         Invalidate();
                     }
                     else
-                        Invalidate(new Rectangle((int)k1 + __DrawingRect.X, __DrawingRect.Y, 2 + count, __DrawingRect.Height));
+                        Invalidate(new Rectangle((int)firstColumn + __DrawingRect.X, __DrawingRect.Y, 2 + count, __DrawingRect.Height));
                     break;
 
                 case CursorDirection.None:
-                    Invalidate(new Rectangle((int)k1 - 1 + __DrawingRect.X, __DrawingRect.Y, 3 + count, __DrawingRect.Height));
+                    Invalidate(new Rectangle((int)firstColumn - 1 + __DrawingRect.X, __DrawingRect.Y, 3 + count, __DrawingRect.Height));
                     break;
             }
         }
