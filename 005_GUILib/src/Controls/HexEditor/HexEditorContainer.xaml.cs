@@ -506,17 +506,17 @@ namespace GUILib.Controls.HexEditor
 					hexEditorControl.__Lines.Add(captionLine);
 				}
 
-				uint offset;
+				uint lineSize;
 				if ((ulong)((long)newData.Size - realOffset) < hexEditorControl.BytesPerLine)
 				{
-					offset = (uint)((long)newData.Size - realOffset);
+					lineSize = (uint)((long)newData.Size - realOffset);
 				}
 				else
 				{
-					offset = hexEditorControl.BytesPerLine;
+					lineSize = hexEditorControl.BytesPerLine;
 				}
 
-				Segment dataLine = new Segment(newData, (uint)realOffset, offset);
+				Segment dataLine = new Segment(newData, (uint)realOffset, lineSize);
 				HexEditorLine hexLine = CreateDataVisualLine(realOffset + hexEditorControl.DataStartsFrom, dataLine, hexEditorControl);
 
 				hexEditorControl.__Lines.Add(hexLine);
@@ -551,17 +551,17 @@ namespace GUILib.Controls.HexEditor
 					hexEditorControl.__Lines.Add(captionLine);
 				}
 
-				uint offset;
+				uint lineSize;
 				if ((ulong)((long)hexEditorControl.Data.Size - realOffset) < newValue)
 				{
-					offset = (uint)((long)hexEditorControl.Data.Size - realOffset);
+					lineSize = (uint)((long)hexEditorControl.Data.Size - realOffset);
 				}
 				else
 				{
-					offset = newValue;
+					lineSize = newValue;
 				}
 
-				Segment dataLine = new Segment(hexEditorControl.Data, (uint)realOffset, offset);
+				Segment dataLine = new Segment(hexEditorControl.Data, (uint)realOffset, lineSize);
 				HexEditorLine hexLine = CreateDataVisualLine(realOffset + hexEditorControl.DataStartsFrom, dataLine, hexEditorControl);
 
 				hexEditorControl.__Lines.Add(hexLine);
