@@ -12,38 +12,38 @@ namespace GUILib
         #region FlowDocument helpers
         public static FlowDocument CopyFlowDocument(FlowDocument DocumentToCopy)
         {
-                MemoryStream M = new MemoryStream();
-                XamlWriter.Save(DocumentToCopy, M);
-                M.Seek(0, SeekOrigin.Begin);
+                MemoryStream stream = new MemoryStream();
+                XamlWriter.Save(DocumentToCopy, stream);
+                stream.Seek(0, SeekOrigin.Begin);
 
-                XmlReaderSettings It = new XmlReaderSettings();
-                It.CheckCharacters = false;
+                XmlReaderSettings settings = new XmlReaderSettings();
+                settings.CheckCharacters = false;
 
-                XmlReader read = XmlReader.Create(M, It);
+                XmlReader read = XmlReader.Create(stream, settings);
                 FlowDocument f = XamlReader.Load(read) as FlowDocument;
                 return f;
         }
 
         public static object CopyObject(object ObjectToCopy)
         {
-                MemoryStream M = new MemoryStream();
-                XamlWriter.Save(ObjectToCopy, M);
-                M.Seek(0, SeekOrigin.Begin);
+                MemoryStream stream = new MemoryStream();
+                XamlWriter.Save(ObjectToCopy, stream);
+                stream.Seek(0, SeekOrigin.Begin);
 
-                XmlReaderSettings It = new XmlReaderSettings();
-                It.CheckCharacters = false;
+                XmlReaderSettings settings = new XmlReaderSettings();
+                settings.CheckCharacters = false;
 
-                XmlReader read = XmlReader.Create(M, It);
+                XmlReader read = XmlReader.Create(stream, settings);
                 object o = XamlReader.Load(read);
                 return o;
         }
 
         public static FlowDocument FlowDocumentFromString(string DocumentXaml)
         {
-            XmlReaderSettings It = new XmlReaderSettings();
-            It.CheckCharacters = false;
+            XmlReaderSettings settings = new XmlReaderSettings();
+            settings.CheckCharacters = false;
 
-            XmlReader read = XmlReader.Create(new StringReader(DocumentXaml), It);
+            XmlReader read = XmlReader.Create(new StringReader(DocumentXaml), settings);
             return (FlowDocument)XamlReader.Load(read);
         }
         #endregion
