@@ -249,9 +249,9 @@ namespace GUILib
                 return 0;
             else
                 {
-                    double dturn;
-                    Double.TryParse(v, System.Globalization.NumberStyles.Number,null, out dturn);
-                    return dturn; 
+                    double result;
+                    Double.TryParse(v, System.Globalization.NumberStyles.Number,null, out result);
+                    return result; 
                 }
         }
 

@@ -61,7 +61,7 @@ namespace GUILib.Windows
 		#region ... WindowHandleSourceHook
 		private IntPtr WindowHandleSourceHook(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
 		{
-			IntPtr mh;
+			IntPtr systemMenu;
 
 			switch ((uint)msg)
 			{
@@ -75,10 +75,10 @@ namespace GUILib.Windows
 				#endregion // case WM_CLOSE
 				#region case WM_SHOWWINDOW
 				case WM_SHOWWINDOW:
-					mh = GetSystemMenu(hwnd, false);
-					if (mh != IntPtr.Zero)
+					systemMenu = GetSystemMenu(hwnd, false);
+					if (systemMenu != IntPtr.Zero)
 					{
-						EnableMenuItem(mh, SC_CLOSE, (__Grayed == true) ? MF_GRAYED : MF_ENABLED);
+						EnableMenuItem(systemMenu, SC_CLOSE, (__Grayed == true) ? MF_GRAYED : MF_ENABLED);
 					}
 					break;
 				#endregion // case WM_SHOWWINDOW
