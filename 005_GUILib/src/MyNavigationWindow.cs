@@ -258,8 +258,7 @@ namespace GUILib
         public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
             double d = (double)value;
-            var v = ((Int64)d).ToString("N0");
-            return v;
+            return ((Int64)d).ToString("N0");
         }
 
         #endregion

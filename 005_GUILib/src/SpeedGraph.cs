@@ -202,13 +202,13 @@ namespace GUILib
 
                 if (cursorDirection == CursorDirection.Forward)
                 {
-                    __GraphVertexLeft[i + 1].Y = (float)UNKNOWN_VALUE;
-                    __GraphVertexRight[i + 1].Y = (float)UNKNOWN_VALUE;
+                    __GraphVertexLeft[i + 1].Y = UNKNOWN_VALUE;
+                    __GraphVertexRight[i + 1].Y = UNKNOWN_VALUE;
                 }
                 else if (cursorDirection == CursorDirection.Backward && i - 1 > 0)
                 {
-                    __GraphVertexLeft[i - 1].Y = (float)UNKNOWN_VALUE;
-                    __GraphVertexRight[i - 1].Y = (float)UNKNOWN_VALUE;
+                    __GraphVertexLeft[i - 1].Y = UNKNOWN_VALUE;
+                    __GraphVertexRight[i - 1].Y = UNKNOWN_VALUE;
                 }
                 currentPointerX = (int)(i + __DrawingRect.X);
             }
@@ -567,7 +567,7 @@ namespace GUILib
                 {
                     int h = (int)(((float)(i * delta * __DrawingRect.Height)) / (float)__MaxY);
                     HGuides[i] = __DrawingRect.Y + __DrawingRect.Height - h;
-                    HGuideCaptions[i] = (long)(i * delta);
+                    HGuideCaptions[i] = i * delta;
                 }
             }
         }

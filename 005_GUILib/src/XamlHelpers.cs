@@ -20,8 +20,7 @@ namespace GUILib
                 settings.CheckCharacters = false;
 
                 XmlReader read = XmlReader.Create(stream, settings);
-                FlowDocument f = XamlReader.Load(read) as FlowDocument;
-                return f;
+                return XamlReader.Load(read) as FlowDocument;
         }
 
         public static object CopyObject(object ObjectToCopy)
@@ -34,8 +33,7 @@ namespace GUILib
                 settings.CheckCharacters = false;
 
                 XmlReader read = XmlReader.Create(stream, settings);
-                object o = XamlReader.Load(read);
-                return o;
+                return XamlReader.Load(read);
         }
 
         public static FlowDocument FlowDocumentFromString(string DocumentXaml)

@@ -468,7 +468,6 @@ namespace GUILib.Controls.HexEditor
 		private static void OnDrawDataRepresentationChanged(DependencyObject sender, DependencyPropertyChangedEventArgs e)
 		{
 			var control = sender as HexEditorContainer;
-			bool newValue = (bool)e.NewValue;
 
 			control.BuildElementToByteTable(control.BytesPerLine, control.DrawDataRepresentation);
 			control.OffsetCaptionLine.DrawDataRepresentation = control.DrawDataRepresentation;
@@ -531,7 +530,6 @@ namespace GUILib.Controls.HexEditor
 		{
 			var hexEditorControl = sender as HexEditorContainer;
 			byte newValue = (byte)e.NewValue;
-			byte oldValue = (byte)e.OldValue;
 
 			// This will trigger the necessary events.
 			hexEditorControl.OffsetCaptionLine.BytesPerLine = newValue;

@@ -377,7 +377,7 @@ namespace GUILib.Controls.HexEditor
                     retString += " ";
                 }
 
-                retString += String.Format("{0:X2}", (byte)Marshal.ReadByte(__Data.Data, i));
+                retString += String.Format("{0:X2}", Marshal.ReadByte(__Data.Data, i));
             }
 
             if (String.IsNullOrEmpty(__HexString))
