@@ -921,17 +921,17 @@ namespace GUILib.Controls.HexEditor
 			__ElementToByteTable.Clear();
 
 			int elementsCounter = 0;
-			for (; elementsCounter < (OffsetSectionSize + 4); elementsCounter++)
+			for (; elementsCounter < (OffsetSectionSize + SectionOffset); elementsCounter++)
 				__ElementToByteTable.Add(-1);
 
 			for (int i = 0; i < bytesPerLine; i++)
 			{
-				if (i > 0 && i % 8 == 0)
+				if (i > 0 && i % BytesPerSubsection == 0)
 				{
-					for (int j = elementsCounter; j < elementsCounter + 2; j++)
+					for (int j = elementsCounter; j < elementsCounter + SubsectionOffset; j++)
 						__ElementToByteTable.Add(-1);
 
-					elementsCounter += 2;
+					elementsCounter += SubsectionOffset;
 				}
 				else if (i > 0)
 				{
@@ -946,9 +946,9 @@ namespace GUILib.Controls.HexEditor
 
 			if (drawDataRepresentation)
 			{
-				for (int i = elementsCounter; i < elementsCounter + 4; i++)
+				for (int i = elementsCounter; i < elementsCounter + SectionOffset; i++)
 					__ElementToByteTable.Add(-1);
-				elementsCounter += 4;
+				elementsCounter += SectionOffset;
 
 				for (int i = 0; i < bytesPerLine; i++)
 				{
