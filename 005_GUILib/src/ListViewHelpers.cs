@@ -11,16 +11,16 @@ namespace GUILib
 		{
 			ArrayList selectedItems;
 			IList srcItems;
-			Int32 i;
+			Int32 count;
 			object item;
 			List<Object> newList;
 
 			selectedItems = new ArrayList(listView.SelectedItems);
 			srcItems = listView.Items;
 
-			i = srcItems.Count;
+			count = srcItems.Count;
 			newList = new List<Object>();
-			for (int j = 0; j < i; j++)
+			for (int j = 0; j < count; j++)
 			{
 				item = srcItems[j];
 				for (int k = 0; k < selectedItems.Count; k++)

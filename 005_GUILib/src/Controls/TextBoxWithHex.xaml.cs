@@ -105,12 +105,12 @@ namespace GUILib.Controls
 			{
 				if(e.KeyboardDevice.Modifiers != ModifierKeys.None)
 					return;
-				string k = e.Key.ToString();
-				if(k.Length > 2 || (k.Length == 2 && !k.StartsWith("D")))
+				string key = e.Key.ToString();
+				if(key.Length > 2 || (key.Length == 2 && !key.StartsWith("D")))
 					return;
-				if(k.StartsWith("D") && k.Length == 2)
-					k = k.Substring(1);
-				if(!this.IsStringValid(k))
+				if(key.StartsWith("D") && key.Length == 2)
+					key = key.Substring(1);
+				if(!this.IsStringValid(key))
 				{
 					e.Handled = true;
 					Keyboard.Focus(tbText);
