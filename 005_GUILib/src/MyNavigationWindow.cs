@@ -249,17 +249,16 @@ namespace GUILib
                 return 0;
             else
                 {
-                    double dturn;
-                    Double.TryParse(v, System.Globalization.NumberStyles.Number,null, out dturn);
-                    return dturn; 
+                    double result;
+                    Double.TryParse(v, System.Globalization.NumberStyles.Number,null, out result);
+                    return result; 
                 }
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
             double d = (double)value;
-            var v = ((Int64)d).ToString("N0");
-            return v;
+            return ((Int64)d).ToString("N0");
         }
 
         #endregion

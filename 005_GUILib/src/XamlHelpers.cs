@@ -12,38 +12,36 @@ namespace GUILib
         #region FlowDocument helpers
         public static FlowDocument CopyFlowDocument(FlowDocument DocumentToCopy)
         {
-                MemoryStream M = new MemoryStream();
-                XamlWriter.Save(DocumentToCopy, M);
-                M.Seek(0, SeekOrigin.Begin);
+                MemoryStream stream = new MemoryStream();
+                XamlWriter.Save(DocumentToCopy, stream);
+                stream.Seek(0, SeekOrigin.Begin);
 
-                XmlReaderSettings It = new XmlReaderSettings();
-                It.CheckCharacters = false;
+                XmlReaderSettings settings = new XmlReaderSettings();
+                settings.CheckCharacters = false;
 
-                XmlReader read = XmlReader.Create(M, It);
-                FlowDocument f = XamlReader.Load(read) as FlowDocument;
-                return f;
+                XmlReader read = XmlReader.Create(stream, settings);
+                return XamlReader.Load(read) as FlowDocument;
         }
 
         public static object CopyObject(object ObjectToCopy)
         {
-                MemoryStream M = new MemoryStream();
-                XamlWriter.Save(ObjectToCopy, M);
-                M.Seek(0, SeekOrigin.Begin);
+                MemoryStream stream = new MemoryStream();
+                XamlWriter.Save(ObjectToCopy, stream);
+                stream.Seek(0, SeekOrigin.Begin);
 
-                XmlReaderSettings It = new XmlReaderSettings();
-                It.CheckCharacters = false;
+                XmlReaderSettings settings = new XmlReaderSettings();
+                settings.CheckCharacters = false;
 
-                XmlReader read = XmlReader.Create(M, It);
-                object o = XamlReader.Load(read);
-                return o;
+                XmlReader read = XmlReader.Create(stream, settings);
+                return XamlReader.Load(read);
         }
 
         public static FlowDocument FlowDocumentFromString(string DocumentXaml)
         {
-            XmlReaderSettings It = new XmlReaderSettings();
-            It.CheckCharacters = false;
+            XmlReaderSettings settings = new XmlReaderSettings();
+            settings.CheckCharacters = false;
 
-            XmlReader read = XmlReader.Create(new StringReader(DocumentXaml), It);
+            XmlReader read = XmlReader.Create(new StringReader(DocumentXaml), settings);
             return (FlowDocument)XamlReader.Load(read);
         }
         #endregion

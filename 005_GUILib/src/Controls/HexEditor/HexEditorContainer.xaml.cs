@@ -468,7 +468,6 @@ namespace GUILib.Controls.HexEditor
 		private static void OnDrawDataRepresentationChanged(DependencyObject sender, DependencyPropertyChangedEventArgs e)
 		{
 			var control = sender as HexEditorContainer;
-			bool newValue = (bool)e.NewValue;
 
 			control.BuildElementToByteTable(control.BytesPerLine, control.DrawDataRepresentation);
 			control.OffsetCaptionLine.DrawDataRepresentation = control.DrawDataRepresentation;
@@ -506,17 +505,17 @@ namespace GUILib.Controls.HexEditor
 					hexEditorControl.__Lines.Add(captionLine);
 				}
 
-				uint offset;
+				uint lineSize;
 				if ((ulong)((long)newData.Size - realOffset) < hexEditorControl.BytesPerLine)
 				{
-					offset = (uint)((long)newData.Size - realOffset);
+					lineSize = (uint)((long)newData.Size - realOffset);
 				}
 				else
 				{
-					offset = hexEditorControl.BytesPerLine;
+					lineSize = hexEditorControl.BytesPerLine;
 				}
 
-				Segment dataLine = new Segment(newData, (uint)realOffset, offset);
+				Segment dataLine = new Segment(newData, (uint)realOffset, lineSize);
 				HexEditorLine hexLine = CreateDataVisualLine(realOffset + hexEditorControl.DataStartsFrom, dataLine, hexEditorControl);
 
 				hexEditorControl.__Lines.Add(hexLine);
@@ -531,7 +530,6 @@ namespace GUILib.Controls.HexEditor
 		{
 			var hexEditorControl = sender as HexEditorContainer;
 			byte newValue = (byte)e.NewValue;
-			byte oldValue = (byte)e.OldValue;
 
 			// This will trigger the necessary events.
 			hexEditorControl.OffsetCaptionLine.BytesPerLine = newValue;
@@ -551,17 +549,17 @@ namespace GUILib.Controls.HexEditor
 					hexEditorControl.__Lines.Add(captionLine);
 				}
 
-				uint offset;
+				uint lineSize;
 				if ((ulong)((long)hexEditorControl.Data.Size - realOffset) < newValue)
 				{
-					offset = (uint)((long)hexEditorControl.Data.Size - realOffset);
+					lineSize = (uint)((long)hexEditorControl.Data.Size - realOffset);
 				}
 				else
 				{
-					offset = newValue;
+					lineSize = newValue;
 				}
 
-				Segment dataLine = new Segment(hexEditorControl.Data, (uint)realOffset, offset);
+				Segment dataLine = new Segment(hexEditorControl.Data, (uint)realOffset, lineSize);
 				HexEditorLine hexLine = CreateDataVisualLine(realOffset + hexEditorControl.DataStartsFrom, dataLine, hexEditorControl);
 
 				hexEditorControl.__Lines.Add(hexLine);
@@ -923,17 +921,17 @@ namespace GUILib.Controls.HexEditor
 			__ElementToByteTable.Clear();
 
 			int elementsCounter = 0;
-			for (; elementsCounter < (OffsetSectionSize + 4); elementsCounter++)
+			for (; elementsCounter < (OffsetSectionSize + SectionOffset); elementsCounter++)
 				__ElementToByteTable.Add(-1);
 
 			for (int i = 0; i < bytesPerLine; i++)
 			{
-				if (i > 0 && i % 8 == 0)
+				if (i > 0 && i % BytesPerSubsection == 0)
 				{
-					for (int j = elementsCounter; j < elementsCounter + 2; j++)
+					for (int j = elementsCounter; j < elementsCounter + SubsectionOffset; j++)
 						__ElementToByteTable.Add(-1);
 
-					elementsCounter += 2;
+					elementsCounter += SubsectionOffset;
 				}
 				else if (i > 0)
 				{
@@ -948,9 +946,9 @@ namespace GUILib.Controls.HexEditor
 
 			if (drawDataRepresentation)
 			{
-				for (int i = elementsCounter; i < elementsCounter + 4; i++)
+				for (int i = elementsCounter; i < elementsCounter + SectionOffset; i++)
 					__ElementToByteTable.Add(-1);
-				elementsCounter += 4;
+				elementsCounter += SectionOffset;
 
 				for (int i = 0; i < bytesPerLine; i++)
 				{
