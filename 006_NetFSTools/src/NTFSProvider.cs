@@ -152,7 +152,7 @@ namespace NetFSTools
                 }
             }
 
-            #region code section 4 - building ExtentList for only one fragment per vcn
+            #region building ExtentList for only one fragment per vcn
 
             if (!UnresolvedCollisionsExist)
             {
@@ -175,7 +175,7 @@ namespace NetFSTools
             }
             #endregion
 
-            #region phase 6 - unresolved collisions handling
+            #region unresolved collisions handling
 
             //If there exist unresolved collisions
             //then MFTContext cannot be null:
