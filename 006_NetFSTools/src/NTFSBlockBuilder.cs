@@ -223,14 +223,14 @@ namespace NetFSTools
 
         private void __RecursiveAddWithParents(FileSystemBlock FSBlock, FSDirectoryItem Item, HashSet<FSDirectoryItem> Chain)
         {
-            if (((ulong)Item.FSDependedTag & 0xffffffffffffUL) == 5) return;
+            if (((ulong)Item.FSDependedTag & NetFSConstants.NTFS_MFT_REF_MASK) == 5) return;
             Chain.Add(Item);
             FSDirectoryItem Parent = FSBlock.DirectoryItemByFSDependedTag(Item.FSDependedParentTag);
 
             if (Parent != null)
             { FSBlock.AddItem(Item, Parent); return; }
 
-            if (((ulong)Item.FSDependedParentTag & 0xffffffffffffUL) == 5)
+            if (((ulong)Item.FSDependedParentTag & NetFSConstants.NTFS_MFT_REF_MASK) == 5)
             { FSBlock.AddItem(Item, FSBlock.RootDirectory); return; }
 
             FSDirectoryItem OuterParent;
@@ -473,12 +473,12 @@ namespace NetFSTools
                 {
                     if (DirItem.Parent == null)
                     {
-                        if (((ulong)DirItem.FSDependedTag & 0xffffffffffffUL) == 5)
+                        if (((ulong)DirItem.FSDependedTag & NetFSConstants.NTFS_MFT_REF_MASK) == 5)
                         {
                             continue;
                         }
 
-                        if (((ulong)DirItem.FSDependedParentTag & 0xffffffffffffUL) == 5)
+                        if (((ulong)DirItem.FSDependedParentTag & NetFSConstants.NTFS_MFT_REF_MASK) == 5)
                         { Params.FSBlock.AddItem(DirItem, Params.FSBlock.RootDirectory); }
                         else
                         { __RecursiveAddWithParents(Params.FSBlock, DirItem, new HashSet<FSDirectoryItem>()); }
@@ -508,7 +508,7 @@ namespace NetFSTools
                 {
                     ulong Parent = (ulong)(FileItem.FSDependedParentTag);
                     FSDirectoryItem ParentDirectory = Params.FSBlock.LostDirectory;
-                    if ((Parent & 0xffffffffffffUL) == 5)
+                    if ((Parent & NetFSConstants.NTFS_MFT_REF_MASK) == 5)
                     {
                         ParentDirectory = Params.FSBlock.RootDirectory;
                     }

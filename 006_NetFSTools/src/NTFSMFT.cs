@@ -148,11 +148,11 @@ public class NTFSMFT : NTFSFile {
     }
 
     public bool IsRootDirEntry(UInt64 MFTRef) {
-      return (MFTRef & 0xFFFFFFFFFFFFUL) == 5UL;
+      return (MFTRef & NetFSConstants.NTFS_MFT_REF_MASK) == 5UL;
     }
 
     NTFSFileEntry __ReadMFTBaseEntry(UInt64 MFTRef, UInt64 StartCluster) {
-      UInt64 RealRef = (MFTRef & 0xFFFFFFFFFFFFUL);
+      UInt64 RealRef = (MFTRef & NetFSConstants.NTFS_MFT_REF_MASK);
 
       if(RealRef >= 4)
         throw new Exception("Internal error: access for base MFT entry " + MFTRef);
@@ -170,7 +170,7 @@ public class NTFSMFT : NTFSFile {
     /// <param name="MFTRef">MFT reference of the entry.</param>
     /// <returns>MFT File Entry object</returns>
     public NTFSFileEntry ReadMFTEntry(UInt64 MFTRef) {
-      UInt64 RealRef = (MFTRef & 0xFFFFFFFFFFFFUL);
+      UInt64 RealRef = (MFTRef & NetFSConstants.NTFS_MFT_REF_MASK);
 
       if (RealRef >= TotalMFTRecords)
         throw new NTFSException("Invalid MFT reference: " + MFTRef);
@@ -182,7 +182,7 @@ public class NTFSMFT : NTFSFile {
     }
 
     public bool IsRootDirDescriptor(ulong mft_ref) {
-      if ( (mft_ref & 0xFFFFFFFFFFFFUL) == 5UL)
+      if ( (mft_ref & NetFSConstants.NTFS_MFT_REF_MASK) == 5UL)
         return true;
 
       return false;

@@ -165,7 +165,7 @@ namespace NetFSTools
 				}
 				else
 				{
-					rVal.AddMapping(__OS, 0xfffffffffffffffe, CLS);
+					rVal.AddMapping(__OS, ExtentList.NONE_CLUSTER, CLS);
 				}
 				__OS += CLS;
 			}

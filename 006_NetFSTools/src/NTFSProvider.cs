@@ -270,7 +270,7 @@ namespace NetFSTools
 
             extl = __BuildBaseExtentList(DataBulks, FSBlock, Item, extl, entry, context);
 
-            NTFSCompressedSpace cls2 = new NTFSCompressedSpace(FSBlock.ClusterSpace, extl, 4);
+            NTFSCompressedSpace cls2 = new NTFSCompressedSpace(FSBlock.ClusterSpace, extl, NetFSConstants.NTFS_DEFAULT_COMPRESSION_UNIT);
             return new ClusterLinearizer(cls2, Item.SizeValue);
         }
 

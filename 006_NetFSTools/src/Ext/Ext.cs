@@ -39,7 +39,7 @@ namespace NetFSTools.Ext
 
             if ((__ExtentList.MappingLength * __FileSystem.Superblock.BlockSize < __Inode.InodeFields.i_size) && __Inode.IsRegularFile)
             {
-                __ExtentList.AddMapping(__ExtentList.HighestVCN + 1, 0xFFFFFFFFFFFFFFFEUL, (__Inode.InodeFields.i_size / __FileSystem.Superblock.BlockSize) - __ExtentList.HighestVCN);
+                __ExtentList.AddMapping(__ExtentList.HighestVCN + 1, ExtentList.NONE_CLUSTER, (__Inode.InodeFields.i_size / __FileSystem.Superblock.BlockSize) - __ExtentList.HighestVCN);
             }
 
             __MappedClusterSpace = new MappedClusterSpace(__FileSystem.DataSpace, __ExtentList);
@@ -47,7 +47,7 @@ namespace NetFSTools.Ext
 
         private void MapNothing()
         {
-            __ExtentList.AddMapping(0, 0xFFFFFFFFFFFFFFFEUL, 1);
+            __ExtentList.AddMapping(0, ExtentList.NONE_CLUSTER, 1);
         }
 
         private List<uint> GetIndirectBlockValues(uint blockNo)
@@ -157,7 +157,7 @@ namespace NetFSTools.Ext
                             Extent lastExt = __ExtentList[__ExtentList.Count - 1];
                             if (lastExt.VCN + lastExt.Length < extent.ee_block)
                             {
-                                __ExtentList.AddMapping(lastExt.VCN + lastExt.Length, 0xFFFFFFFFFFFFFFFEUL, extent.ee_block - (lastExt.VCN + lastExt.Length));
+                                __ExtentList.AddMapping(lastExt.VCN + lastExt.Length, ExtentList.NONE_CLUSTER, extent.ee_block - (lastExt.VCN + lastExt.Length));
                             }
                         }
 
@@ -169,7 +169,7 @@ namespace NetFSTools.Ext
                 {
                     if (__ExtentList[0].VCN > 0)
                     {
-                        __ExtentList.AddMapping(0, 0xFFFFFFFFFFFFFFFEUL, __ExtentList[0].VCN);
+                        __ExtentList.AddMapping(0, ExtentList.NONE_CLUSTER, __ExtentList[0].VCN);
                     }
                 }
             }
