@@ -28,7 +28,7 @@ namespace NetFSTools
 				{
 					break;
 				}
-				if ( CurSize == (uint)0 )
+				if ( CurSize == 0 )
 				{
 					return;
 				}

@@ -55,7 +55,7 @@ namespace NetFSTools
             if (fna.IsDirectory)
             { Result = new FSDirectoryItem(); }
             else
-            { Result = (FSItem)(new FSFileItem() { SizeValue = fna.FileSize }); }
+            { Result = new FSFileItem() { SizeValue = fna.FileSize }; }
 
             Result.CreateDate = fna.CreateTime;
             Result.ModifyDate = fna.ModifyTime;
@@ -322,7 +322,7 @@ namespace NetFSTools
                         {
                             ulong ByteAddress = (ulong)fss.Sector;
                             ByteAddress *= ClusterSize;
-                            Params.Context.Space.ReadData(ByteAddress, (uint)RecordData.Size, RecordData);
+                            Params.Context.Space.ReadData(ByteAddress, RecordData.Size, RecordData);
                             fe = new NTFSFileEntry(RecordData, ClusterSize, true, NetFSConstants.NTFS_MFT_REF_UNKNOWN);
                             fe.Tag = fss.Sector;
                         }
@@ -421,7 +421,7 @@ namespace NetFSTools
                 {
                     ulong ByteAddress = (ulong)SectorID;
                     ByteAddress *= ClusterSize;
-                    Params.Context.Space.ReadData(ByteAddress, (uint)RecordData.Size, RecordData);
+                    Params.Context.Space.ReadData(ByteAddress, RecordData.Size, RecordData);
                     NTFSFileEntry fe = new NTFSFileEntry(RecordData, ClusterSize, true, NetFSConstants.NTFS_MFT_REF_UNKNOWN);
 
                     uint DefaultIndexBlockSize = NetFSConstants.NTFS_DEFAULT_CLUSTER_SIZE;

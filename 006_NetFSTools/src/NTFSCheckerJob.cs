@@ -31,7 +31,7 @@ namespace NetFSTools
                 this.EnterPausableSection();
                 try
                 {
-                    uint one_piece = (uint)seg.Size;
+                    uint one_piece = seg.Size;
                     if (one_piece > rest) one_piece = (uint)rest;
                     Space.ReadData(pos, one_piece, seg);
                     pos += one_piece;
@@ -52,7 +52,7 @@ namespace NetFSTools
             ulong rest = Space.Size;
             Segment seg = new Segment(65536);
             ulong pos = 0;
-            uint one_piece = (uint)seg.Size;
+            uint one_piece = seg.Size;
             if (one_piece > rest) one_piece = (uint)rest;
             Space.ReadData(pos, one_piece, seg);
         }
@@ -70,7 +70,7 @@ namespace NetFSTools
         {
             try
             {
-                ReadAllFileStreams(volume.Bitmap as NTFSBitmap, volume);
+                ReadAllFileStreams(volume.Bitmap, volume);
             }
             catch (Exception e)
             {

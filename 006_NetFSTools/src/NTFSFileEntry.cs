@@ -41,7 +41,7 @@ namespace NetFSTools
 				__Segment = XSegment;
 			}
 
-			uint ArecordSize = (uint)__Segment.Size;
+			uint ArecordSize = __Segment.Size;
 			IntPtr seg      = __Segment.Data;
          
 			if (( ArecordSize & (ArecordSize - 1) ) != 0 || ArecordSize < 512) {

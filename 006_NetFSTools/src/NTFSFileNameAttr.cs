@@ -185,7 +185,7 @@ namespace NetFSTools
 		{
 			get
 			{
-				FileAttributes RAttributesValue = (FileAttributes)0;
+				FileAttributes RAttributesValue = 0;
 				FILE_ATTR_FLAGS FileNameAttributes = FileAttrFlags;
 				
 				if ( (FileNameAttributes & FILE_ATTR_FLAGS.FILE_ATTR_HIDDEN)

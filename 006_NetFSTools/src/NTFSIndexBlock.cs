@@ -44,7 +44,7 @@ namespace NetFSTools
 			uint AUsaStreamOffset = SectorSize;
 			uint CurrentBlockNum = 1;
 			uint AMaxBlockCount = UsaCount;
-			uint ASegSize = (uint) __Segment.Size;
+			uint ASegSize = __Segment.Size;
 			uint AUsaOffs  = UsaOfs;
 			short alast_2byte = Marshal.ReadInt16(__Segment.Data, (int)AUsaOffs);
 			short last_2byte_stream;

@@ -62,7 +62,7 @@ namespace NetFSTools
 		public Segment Key
 		{
 			get {
-				return new Segment(__Segment, __Offset + 16, (uint)KeyLength);
+				return new Segment(__Segment, __Offset + 16, KeyLength);
 			}
 		}
 		public Segment Segment

@@ -118,7 +118,7 @@ namespace NetFSTools
 				{
 					throw new NTFSException(@"Extent-list decode error: invalid extent-list buffer. Stage#1.");
 				}
-				if ( (Tmp & (byte)0x88) != (byte)0 )
+				if ( (Tmp & 0x88) != 0 )
 				{
 					throw new NTFSException(@"Extent-list decode error: unsupported structures found.");
 				}

@@ -141,7 +141,7 @@ namespace NetFSTools.Ext
             {
                 for (int i = 1; i <= extExtentHeader.eh_entries; i++)
                 {
-                    offset += (uint)1 * 12;
+                    offset += 12;
                     Segment dataSegment = new Segment(data, offset);
                     Ext4Extent extent = (Ext4Extent)Marshal.PtrToStructure(dataSegment.Data, typeof(Ext4Extent));
 
@@ -177,7 +177,7 @@ namespace NetFSTools.Ext
             {
                 for (int i = 1; i <= extExtentHeader.eh_entries; i++)
                 {
-                    offset += (uint)1 * 12;
+                    offset += 12;
                     Segment dataSegment = new Segment(data, offset);
                     Ext4ExtentIdx extent = (Ext4ExtentIdx)Marshal.PtrToStructure(dataSegment.Data, typeof(Ext4ExtentIdx));
 
