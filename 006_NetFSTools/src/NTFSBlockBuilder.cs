@@ -412,14 +412,12 @@ namespace NetFSTools
 
             foreach (uint MFTSector in __SectorsOfMFTRecordsWithIndexBlocks)
             {
-                uint SectorID = MFTSector;
-
                 if (IsStopping) break;
 
                 EnterPausableSection();
                 try
                 {
-                    ulong ByteAddress = (ulong)SectorID;
+                    ulong ByteAddress = (ulong)MFTSector;
                     ByteAddress *= ClusterSize;
                     Params.Context.Space.ReadData(ByteAddress, RecordData.Size, RecordData);
                     NTFSFileEntry fe = new NTFSFileEntry(RecordData, ClusterSize, true, NetFSConstants.NTFS_MFT_REF_UNKNOWN);

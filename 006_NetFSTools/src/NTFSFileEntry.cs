@@ -378,8 +378,7 @@ namespace NetFSTools
 		{
 			foreach (NTFSResidentTransport rt in __ResidentTransports) {
 				if (rt.Type == ATTR_TYPES.AT_FILE_NAME) {
-					NTFSFileNameAttr attr = new NTFSFileNameAttr(Segment, rt.Offset + rt.ValueOffset, rt.ValueLength, MFTRef);
-					yield return attr;
+					yield return new NTFSFileNameAttr(Segment, rt.Offset + rt.ValueOffset, rt.ValueLength, MFTRef);
 				}
 			}
 		}
@@ -388,8 +387,7 @@ namespace NetFSTools
 		{
 			foreach (NTFSResidentTransport rt in __ResidentTransports) {
 				if (rt.Type == ATTR_TYPES.AT_INDEX_ROOT) {
-					NTFSIndexRootAttr iroot = new NTFSIndexRootAttr(Segment, rt.Offset + rt.ValueOffset, rt.ValueLength, rt);
-					yield return iroot;
+					yield return new NTFSIndexRootAttr(Segment, rt.Offset + rt.ValueOffset, rt.ValueLength, rt);
 				}
 			}
 		}
@@ -398,8 +396,7 @@ namespace NetFSTools
 		{
 			foreach (NTFSNonResidentTransport nrt in __NonResidentTransports) {
 				if (nrt.Type == ATTR_TYPES.AT_INDEX_ALLOCATION) {
-					NTFSIndexBlockAttr iblk = new NTFSIndexBlockAttr(nrt);
-					yield return iblk;
+					yield return new NTFSIndexBlockAttr(nrt);
 				}
 			}
 		}

@@ -20,9 +20,7 @@ namespace NetFSTools
 			while (pos < L.Size) {
 				Segment Seg = new Segment(IndexBlockSize);
 				L.ReadData(pos, IndexBlockSize, Seg);
-				NTFSIndexBlock blk = new NTFSIndexBlock(Seg, SectorSize, false);
-				
-				yield return blk;
+				yield return new NTFSIndexBlock(Seg, SectorSize, false);
 
 				pos += IndexBlockSize;
 			}

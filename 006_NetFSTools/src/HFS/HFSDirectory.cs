@@ -23,8 +23,7 @@ namespace NetFSTools.HFS
 		{
 			foreach (DataStructures.HFSCatalogRecord record in __Catalog.EnumChildRecords(__DirectoryID))
 			{
-				HFSFileNameInfo file_name_info = new HFSFileNameInfo(record);
-				yield return file_name_info;
+				yield return new HFSFileNameInfo(record);
 			}
 		}
 	}

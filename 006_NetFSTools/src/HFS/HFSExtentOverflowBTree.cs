@@ -146,7 +146,6 @@ namespace NetFSTools.HFS
             }
             else if (node.kind == unchecked((byte)BTreeNodeKind.btLeafNode))
             {
-                UInt16 temp;
                 ExtentKey key;
                 Int32 comparison;
                 UInt32 startBlock;
@@ -154,13 +153,12 @@ namespace NetFSTools.HFS
                 var lastKeyBigger = false;
                 foreach (UInt16 offsetToRecord in offsetsToRecords)
                 {
-                    temp = offsetToRecord;
-                    key = (ExtentKey)CustomMarshaler.PtrToStructure(nodeData.Data, typeof(ExtentKey), temp);
+                    key = (ExtentKey)CustomMarshaler.PtrToStructure(nodeData.Data, typeof(ExtentKey), offsetToRecord);
                     comparison = CompareKeys(key, fileID);
                     if (comparison == 0)
                     {
                         startBlock = Convert.ToUInt32(key.GetType().GetField("startBlock").GetValue(key));
-                        extentRecord = ((ExtentObject)CustomMarshaler.PtrToStructure(nodeData.Data, typeof(ExtentObject), temp + CustomMarshaler.SizeOf(key)));
+                        extentRecord = ((ExtentObject)CustomMarshaler.PtrToStructure(nodeData.Data, typeof(ExtentObject), offsetToRecord + CustomMarshaler.SizeOf(key)));
 
                         yield return new KeyValuePair<uint, ExtentObject>(startBlock, extentRecord);
                     }
