@@ -279,7 +279,7 @@ namespace NetFSTools
                 if (IsStopping) return;
 
                 SetupPercent(70);
-                NTFSFile file = CheckFile(volume, 8, "$BadClus", true, new string[] { "", "$Bad" });
+                NTFSFile badClus = CheckFile(volume, 8, "$BadClus", true, new string[] { "", "$Bad" });
                 if (IsStopping) return;
 
                 SetupPercent(80);
@@ -293,10 +293,10 @@ namespace NetFSTools
                 NTFSDirectory ext = (NTFSDirectory)CheckFile(volume, 11, "$Extend", false, new string[] { });
                 if (IsStopping) return;
 
-                if (file != null)
-                    if (file.HasDefaultDataStream)
+                if (badClus != null)
+                    if (badClus.HasDefaultDataStream)
                     {
-                        ILinearSpace ls = file.DataStreamDescToLinearSpace(volume.Space, file.DefaultDataStreamDescriptor);
+                        ILinearSpace ls = badClus.DataStreamDescToLinearSpace(volume.Space, badClus.DefaultDataStreamDescriptor);
                         if (ls.Size != 0)
                         {
                             this.Emit(ESpaceCheckerMessageType.fscmtWarning, "$BadClus is not empty. Bad cluster space: " + ls.Size + " bytes.");

@@ -42,7 +42,7 @@ namespace NetFSTools
 			}
 
 			uint ArecordSize = __Segment.Size;
-			IntPtr seg      = __Segment.Data;
+			IntPtr recordData = __Segment.Data;
          
 			if (( ArecordSize & (ArecordSize - 1) ) != 0 || ArecordSize < 512) {
 				throw new NTFSException("Invalid MFT record size: " + ArecordSize);
@@ -52,7 +52,7 @@ namespace NetFSTools
 			}
          
 
-			__mft_record = (MFT_RECORD)Marshal.PtrToStructure(seg, typeof(MFT_RECORD));
+			__mft_record = (MFT_RECORD)Marshal.PtrToStructure(recordData, typeof(MFT_RECORD));
 			NTFS_RECORD_TYPES ATypes = __mft_record.magic;
 
 			if (!is_valid_mft_magic(ATypes)) {
@@ -81,15 +81,15 @@ namespace NetFSTools
 			uint AUsaStreamOffset = ASectorSize;
 			uint Acurrent_block_no = 1;
 			uint AMaxBlockCount = __mft_record.usa_count;
-			short alast_2bytes = Marshal.ReadInt16(seg, (int)AUsaOffset);
+			short alast_2bytes = Marshal.ReadInt16(recordData, (int)AUsaOffset);
 			short last_2bytes_stream = 0, fixup_value = 0;
 			while (AUsaStreamOffset < ArecordSize && Acurrent_block_no < AMaxBlockCount) {
-				last_2bytes_stream = Marshal.ReadInt16(seg, (int)AUsaStreamOffset - 2);
+				last_2bytes_stream = Marshal.ReadInt16(recordData, (int)AUsaStreamOffset - 2);
 				if (last_2bytes_stream != alast_2bytes) {
 					throw new NTFSException("USN validation failed");
 				}
-				fixup_value = Marshal.ReadInt16(seg, (int)AUsaOffset + (int)Acurrent_block_no * 2);
-				Marshal.WriteInt16(seg, (int)AUsaStreamOffset - 2, fixup_value);
+				fixup_value = Marshal.ReadInt16(recordData, (int)AUsaOffset + (int)Acurrent_block_no * 2);
+				Marshal.WriteInt16(recordData, (int)AUsaStreamOffset - 2, fixup_value);
 
 				AUsaStreamOffset += ASectorSize;
 				Acurrent_block_no++;
@@ -111,7 +111,7 @@ namespace NetFSTools
 				if (attr_offset + 4 > ArecordSize) {
 					throw new NTFSException("Invalid attribute sequence in MFT-entry");
 				}
-				AAtrType = (ATTR_TYPES) Marshal.ReadInt32(seg, (int)attr_offset);
+				AAtrType = (ATTR_TYPES) Marshal.ReadInt32(recordData, (int)attr_offset);
 
 				if (AAtrType == ATTR_TYPES.AT_END) {
 					return;
@@ -126,7 +126,7 @@ namespace NetFSTools
 					throw new NTFSException("Invalid attribute offset in MFT entry: " + attr_offset);
 				}
 
-				attr_nonres = Marshal.ReadByte(seg, (int)attr_offset + 8);
+				attr_nonres = Marshal.ReadByte(recordData, (int)attr_offset + 8);
 
 				if (attr_nonres != 0) {
 					CurTransport = new NTFSNonResidentTransport(__Segment, attr_offset);
@@ -151,11 +151,11 @@ namespace NetFSTools
 			if (__NonResidentTransports.Count > 0) {
 				foreach (NTFSNonResidentTransport ntr in __NonResidentTransports) {
 					if (ntr.LowestVCN == 0 && !ntr.IsCompressed && ntr.HighestVCN != ulong.MaxValue) {
-						uint AVal  = (uint)(ntr.AllocatedSize / (ntr.HighestVCN + 1));
-						if ((AVal & (AVal - 1)) != 0) {
+						uint AClusterSize  = (uint)(ntr.AllocatedSize / (ntr.HighestVCN + 1));
+						if ((AClusterSize & (AClusterSize - 1)) != 0) {
 							return NetFSConstants.CLUSTER_SIZE_UNKNOWN;
 						}
-						return AVal;
+						return AClusterSize;
 					}
 				}
 				return NetFSConstants.CLUSTER_SIZE_UNKNOWN;

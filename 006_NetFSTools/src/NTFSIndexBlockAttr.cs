@@ -7,19 +7,19 @@ namespace NetFSTools
 	{
 		NTFSNonResidentTransport __Transport;
 
-		public NTFSIndexBlockAttr(NTFSNonResidentTransport trransport)
+		public NTFSIndexBlockAttr(NTFSNonResidentTransport transport)
 		{
-			__Transport = trransport;
+			__Transport = transport;
 		}
 
 		public IEnumerable<NTFSIndexBlock> EnumIndexBlocks(IClusterSpace VolumeSpace, uint IndexBlockSize, uint SectorSize)
 		{
-			MappedClusterSpace S = new MappedClusterSpace(VolumeSpace, ExtentList);
-			ClusterLinearizer L = new ClusterLinearizer(S);
+			MappedClusterSpace AllocationClusters = new MappedClusterSpace(VolumeSpace, ExtentList);
+			ClusterLinearizer AllocationBytes = new ClusterLinearizer(AllocationClusters);
 			ulong pos = 0;
-			while (pos < L.Size) {
+			while (pos < AllocationBytes.Size) {
 				Segment Seg = new Segment(IndexBlockSize);
-				L.ReadData(pos, IndexBlockSize, Seg);
+				AllocationBytes.ReadData(pos, IndexBlockSize, Seg);
 				yield return new NTFSIndexBlock(Seg, SectorSize, false);
 
 				pos += IndexBlockSize;

@@ -98,14 +98,14 @@ namespace NetFSTools
 			int ByteIndex,DataIndex;
 			byte Tmp;
 			uint Len,Off;
-			ulong CLS;
-			long CTLS, PrevLCN;
-			ulong __OS= 0;
+			ulong RunLength;
+			long LCN, PrevLCN;
+			ulong VCN= 0;
 
 			ExtentList rVal = new ExtentList();
 			DataIndex = 0;
 			PrevLCN = 0;
-			__OS = LowestVCN;
+			VCN = LowestVCN;
 			while ( true ) 
 			{
 				Tmp = Marshal.ReadByte(DataPtr, DataIndex);
@@ -129,45 +129,45 @@ namespace NetFSTools
 				{
 					throw new NTFSException(@"Extent-list decode error: invalid extent-list buffer. Stage#2.");
 				}
-				CLS = 0;
+				RunLength = 0;
 				if ( Len > 0 ) 
 				{
 					for ( ByteIndex = (int)Len - 1; ByteIndex >= 0; ByteIndex-- ) 
 					{
-						CLS <<= 8;
+						RunLength <<= 8;
 						Tmp = Marshal.ReadByte(DataPtr, DataIndex + ByteIndex);
-						CLS |= (uint) Tmp;
+						RunLength |= (uint) Tmp;
 					}
 				}
 				DataIndex += (int)Len;
 
-				CTLS = 0;
+				LCN = 0;
 				if ( Off > 0 && Marshal.ReadByte(DataPtr, DataIndex + (int)Off - 1) >= 0x80 )
-					CTLS = -1;
+					LCN = -1;
 
 				if ( Off > 0 )
 				{
 					for ( ByteIndex = (int)Off-1; ByteIndex >= 0; ByteIndex-- )
 					{
-						CTLS <<= 8;
+						LCN <<= 8;
 						Tmp = Marshal.ReadByte(DataPtr, DataIndex + ByteIndex);
-						CTLS |= (uint) Tmp;
+						LCN |= (uint) Tmp;
 					}
 				}
 				DataIndex += (int)Off;
 
-				CTLS = PrevLCN + CTLS;
+				LCN = PrevLCN + LCN;
 
-				PrevLCN = CTLS;
+				PrevLCN = LCN;
 				if (Off > 0)
 				{
-					rVal.AddMapping(__OS, (ulong)CTLS, CLS);
+					rVal.AddMapping(VCN, (ulong)LCN, RunLength);
 				}
 				else
 				{
-					rVal.AddMapping(__OS, ExtentList.NONE_CLUSTER, CLS);
+					rVal.AddMapping(VCN, ExtentList.NONE_CLUSTER, RunLength);
 				}
-				__OS += CLS;
+				VCN += RunLength;
 			}
 			return rVal;
 		}

@@ -96,9 +96,9 @@ namespace NetFSTools
             if (Item.SizeValue == NetFSConstants.UNKNOWN_SIZE)
                 throw new Exception("File " + Item.Name + " cannot be automatually-recovered: size for this file not detected");
 
-            UInt64 nattrs = (Item.SizeValue) / FSBlk.ClusterSpace.ClusterSize;
+            UInt64 clusterCount = (Item.SizeValue) / FSBlk.ClusterSpace.ClusterSize;
             if ((Item.SizeValue) % FSBlk.ClusterSpace.ClusterSize != 0)
-                nattrs++;
+                clusterCount++;
 
             List<UInt64> lowestVCNs = new List<ulong>();
 
@@ -135,7 +135,7 @@ namespace NetFSTools
                             }
                             else //i == count - 1
                             {
-                                if (i == lowestVCNs.Count - 1 && info.HighestVCN != nattrs - 1)
+                                if (i == lowestVCNs.Count - 1 && info.HighestVCN != clusterCount - 1)
                                     continue;
                                 extendItems.Add(blk);
                             }
@@ -270,8 +270,8 @@ namespace NetFSTools
 
             extl = __BuildBaseExtentList(DataBulks, FSBlock, Item, extl, entry, context);
 
-            NTFSCompressedSpace cls2 = new NTFSCompressedSpace(FSBlock.ClusterSpace, extl, NetFSConstants.NTFS_DEFAULT_COMPRESSION_UNIT);
-            return new ClusterLinearizer(cls2, Item.SizeValue);
+            NTFSCompressedSpace fileSpace = new NTFSCompressedSpace(FSBlock.ClusterSpace, extl, NetFSConstants.NTFS_DEFAULT_COMPRESSION_UNIT);
+            return new ClusterLinearizer(fileSpace, Item.SizeValue);
         }
 
         /// <summary>
