@@ -57,12 +57,12 @@ namespace NetFSTools.Ext
             {
                 return values;
             }
-            Segment b = new Segment(__FileSystem.Superblock.BlockSize);
-            __FileSystem.DataSpace.ReadClusters(blockNo - __FileSystem.ReadBlockOffset, 1, b);
+            Segment block = new Segment(__FileSystem.Superblock.BlockSize);
+            __FileSystem.DataSpace.ReadClusters(blockNo - __FileSystem.ReadBlockOffset, 1, block);
             for (int i = 0; i < __FileSystem.Superblock.BlockSize / 4; i++)
             {
                 // a zero pointer is a hole: it stays in the list so that the blocks after it keep their place
-                int indir = Marshal.ReadInt32(b.Data, i * 4);
+                int indir = Marshal.ReadInt32(block.Data, i * 4);
                 values.Add((uint)indir);
             }
 
@@ -71,17 +71,17 @@ namespace NetFSTools.Ext
 
         private void ReadIndirectBlocks()
         {
-            uint firstEmptyCluster = 0;
+            uint vcn = 0;
 
             for (uint i = 1; i < 13; i++)
             {
                 if (__Inode.GetInodeDataBlock(i) == 0)
                 {
-                    firstEmptyCluster++;
+                    vcn++;
                     continue;
                 }
 
-                __ExtentList.AddMapping(firstEmptyCluster++, __Inode.GetInodeDataBlock(i) - __FileSystem.ReadBlockOffset, 1);
+                __ExtentList.AddMapping(vcn++, __Inode.GetInodeDataBlock(i) - __FileSystem.ReadBlockOffset, 1);
             }
 
             if (__Inode.GetInodeDataBlock(13) != 0)
@@ -90,9 +90,9 @@ namespace NetFSTools.Ext
                 {
                     if (bl != 0)
                     {
-                        __ExtentList.AddMapping(firstEmptyCluster, bl - __FileSystem.ReadBlockOffset, 1);
+                        __ExtentList.AddMapping(vcn, bl - __FileSystem.ReadBlockOffset, 1);
                     }
-                    firstEmptyCluster++;
+                    vcn++;
                 }
             }
 
@@ -104,9 +104,9 @@ namespace NetFSTools.Ext
                     {
                         if (bl != 0)
                         {
-                            __ExtentList.AddMapping(firstEmptyCluster, bl - __FileSystem.ReadBlockOffset, 1);
+                            __ExtentList.AddMapping(vcn, bl - __FileSystem.ReadBlockOffset, 1);
                         }
-                        firstEmptyCluster++;
+                        vcn++;
                     }
 
                 }
@@ -122,9 +122,9 @@ namespace NetFSTools.Ext
                         {
                             if (bl != 0)
                             {
-                                __ExtentList.AddMapping(firstEmptyCluster, bl - __FileSystem.ReadBlockOffset, 1);
+                                __ExtentList.AddMapping(vcn, bl - __FileSystem.ReadBlockOffset, 1);
                             }
-                            firstEmptyCluster++;
+                            vcn++;
                         }
                     }
                 }

@@ -28,7 +28,7 @@ namespace NetFSTools.Ext
 					__FileSystem.Cached = true;
 				}
 				// byte offset of startPos inside its block group's bitmap
-				int blocks_to_writen = (int)(startPos % (__FileSystem.Superblock.CommonFields.s_blocks_per_group / 8));
+				int bitmapOffset = (int)(startPos % (__FileSystem.Superblock.CommonFields.s_blocks_per_group / 8));
 				ulong index = 0;
 				
         for(ulong counter = startPos; counter < startPos + (ulong)size; counter++)
@@ -37,11 +37,11 @@ namespace NetFSTools.Ext
 					if(((long)block_group) != __CurrentBlockGroup)
 					{
 						ReadBlockBitmap(block_group);
-						blocks_to_writen = (int)(counter % (__FileSystem.Superblock.CommonFields.s_blocks_per_group / 8));
+						bitmapOffset = (int)(counter % (__FileSystem.Superblock.CommonFields.s_blocks_per_group / 8));
 					}
-					byte ReadByte = Marshal.ReadByte(__BlockBitmap.Data, blocks_to_writen);
-					Marshal.WriteByte(destination.Data, (int)index, ReadByte);
-					blocks_to_writen ++;
+					byte bitmapByte = Marshal.ReadByte(__BlockBitmap.Data, bitmapOffset);
+					Marshal.WriteByte(destination.Data, (int)index, bitmapByte);
+					bitmapOffset ++;
 					index++;
 				}
 
@@ -49,9 +49,9 @@ namespace NetFSTools.Ext
 
       private void ReadBlockBitmap(ulong blockGroupNumber)
 			{
-				Common.Segment DataSpace = new Common.Segment((uint)(__BlockGroupDescriptorTableSize * __FileSystem.Superblock.BlockSize));
-				__FileSystem.DataSpace.ReadClusters(0, (uint)__BlockGroupDescriptorTableSize, DataSpace);
-        ulong block_no			 = (ulong)(uint)Marshal.ReadInt32(DataSpace.Data, 
+				Common.Segment descriptorTable = new Common.Segment((uint)(__BlockGroupDescriptorTableSize * __FileSystem.Superblock.BlockSize));
+				__FileSystem.DataSpace.ReadClusters(0, (uint)__BlockGroupDescriptorTableSize, descriptorTable);
+        ulong block_no			 = (ulong)(uint)Marshal.ReadInt32(descriptorTable.Data, 
 				                                                                  (int)(32 * blockGroupNumber));	
 				__BlockBitmap = new Common.Segment(__FileSystem.Superblock.CommonFields.s_blocks_per_group / 8);
         

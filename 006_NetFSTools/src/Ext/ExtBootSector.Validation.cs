@@ -19,9 +19,9 @@ namespace NetFSTools.Ext
 		public static bool IsExtBootSector(ExtSuperblockFields superblock)
 		{
 			
-			double _BlockGroup = (double)superblock.s_blocks_count / (double)superblock.s_blocks_per_group;
+			double blockGroupCount = (double)superblock.s_blocks_count / (double)superblock.s_blocks_per_group;
 			uint BlockSize = 1024u << (int)superblock.s_log_block_size ;
-			if( superblock.s_blocks_count > (superblock.s_blocks_per_group * _BlockGroup))
+			if( superblock.s_blocks_count > (superblock.s_blocks_per_group * blockGroupCount))
 			{ return false; }
 
 			if(BlockSize == 1024)

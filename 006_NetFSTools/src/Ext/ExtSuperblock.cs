@@ -47,10 +47,10 @@ namespace NetFSTools.Ext
                 throw new Exception("File system is not valid.");
             }
 
-            long ext4Workaround = ((long)superblockWithoutBootSignature.Data) + 48 + 36;
+            long extendedFieldsAddress = ((long)superblockWithoutBootSignature.Data) + 48 + 36;
             __BlockSize = __ComputeBlockSize(CommonFields);
             __ExtendedFields = (ExtSuperblockExtendedFields)Marshal.PtrToStructure
-                (new IntPtr(ext4Workaround), typeof(ExtSuperblockExtendedFields));
+                (new IntPtr(extendedFieldsAddress), typeof(ExtSuperblockExtendedFields));
         }
 
         public bool SpaceForBootRecordDataSkipped
@@ -66,10 +66,10 @@ namespace NetFSTools.Ext
             __CommonFields = (ExtSuperblockFields)Marshal.PtrToStructure
                 (data.Data, typeof(ExtSuperblockFields));
 
-            long ext4Workaround = ((long)data.Data) + 48 + 36;
+            long extendedFieldsAddress = ((long)data.Data) + 48 + 36;
             __BlockSize = __ComputeBlockSize(CommonFields);
             __ExtendedFields = (ExtSuperblockExtendedFields)Marshal.PtrToStructure
-                (new IntPtr(ext4Workaround), typeof(ExtSuperblockExtendedFields));
+                (new IntPtr(extendedFieldsAddress), typeof(ExtSuperblockExtendedFields));
         }
 
         public ExtSuperblockFields CommonFields

@@ -27,21 +27,21 @@ namespace NetFSTools.HFS
         public void ReadData(ulong startPos, uint size, Segment destination)
         {
             Segment ClusterData = new Segment(__Space.ClusterSize);
-            ulong __dataPos = startPos;
+            ulong dataPos = startPos;
             for (ulong pos = 0; pos < size; pos++)
             {
                 // This condition speeds the reading up a bit.
-                // We won't reread cluster data if our cluster data already handles cluster of current __dataPos.
-                if (pos % 512 == 0 || __dataPos % 512 == 0)
+                // We won't reread cluster data if our cluster data already handles cluster of current dataPos.
+                if (pos % 512 == 0 || dataPos % 512 == 0)
                 {
-                    __Space.ReadClusters(__dataPos / 512, 1, ClusterData);
+                    __Space.ReadClusters(dataPos / 512, 1, ClusterData);
                 }
-                int shift = (int)((__dataPos % 512) * 8);
+                int shift = (int)((dataPos % 512) * 8);
                 byte currentData = Marshal.ReadByte(ClusterData.Data, shift / 8);
                 // We're reversing bit order for a little-endian conformance.
                 byte reversedData = ReverseByteBits(currentData);
                 Marshal.WriteByte(destination.Data, (int)pos, reversedData);
-                __dataPos++;
+                dataPos++;
             }
         }
 

@@ -21,10 +21,10 @@ namespace NetFSTools.HFS
 
             __Space = treeSpace;
 
-            Segment temp = new Segment(__Space.ClusterSize);
-            __Space.ReadClusters(0, 1, temp);
-            __HeaderNodeDescriptor = (BTNodeDescriptor)CustomMarshaler.PtrToStructure(temp.Data, typeof(BTNodeDescriptor));
-            __HeaderRecord = (BTHeaderRec)CustomMarshaler.PtrToStructure(temp.Data, typeof(BTHeaderRec), 14);
+            Segment headerNode = new Segment(__Space.ClusterSize);
+            __Space.ReadClusters(0, 1, headerNode);
+            __HeaderNodeDescriptor = (BTNodeDescriptor)CustomMarshaler.PtrToStructure(headerNode.Data, typeof(BTNodeDescriptor));
+            __HeaderRecord = (BTHeaderRec)CustomMarshaler.PtrToStructure(headerNode.Data, typeof(BTHeaderRec), 14);
             
             __NodeSize = __HeaderRecord.nodeSize;
             
@@ -90,9 +90,9 @@ namespace NetFSTools.HFS
             BTNodeDescriptor node = ReadNodeDescriptor(nodeData);
             for (int i = 0, offset = __HeaderRecord.nodeSize; i < node.numRecords; i++)
             {
-                UInt16 temp = (UInt16)CustomMarshaler.ReadInt16(nodeData.Data, offset -= 2);
-                if (temp == 0) break;
-                offsetsToRecords.Add(temp);
+                UInt16 offsetToRecord = (UInt16)CustomMarshaler.ReadInt16(nodeData.Data, offset -= 2);
+                if (offsetToRecord == 0) break;
+                offsetsToRecords.Add(offsetToRecord);
             }
 
             return offsetsToRecords;

@@ -77,9 +77,9 @@ namespace NetFSTools.HFS.DataStructures
             if (record.GetType().GetField("dataFork").FieldType == typeof(HFSPlusForkData))
             {
                 isLink = (((HFSPlusBSDInfo)record.GetType().GetField("permissions").GetValue(record)).fileMode & 0xA000) == 0xA000;
-                HFSPlusForkData forkOne = ((HFSPlusForkData)record.GetType().GetField("dataFork").GetValue(record));
-                size = forkOne.logicalSize;
-                return new HFSCatalogRecord(descriptor, accessTime, createTime, modifyTime, name, id, null, forkOne.logicalSize, isLink);
+                HFSPlusForkData plusDataFork = ((HFSPlusForkData)record.GetType().GetField("dataFork").GetValue(record));
+                size = plusDataFork.logicalSize;
+                return new HFSCatalogRecord(descriptor, accessTime, createTime, modifyTime, name, id, null, plusDataFork.logicalSize, isLink);
             }
 
             size = Convert.ToUInt64(record.GetType().GetField("dataForkLogicalEOF").GetValue(record));
@@ -106,9 +106,9 @@ namespace NetFSTools.HFS.DataStructures
             if (record.GetType().GetField("dataFork").FieldType == typeof(HFSPlusForkData))
             {
                 isLink = (((HFSPlusBSDInfo)record.GetType().GetField("permissions").GetValue(record)).fileMode & 0xA000) == 0xA000;
-                HFSPlusForkData forkOne = (HFSPlusForkData)record.GetType().GetField("dataFork").GetValue(record);
-                size = forkOne.logicalSize;
-                foreach (HFSPlusExtentDescriptor desc in forkOne.extents)
+                HFSPlusForkData plusDataFork = (HFSPlusForkData)record.GetType().GetField("dataFork").GetValue(record);
+                size = plusDataFork.logicalSize;
+                foreach (HFSPlusExtentDescriptor desc in plusDataFork.extents)
                 {
                     if (desc.blockCount == 0 && desc.startBlock == 0) break;
                     dataStream.AddMapping(dataStream.Count == 0 ? 0 : dataStream.HighestVCN + 1, desc.startBlock, desc.blockCount);
@@ -118,9 +118,9 @@ namespace NetFSTools.HFS.DataStructures
                 return new HFSCatalogRecord(descriptor, accessTime, createTime, modifyTime, name, id, dataStream, size, isLink);
             }
 
-            HFSExtentRecord forkTwo = (HFSExtentRecord)record.GetType().GetField("dataFork").GetValue(record);
+            HFSExtentRecord dataExtents = (HFSExtentRecord)record.GetType().GetField("dataFork").GetValue(record);
             size = Convert.ToUInt64(record.GetType().GetField("dataForkLogicalEOF").GetValue(record));
-            foreach (HFSExtentDescriptor desc in forkTwo.extents)
+            foreach (HFSExtentDescriptor desc in dataExtents.extents)
             {
                 if (desc.blockCount == 0 && desc.startBlock == 0) break;
                 dataStream.AddMapping(dataStream.Count == 0 ? 0 : dataStream.HighestVCN + 1, desc.startBlock, desc.blockCount);
