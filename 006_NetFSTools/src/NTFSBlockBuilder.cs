@@ -55,7 +55,7 @@ namespace NetFSTools
             if (fna.IsDirectory)
             { Result = new FSDirectoryItem(); }
             else
-            { Result = (FSItem)(new FSFileItem() { SizeValue = fna.FileSize }); }
+            { Result = new FSFileItem() { SizeValue = fna.FileSize }; }
 
             Result.CreateDate = fna.CreateTime;
             Result.ModifyDate = fna.ModifyTime;
@@ -223,14 +223,14 @@ namespace NetFSTools
 
         private void __RecursiveAddWithParents(FileSystemBlock FSBlock, FSDirectoryItem Item, HashSet<FSDirectoryItem> Chain)
         {
-            if (((ulong)Item.FSDependedTag & 0xffffffffffffUL) == 5) return;
+            if (((ulong)Item.FSDependedTag & NetFSConstants.NTFS_MFT_REF_MASK) == 5) return;
             Chain.Add(Item);
             FSDirectoryItem Parent = FSBlock.DirectoryItemByFSDependedTag(Item.FSDependedParentTag);
 
             if (Parent != null)
             { FSBlock.AddItem(Item, Parent); return; }
 
-            if (((ulong)Item.FSDependedParentTag & 0xffffffffffffUL) == 5)
+            if (((ulong)Item.FSDependedParentTag & NetFSConstants.NTFS_MFT_REF_MASK) == 5)
             { FSBlock.AddItem(Item, FSBlock.RootDirectory); return; }
 
             FSDirectoryItem OuterParent;
@@ -322,7 +322,7 @@ namespace NetFSTools
                         {
                             ulong ByteAddress = (ulong)fss.Sector;
                             ByteAddress *= ClusterSize;
-                            Params.Context.Space.ReadData(ByteAddress, (uint)RecordData.Size, RecordData);
+                            Params.Context.Space.ReadData(ByteAddress, RecordData.Size, RecordData);
                             fe = new NTFSFileEntry(RecordData, ClusterSize, true, NetFSConstants.NTFS_MFT_REF_UNKNOWN);
                             fe.Tag = fss.Sector;
                         }
@@ -412,16 +412,14 @@ namespace NetFSTools
 
             foreach (uint MFTSector in __SectorsOfMFTRecordsWithIndexBlocks)
             {
-                uint SectorID = MFTSector;
-
                 if (IsStopping) break;
 
                 EnterPausableSection();
                 try
                 {
-                    ulong ByteAddress = (ulong)SectorID;
+                    ulong ByteAddress = (ulong)MFTSector;
                     ByteAddress *= ClusterSize;
-                    Params.Context.Space.ReadData(ByteAddress, (uint)RecordData.Size, RecordData);
+                    Params.Context.Space.ReadData(ByteAddress, RecordData.Size, RecordData);
                     NTFSFileEntry fe = new NTFSFileEntry(RecordData, ClusterSize, true, NetFSConstants.NTFS_MFT_REF_UNKNOWN);
 
                     uint DefaultIndexBlockSize = NetFSConstants.NTFS_DEFAULT_CLUSTER_SIZE;
@@ -473,12 +471,12 @@ namespace NetFSTools
                 {
                     if (DirItem.Parent == null)
                     {
-                        if (((ulong)DirItem.FSDependedTag & 0xffffffffffffUL) == 5)
+                        if (((ulong)DirItem.FSDependedTag & NetFSConstants.NTFS_MFT_REF_MASK) == 5)
                         {
                             continue;
                         }
 
-                        if (((ulong)DirItem.FSDependedParentTag & 0xffffffffffffUL) == 5)
+                        if (((ulong)DirItem.FSDependedParentTag & NetFSConstants.NTFS_MFT_REF_MASK) == 5)
                         { Params.FSBlock.AddItem(DirItem, Params.FSBlock.RootDirectory); }
                         else
                         { __RecursiveAddWithParents(Params.FSBlock, DirItem, new HashSet<FSDirectoryItem>()); }
@@ -508,7 +506,7 @@ namespace NetFSTools
                 {
                     ulong Parent = (ulong)(FileItem.FSDependedParentTag);
                     FSDirectoryItem ParentDirectory = Params.FSBlock.LostDirectory;
-                    if ((Parent & 0xffffffffffffUL) == 5)
+                    if ((Parent & NetFSConstants.NTFS_MFT_REF_MASK) == 5)
                     {
                         ParentDirectory = Params.FSBlock.RootDirectory;
                     }

@@ -31,7 +31,7 @@ namespace NetFSTools
                 this.EnterPausableSection();
                 try
                 {
-                    uint one_piece = (uint)seg.Size;
+                    uint one_piece = seg.Size;
                     if (one_piece > rest) one_piece = (uint)rest;
                     Space.ReadData(pos, one_piece, seg);
                     pos += one_piece;
@@ -52,7 +52,7 @@ namespace NetFSTools
             ulong rest = Space.Size;
             Segment seg = new Segment(65536);
             ulong pos = 0;
-            uint one_piece = (uint)seg.Size;
+            uint one_piece = seg.Size;
             if (one_piece > rest) one_piece = (uint)rest;
             Space.ReadData(pos, one_piece, seg);
         }
@@ -70,7 +70,7 @@ namespace NetFSTools
         {
             try
             {
-                ReadAllFileStreams(volume.Bitmap as NTFSBitmap, volume);
+                ReadAllFileStreams(volume.Bitmap, volume);
             }
             catch (Exception e)
             {
@@ -279,7 +279,7 @@ namespace NetFSTools
                 if (IsStopping) return;
 
                 SetupPercent(70);
-                NTFSFile file = CheckFile(volume, 8, "$BadClus", true, new string[] { "", "$Bad" });
+                NTFSFile badClus = CheckFile(volume, 8, "$BadClus", true, new string[] { "", "$Bad" });
                 if (IsStopping) return;
 
                 SetupPercent(80);
@@ -293,10 +293,10 @@ namespace NetFSTools
                 NTFSDirectory ext = (NTFSDirectory)CheckFile(volume, 11, "$Extend", false, new string[] { });
                 if (IsStopping) return;
 
-                if (file != null)
-                    if (file.HasDefaultDataStream)
+                if (badClus != null)
+                    if (badClus.HasDefaultDataStream)
                     {
-                        ILinearSpace ls = file.DataStreamDescToLinearSpace(volume.Space, file.DefaultDataStreamDescriptor);
+                        ILinearSpace ls = badClus.DataStreamDescToLinearSpace(volume.Space, badClus.DefaultDataStreamDescriptor);
                         if (ls.Size != 0)
                         {
                             this.Emit(ESpaceCheckerMessageType.fscmtWarning, "$BadClus is not empty. Bad cluster space: " + ls.Size + " bytes.");

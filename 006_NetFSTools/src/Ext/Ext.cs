@@ -39,7 +39,7 @@ namespace NetFSTools.Ext
 
             if ((__ExtentList.MappingLength * __FileSystem.Superblock.BlockSize < __Inode.InodeFields.i_size) && __Inode.IsRegularFile)
             {
-                __ExtentList.AddMapping(__ExtentList.HighestVCN + 1, 0xFFFFFFFFFFFFFFFEUL, (__Inode.InodeFields.i_size / __FileSystem.Superblock.BlockSize) - __ExtentList.HighestVCN);
+                __ExtentList.AddMapping(__ExtentList.HighestVCN + 1, ExtentList.NONE_CLUSTER, (__Inode.InodeFields.i_size / __FileSystem.Superblock.BlockSize) - __ExtentList.HighestVCN);
             }
 
             __MappedClusterSpace = new MappedClusterSpace(__FileSystem.DataSpace, __ExtentList);
@@ -47,7 +47,7 @@ namespace NetFSTools.Ext
 
         private void MapNothing()
         {
-            __ExtentList.AddMapping(0, 0xFFFFFFFFFFFFFFFEUL, 1);
+            __ExtentList.AddMapping(0, ExtentList.NONE_CLUSTER, 1);
         }
 
         private List<uint> GetIndirectBlockValues(uint blockNo)
@@ -57,12 +57,12 @@ namespace NetFSTools.Ext
             {
                 return values;
             }
-            Segment b = new Segment(__FileSystem.Superblock.BlockSize);
-            __FileSystem.DataSpace.ReadClusters(blockNo - __FileSystem.ReadBlockOffset, 1, b);
+            Segment block = new Segment(__FileSystem.Superblock.BlockSize);
+            __FileSystem.DataSpace.ReadClusters(blockNo - __FileSystem.ReadBlockOffset, 1, block);
             for (int i = 0; i < __FileSystem.Superblock.BlockSize / 4; i++)
             {
                 // a zero pointer is a hole: it stays in the list so that the blocks after it keep their place
-                int indir = Marshal.ReadInt32(b.Data, i * 4);
+                int indir = Marshal.ReadInt32(block.Data, i * 4);
                 values.Add((uint)indir);
             }
 
@@ -71,17 +71,17 @@ namespace NetFSTools.Ext
 
         private void ReadIndirectBlocks()
         {
-            uint firstEmptyCluster = 0;
+            uint vcn = 0;
 
             for (uint i = 1; i < 13; i++)
             {
                 if (__Inode.GetInodeDataBlock(i) == 0)
                 {
-                    firstEmptyCluster++;
+                    vcn++;
                     continue;
                 }
 
-                __ExtentList.AddMapping(firstEmptyCluster++, __Inode.GetInodeDataBlock(i) - __FileSystem.ReadBlockOffset, 1);
+                __ExtentList.AddMapping(vcn++, __Inode.GetInodeDataBlock(i) - __FileSystem.ReadBlockOffset, 1);
             }
 
             if (__Inode.GetInodeDataBlock(13) != 0)
@@ -90,9 +90,9 @@ namespace NetFSTools.Ext
                 {
                     if (bl != 0)
                     {
-                        __ExtentList.AddMapping(firstEmptyCluster, bl - __FileSystem.ReadBlockOffset, 1);
+                        __ExtentList.AddMapping(vcn, bl - __FileSystem.ReadBlockOffset, 1);
                     }
-                    firstEmptyCluster++;
+                    vcn++;
                 }
             }
 
@@ -104,9 +104,9 @@ namespace NetFSTools.Ext
                     {
                         if (bl != 0)
                         {
-                            __ExtentList.AddMapping(firstEmptyCluster, bl - __FileSystem.ReadBlockOffset, 1);
+                            __ExtentList.AddMapping(vcn, bl - __FileSystem.ReadBlockOffset, 1);
                         }
-                        firstEmptyCluster++;
+                        vcn++;
                     }
 
                 }
@@ -122,9 +122,9 @@ namespace NetFSTools.Ext
                         {
                             if (bl != 0)
                             {
-                                __ExtentList.AddMapping(firstEmptyCluster, bl - __FileSystem.ReadBlockOffset, 1);
+                                __ExtentList.AddMapping(vcn, bl - __FileSystem.ReadBlockOffset, 1);
                             }
-                            firstEmptyCluster++;
+                            vcn++;
                         }
                     }
                 }
@@ -141,7 +141,7 @@ namespace NetFSTools.Ext
             {
                 for (int i = 1; i <= extExtentHeader.eh_entries; i++)
                 {
-                    offset += (uint)1 * 12;
+                    offset += 12;
                     Segment dataSegment = new Segment(data, offset);
                     Ext4Extent extent = (Ext4Extent)Marshal.PtrToStructure(dataSegment.Data, typeof(Ext4Extent));
 
@@ -157,7 +157,7 @@ namespace NetFSTools.Ext
                             Extent lastExt = __ExtentList[__ExtentList.Count - 1];
                             if (lastExt.VCN + lastExt.Length < extent.ee_block)
                             {
-                                __ExtentList.AddMapping(lastExt.VCN + lastExt.Length, 0xFFFFFFFFFFFFFFFEUL, extent.ee_block - (lastExt.VCN + lastExt.Length));
+                                __ExtentList.AddMapping(lastExt.VCN + lastExt.Length, ExtentList.NONE_CLUSTER, extent.ee_block - (lastExt.VCN + lastExt.Length));
                             }
                         }
 
@@ -169,7 +169,7 @@ namespace NetFSTools.Ext
                 {
                     if (__ExtentList[0].VCN > 0)
                     {
-                        __ExtentList.AddMapping(0, 0xFFFFFFFFFFFFFFFEUL, __ExtentList[0].VCN);
+                        __ExtentList.AddMapping(0, ExtentList.NONE_CLUSTER, __ExtentList[0].VCN);
                     }
                 }
             }
@@ -177,7 +177,7 @@ namespace NetFSTools.Ext
             {
                 for (int i = 1; i <= extExtentHeader.eh_entries; i++)
                 {
-                    offset += (uint)1 * 12;
+                    offset += 12;
                     Segment dataSegment = new Segment(data, offset);
                     Ext4ExtentIdx extent = (Ext4ExtentIdx)Marshal.PtrToStructure(dataSegment.Data, typeof(Ext4ExtentIdx));
 
