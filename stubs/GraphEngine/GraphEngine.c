@@ -1,7 +1,7 @@
 /*
  * Stand-in for the native graph engine behind GUILib's ScanGraph; the real engine is outside this project.
  * ScanGraph calls two of its functions under the name "LLHelpers.dll": GetGraphDrawingRect and GetDataFromX.
- * The project's own LLHelpers (006_NetFSTools) does not have them and is left as it is: GUILib.dll.config,
+ * The project's own LLHelpers (NetFSTools) does not have them and is left as it is: GUILib.dll.config,
  * copied beside GUILib.dll by whatever references this stand-in, points GUILib's "LLHelpers.dll" here.
  * The other functions are the host's part: they make a graph, record reads (LBA, time in ms) and free it.
  * A graph maps LBA 0..max_lba onto the columns of its drawing rectangle, keeps the slowest read of each

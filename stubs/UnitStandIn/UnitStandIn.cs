@@ -1,4 +1,4 @@
-// Stand-in for the hardware unit that 002_Communication talks to. It is not the unit's software:
+// Stand-in for the hardware unit that Communication talks to. It is not the unit's software:
 // a small server on a loopback address (127.0.0.1) with the unit's ports (CommunicationConstants: 3333 GPIO,
 // 4444 commands, 5555 notifications, 6666 information) that speaks the client's framing (5-byte header:
 // Int32 payload length, check byte; then the payload), decodes each request with the project's own
